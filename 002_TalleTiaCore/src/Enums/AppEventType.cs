@@ -17,5 +17,7 @@ public enum AppEventType
     AppStarted,
     AppStopped,
     ServiceStopped,
-    ServiceInstalled
+    ServiceInstalled,
+    Error,
+    UpdateInstalling
 }

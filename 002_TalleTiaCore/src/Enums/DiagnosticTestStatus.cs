@@ -10,5 +10,6 @@ public enum DiagnosticTestStatus
     Running,
     Success,
     Warning,
-    Failure
+    Failure,
+    Skipped
 }

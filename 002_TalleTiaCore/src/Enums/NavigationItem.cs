@@ -13,5 +13,9 @@ public enum NavigationItem
     Installer,
     Settings,
     About,
-    Vpn
+    Vpn,
+    Servers,
+    Profiles,
+    License,
+    AdminGate
 }

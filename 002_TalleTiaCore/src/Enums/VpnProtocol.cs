@@ -8,5 +8,8 @@ public enum VpnProtocol
     TrustTunnel,
 
     /// <summary>AmneziaWG.</summary>
-    AmneziaWG
+    AmneziaWG,
+
+    /// <summary>No protocol chosen yet; nothing stores or registers it.</summary>
+    Auto
 }

@@ -8,5 +8,6 @@ public enum VpnStatus
     Disconnected,
     Connecting,
     Connected,
-    Error
+    Error,
+    Paused
 }

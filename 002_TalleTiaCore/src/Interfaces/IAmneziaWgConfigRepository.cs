@@ -11,10 +11,10 @@ public interface IAmneziaWgConfigRepository
     Task<IReadOnlyList<AmneziaWgConfig>> LoadAllAsync(CancellationToken ct = default);
 
     /// <summary>Load a single profile by its name.</summary>
-    Task<AmneziaWgConfig> LoadAsync(string name, CancellationToken ct = default);
+    Task<AmneziaWgConfig?> LoadAsync(string name, CancellationToken ct = default);
 
     /// <summary>Raw `.conf` text.</summary>
-    Task<string> LoadRawAsync(string name, CancellationToken ct = default);
+    Task<string?> LoadRawAsync(string name, CancellationToken ct = default);
 
     /// <summary>
     /// Writes the parsed profile; SaveRawAsync writes text as given instead.

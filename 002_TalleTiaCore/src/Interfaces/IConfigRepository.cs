@@ -11,8 +11,8 @@ public interface IConfigRepository
     /// Returns all stored profiles; the other members address one profile by name.
     /// </summary>
     Task<IReadOnlyList<VpnConfig>> LoadAllAsync(CancellationToken ct = default);
-    Task<VpnConfig> LoadAsync(string name, CancellationToken ct = default);
-    Task<string> LoadRawAsync(string name, CancellationToken ct = default);
+    Task<VpnConfig?> LoadAsync(string name, CancellationToken ct = default);
+    Task<string?> LoadRawAsync(string name, CancellationToken ct = default);
     Task SaveAsync(VpnConfig config, CancellationToken ct = default);
     /// <summary>
     /// Writes TOML text as given, bypassing the VpnConfig model.

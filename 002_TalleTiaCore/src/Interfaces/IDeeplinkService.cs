@@ -7,7 +7,7 @@ namespace TalleTia.Core.Interfaces;
 /// </summary>
 public interface IDeeplinkService
 {
-    /// <summary>Parses a deep link URI. Returns null when it cannot be parsed.</summary>
+    /// <summary>Parses a deep link URI. Throws FormatException or InvalidOperationException when it cannot be parsed.</summary>
     Task<DeeplinkImportResult?> ParseDeeplinkAsync(string uri, CancellationToken ct = default);
     /// <summary>Fires on every URI that arrives from the registered scheme handler.</summary>
     event EventHandler<string>? DeeplinkReceived;

@@ -8,7 +8,7 @@ namespace TalleTia.Core.Interfaces;
 public interface IGeoDataRepository
 {
     /// <summary>Returns the GeoDataSelection for a profile.</summary>
-    Task<GeoDataSelection> LoadAsync(string profileName, CancellationToken ct = default);
+    Task<GeoDataSelection?> LoadAsync(string profileName, CancellationToken ct = default);
 
     /// <summary>Persists the selection for a profile.</summary>
     Task SaveAsync(string profileName, GeoDataSelection selection, CancellationToken ct = default);

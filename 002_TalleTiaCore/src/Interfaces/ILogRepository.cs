@@ -18,7 +18,7 @@ public interface ILogRepository
         string source,
         DateTime? from = null,
         DateTime? to = null,
-        LogLevel? level = null,
+        LogLevel? minimumLevel = null,
         string? searchText = null,
         int limit = 5000,
         CancellationToken ct = default);

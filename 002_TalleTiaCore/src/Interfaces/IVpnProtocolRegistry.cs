@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using TalleTia.Core.Enums;
 
 namespace TalleTia.Core.Interfaces;
@@ -15,7 +16,7 @@ public interface IVpnProtocolRegistry
     /// <summary>
     /// Use where a protocol may lack a service; returns false instead of failing.
     /// </summary>
-    bool TryGet(VpnProtocol protocol, out IVpnProtocolService service);
+    bool TryGet(VpnProtocol protocol, [MaybeNullWhen(false)] out IVpnProtocolService service);
 
     /// <summary>The currently active protocol service.</summary>
     IVpnProtocolService Active { get; }

@@ -16,7 +16,7 @@ public interface IVpnProtocolService
     /// <summary>
     /// Settable so the binary location can be changed after install.
     /// </summary>
-    string BinaryPath { get; set; }
+    string? BinaryPath { get; set; }
 
     Task ConnectAsync(VpnConfig config, CancellationToken ct = default);
     /// <summary>
