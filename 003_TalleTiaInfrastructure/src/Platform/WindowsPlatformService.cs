@@ -154,8 +154,8 @@ public sealed class WindowsPlatformService : IPlatformService
         {
             ServiceControllerStatus.Running => ServiceStatus.Running,
             ServiceControllerStatus.Stopped => ServiceStatus.Stopped,
-            ServiceControllerStatus.StartPending => ServiceStatus.Starting,
-            ServiceControllerStatus.StopPending => ServiceStatus.Stopping,
+            ServiceControllerStatus.StartPending => ServiceStatus.StartPending,
+            ServiceControllerStatus.StopPending => ServiceStatus.StopPending,
             _ => ServiceStatus.Unknown,
         };
     }

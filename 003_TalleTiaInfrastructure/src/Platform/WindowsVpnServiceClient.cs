@@ -15,6 +15,7 @@ public sealed class WindowsVpnServiceClient : IAsyncDisposable
     private const string PipeName = "TalleTia.WindowsVpnService";
 
     private readonly ILogger _logger;
+    private readonly string _pipeName = PipeName;
     private readonly SemaphoreSlim _connectLock = new(1, 1);
     private readonly SemaphoreSlim _writeLock = new(1, 1);
     private readonly ConcurrentDictionary<string, TaskCompletionSource<ResponseResult>> _pending = new();
@@ -25,6 +26,11 @@ public sealed class WindowsVpnServiceClient : IAsyncDisposable
     private long _nextRequestId;
 
     public WindowsVpnServiceClient(ILogger logger) => _logger = logger;
+
+    /// <summary>
+    /// Another pipe with the same protocol; an absolute path is a Unix-domain socket (Linux helper).
+    /// </summary>
+    public WindowsVpnServiceClient(ILogger logger, string pipeName) : this(logger) => _pipeName = pipeName;
 
     public event Action<string, string>? VpnLogReceived;
     public event Action<int>? VpnExited;
@@ -124,7 +130,7 @@ public sealed class WindowsVpnServiceClient : IAsyncDisposable
 
             await DisposeCurrentAsync().ConfigureAwait(false);
 
-            var client = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+            var client = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // The connection attempt gives up after 5 s if the helper service is not listening;
             // the caller's token can cancel it sooner.

@@ -188,7 +188,7 @@ public sealed class WindowsVpnServiceHost : ServiceBase
 
     private void StartVpn(JsonElement root, CancellationToken ct)
     {
-        string binaryPath = RequireString(root, "binaryPath");
+        string binaryPath = RequireString(root, "binary");
         string logLevel = root.TryGetProperty("logLevel", out JsonElement logLevelEl) && logLevelEl.ValueKind == JsonValueKind.String
             ? logLevelEl.GetString() ?? "debug"
             : "debug";

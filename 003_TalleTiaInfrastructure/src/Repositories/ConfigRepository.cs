@@ -231,7 +231,7 @@ public sealed class ConfigRepository : IConfigRepository
             }
         }
 
-        var protoMode = VpnProtocol.AdGuardVpn;
+        var protoMode = VpnProtocol.TrustTunnel;
         if (table.TryGetValue("protocol", out var protoObj) && protoObj is string protoStr)
         {
             // Matching ignores case; unknown values keep the default set above.
@@ -762,7 +762,7 @@ public sealed class ConfigRepository : IConfigRepository
         {
             "http1" or "http/1.1" or "http1.1" => TransportProtocol.Http1,
             "http2" or "h2" or "http/2" => TransportProtocol.Http2,
-            "http3" or "quic" => TransportProtocol.Http3,
+            "http3" or "quic" => TransportProtocol.Quic,
             _ => TransportProtocol.Http2
         };
     }
@@ -773,7 +773,7 @@ public sealed class ConfigRepository : IConfigRepository
         {
             TransportProtocol.Http1 => "http1",
             TransportProtocol.Http2 => "http2",
-            TransportProtocol.Http3 => "http3",
+            TransportProtocol.Quic => "http3",
             _ => "http2"
         };
     }

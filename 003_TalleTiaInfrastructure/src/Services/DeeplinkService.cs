@@ -232,7 +232,7 @@ public sealed class DeeplinkService(ILogger<DeeplinkService> logger) : IDeeplink
         var profileName = string.IsNullOrWhiteSpace(payload.Name) ? payload.Hostname : payload.Name;
         // Every value other than Http3 maps to HTTP/2.
         var transport = payload.UpstreamProtocol == TtUpstreamProtocol.Http3
-            ? TransportProtocol.Http3
+            ? TransportProtocol.Quic
             : TransportProtocol.Http2;
 
         // Нативный профиль по умолчанию — TUN: дефолтный deeplink полностью туннелирует трафик.

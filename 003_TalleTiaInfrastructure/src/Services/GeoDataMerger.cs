@@ -135,7 +135,7 @@ public sealed class GeoDataMerger : IGeoDataMerger
 
             // Only the Tunnel target goes to included_routes; every other target goes to
             // excluded_routes.
-            var bucket = entry.Target == GeoRouteTarget.Tunnel ? included : excluded;
+            var bucket = entry.Target == GeoRouteTarget.IncludedRoutes ? included : excluded;
             bucket.AddRange(cidrs);
         }
     }

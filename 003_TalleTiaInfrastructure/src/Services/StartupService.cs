@@ -156,7 +156,7 @@ public sealed class StartupService(ILogger<StartupService> logger) : IStartupSer
         return string.Join(" ", parts.Select(QuoteCommandPart));
     }
 
-    private static IReadOnlyList<string> BuildLaunchCommandParts()
+    internal static IReadOnlyList<string> BuildLaunchCommandParts()
     {
         var processPath = Environment.ProcessPath;
         var entryAssemblyLocation = Assembly.GetEntryAssembly()?.Location;

@@ -167,7 +167,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
                 // A leftover session in Error state is recorded as Failed; any other non-active
                 // leftover is recorded as Aborted.
                 await StopCurrentSessionLockedAsync(
-                    _currentState.Status == VpnStatus.Error ? SessionStatus.Failed : SessionStatus.Aborted,
+                    _currentState.Status == VpnStatus.Error ? SessionStatus.Error : SessionStatus.Interrupted,
                     _currentState.ErrorMessage).ConfigureAwait(false);
             }
 
@@ -193,7 +193,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
             {
                 ConfigName = config.Name,
                 StartedAt = DateTime.UtcNow,
-                Status = SessionStatus.Aborted,
+                Status = SessionStatus.Interrupted,
             };
             PersistSessionInsertFireAndForget(_currentSession);
 
@@ -254,7 +254,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
             catch (Exception ex)
             {
                 DetachWindowsServiceHandlers();
-                FinalizeCurrentSession(SessionStatus.Failed, "Failed to start trusttunnel_client via Windows service");
+                FinalizeCurrentSession(SessionStatus.Error, "Failed to start trusttunnel_client via Windows service");
                 PublishState(new VpnState(
                     VpnStatus.Error,
                     _activeConfig?.Name,
@@ -372,7 +372,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
         catch (Exception ex)
         {
             CleanupProcessInternal();
-            FinalizeCurrentSession(SessionStatus.Failed, "Failed to start Windows elevated helper");
+            FinalizeCurrentSession(SessionStatus.Error, "Failed to start Windows elevated helper");
             PublishState(new VpnState(VpnStatus.Error, _activeConfig?.Name, "Не удалось получить права администратора для запуска VPN."));
             _logger.LogWarning(ex, "Windows elevated helper start failed");
             throw;
@@ -401,7 +401,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
         {
             // Finalize runs before cleanup and while the state is still Connecting, so the session
             // is recorded as Failed with its message.
-            FinalizeCurrentSession(SessionStatus.Failed, "Failed to start trusttunnel_client");
+            FinalizeCurrentSession(SessionStatus.Error, "Failed to start trusttunnel_client");
             CleanupProcessInternal();
             throw;
         }
@@ -443,7 +443,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
         catch
         {
             DetachHelperHandlers();
-            FinalizeCurrentSession(SessionStatus.Failed, "Failed to start trusttunnel_client via helper");
+            FinalizeCurrentSession(SessionStatus.Error, "Failed to start trusttunnel_client via helper");
             PublishState(new VpnState(VpnStatus.Error, _activeConfig?.Name, "Не удалось запустить VPN через привилегированный хелпер."));
             throw;
         }
@@ -492,7 +492,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
         {
             _manualDisconnectRequested = true;
             CancelKeepAliveReconnect();
-            await StopCurrentSessionLockedAsync(SessionStatus.Disconnected, null).ConfigureAwait(false);
+            await StopCurrentSessionLockedAsync(SessionStatus.Success, null).ConfigureAwait(false);
         }
         finally
         {
@@ -508,7 +508,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
             _manualDisconnectRequested = true;
             CancelKeepAliveReconnect();
 
-            await StopCurrentSessionLockedAsync(SessionStatus.Aborted, null).ConfigureAwait(false);
+            await StopCurrentSessionLockedAsync(SessionStatus.Interrupted, null).ConfigureAwait(false);
             await KillLingeringTrustTunnelProcessesAsync().ConfigureAwait(false);
 
             // Disconnected is published again after the lingering processes are killed. The status
@@ -687,7 +687,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
             var errorMessage = _currentState.ErrorMessage;
 
             StopTrafficPolling();
-            FinalizeCurrentSession(SessionStatus.Aborted, errorMessage);
+            FinalizeCurrentSession(SessionStatus.Interrupted, errorMessage);
             if (ScheduleKeepAliveReconnect(errorMessage))
             {
                 PublishState(new VpnState(VpnStatus.Connecting, activeConfigName, errorMessage));
@@ -829,7 +829,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
                 _keepAliveRestartRequested = true;
                 try
                 {
-                    await StopCurrentSessionLockedAsync(SessionStatus.Failed, errorMessage).ConfigureAwait(false);
+                    await StopCurrentSessionLockedAsync(SessionStatus.Error, errorMessage).ConfigureAwait(false);
                 }
                 finally
                 {
@@ -1122,7 +1122,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
             var activeConfigName = _activeConfig?.Name;
             var errorMessage = _currentState.ErrorMessage;
 
-            FinalizeCurrentSession(SessionStatus.Aborted, errorMessage);
+            FinalizeCurrentSession(SessionStatus.Interrupted, errorMessage);
             DetachHelperHandlers();
             StopTrafficPolling();
             if (ScheduleKeepAliveReconnect(errorMessage))
@@ -1157,7 +1157,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
             var activeConfigName = _activeConfig?.Name;
             var errorMessage = _currentState.ErrorMessage;
 
-            FinalizeCurrentSession(SessionStatus.Aborted, errorMessage);
+            FinalizeCurrentSession(SessionStatus.Interrupted, errorMessage);
             DetachWindowsServiceHandlers();
             StopTrafficPolling();
             if (ScheduleKeepAliveReconnect(errorMessage))
@@ -3290,7 +3290,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
     private static string TransportToUpstream(TransportProtocol transport) => transport switch
     {
         TransportProtocol.Http2 => "http2",
-        TransportProtocol.Http3 => "http3",
+        TransportProtocol.Quic => "http3",
         _ => "http2",
     };
 
@@ -3331,9 +3331,9 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
 
         var type = previous.Status switch
         {
-            _ when current.Status == VpnStatus.Connected => AppEventType.Connected,
-            VpnStatus.Connecting or VpnStatus.Connected when current.Status == VpnStatus.Disconnected => AppEventType.Disconnected,
-            _ when current.Status == VpnStatus.Error => AppEventType.Error,
+            _ when current.Status == VpnStatus.Connected => AppEventType.VpnConnected,
+            VpnStatus.Connecting or VpnStatus.Connected when current.Status == VpnStatus.Disconnected => AppEventType.VpnDisconnected,
+            _ when current.Status == VpnStatus.Error => AppEventType.VpnError,
             _ => (AppEventType?)null,
         };
         if (type is null)
@@ -3517,10 +3517,10 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
         // This reads _currentState, so callers must finalize before publishing Disconnected.
         // Otherwise every stop would look as if it happened before connecting, and a normal
         // disconnect would be recorded as Aborted.
-        if (resolvedStatus == SessionStatus.Disconnected && _currentState.Status != VpnStatus.Connected)
+        if (resolvedStatus == SessionStatus.Success && _currentState.Status != VpnStatus.Connected)
         {
             // Остановка до установления соединения считается прерванной сессией.
-            resolvedStatus = SessionStatus.Aborted;
+            resolvedStatus = SessionStatus.Interrupted;
         }
 
         var finalized = session with

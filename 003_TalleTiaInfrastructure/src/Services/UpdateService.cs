@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using TalleTia.Core.Enums;
 using TalleTia.Core.Interfaces;
 using TalleTia.Core.Models;
-using TalleTia.Core.Utilities;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Velopack;

@@ -63,14 +63,14 @@ public sealed class VpnProtocolRegistry : IVpnProtocolRegistry
         {
             lock (_activeLock)
             {
-                // A saved protocol that is no longer registered does not fail: VlessReality is
+                // A saved protocol that is no longer registered does not fail: TrustTunnel is
                 // returned instead if present, and the setting is not rewritten.
                 var protocol = _settingsService.Current.ActiveProtocol;
                 if (_services.TryGetValue(protocol, out var svc))
                     return svc;
 
-                if (_services.TryGetValue(VpnProtocol.VlessReality, out var vless))
-                    return vless;
+                if (_services.TryGetValue(VpnProtocol.TrustTunnel, out var fallback))
+                    return fallback;
 
                 throw new InvalidOperationException("Не зарегистрирован ни один VPN-сервис");
             }
