@@ -164,8 +164,8 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
                 }
 
                 _logger.LogWarning("Stopping stale VPN session before reconnect. Current state: {Status}", _currentState.Status);
-                // A leftover session in Error state is recorded as Failed; any other non-active
-                // leftover is recorded as Aborted.
+                // A leftover session in Error state is recorded as Error; any other non-active
+                // leftover is recorded as Interrupted.
                 await StopCurrentSessionLockedAsync(
                     _currentState.Status == VpnStatus.Error ? SessionStatus.Error : SessionStatus.Interrupted,
                     _currentState.ErrorMessage).ConfigureAwait(false);
@@ -187,8 +187,8 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
             ClearPendingConnectionActivities();
             ClearConnectionDiagnostics();
 
-            // The session is inserted as Aborted and only rewritten by FinalizeCurrentSession. If
-            // the app dies mid-session, the stored row stays Aborted.
+            // The session is inserted as Interrupted and only rewritten by FinalizeCurrentSession. If
+            // the app dies mid-session, the stored row stays Interrupted.
             _currentSession = new ConnectionSession
             {
                 ConfigName = config.Name,
@@ -400,7 +400,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
         catch
         {
             // Finalize runs before cleanup and while the state is still Connecting, so the session
-            // is recorded as Failed with its message.
+            // is recorded as Error with its message.
             FinalizeCurrentSession(SessionStatus.Error, "Failed to start trusttunnel_client");
             CleanupProcessInternal();
             throw;
@@ -3516,7 +3516,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
         var resolvedStatus = status;
         // This reads _currentState, so callers must finalize before publishing Disconnected.
         // Otherwise every stop would look as if it happened before connecting, and a normal
-        // disconnect would be recorded as Aborted.
+        // disconnect would be recorded as Interrupted.
         if (resolvedStatus == SessionStatus.Success && _currentState.Status != VpnStatus.Connected)
         {
             // Остановка до установления соединения считается прерванной сессией.
