@@ -242,10 +242,10 @@ public sealed partial class AmneziaWgConfigRepository : IAmneziaWgConfigReposito
 
         if (!string.IsNullOrWhiteSpace(config.Dns))
         {
-            var profileName = string.IsNullOrWhiteSpace(config.Name) ? "amnezia-profile" : config.Name;
-            sb.AppendLine($"PostUp = resolvectl dns {profileName} {config.Dns} 2>/dev/null || true");
-            sb.AppendLine($"PostUp = resolvectl domain {profileName} ~. 2>/dev/null || true");
-            sb.AppendLine($"PreDown = resolvectl revert {profileName} 2>/dev/null || true");
+            // %i — имя интерфейса, которое подставляет awg-quick (оно короче имени профиля).
+            sb.AppendLine($"PostUp = resolvectl dns %i {config.Dns} 2>/dev/null || true");
+            sb.AppendLine($"PostUp = resolvectl domain %i ~. 2>/dev/null || true");
+            sb.AppendLine($"PreDown = resolvectl revert %i 2>/dev/null || true");
         }
 
         sb.AppendLine();
