@@ -220,6 +220,8 @@ internal static class Program
         services.AddSingleton<IConfiguration>(configuration);
         services.Configure<SubscriptionsOptions>(configuration.GetSection("Subscriptions"));
         services.Configure<UpdatesOptions>(configuration.GetSection("Updates"));
+        services.Configure<InstallerOptions>(configuration.GetSection("Installer"));
+        var installerOptions = configuration.GetSection("Installer").Get<InstallerOptions>() ?? new InstallerOptions();
         services.AddSingleton<ISettingsService, SettingsService>();
         services.AddSingleton<IStartupService, StartupService>();
         services.AddSingleton<ThemeConfigLoader>();
@@ -292,12 +294,16 @@ internal static class Program
             new InstallerService(
                 sp.GetRequiredService<IPlatformService>(),
                 sp.GetRequiredService<ILogger<InstallerService>>(),
-                sp.GetService<LinuxPrivilegedHelper>()));
+                sp.GetService<LinuxPrivilegedHelper>(),
+                gitHub: GitHubClientFactory.Create(installerOptions.GitHubApiBaseUrl)));
         services.AddSingleton<IAmneziaWgInstallerService>(sp =>
             new AmneziaWgInstallerService(
                 sp.GetRequiredService<IPlatformService>(),
                 sp.GetRequiredService<ILogger<AmneziaWgInstallerService>>(),
-                sp.GetService<LinuxPrivilegedHelper>()));
+                sp.GetService<LinuxPrivilegedHelper>(),
+                gitHub: GitHubClientFactory.Create(installerOptions.GitHubApiBaseUrl),
+                repository: installerOptions.AmneziaWgRepository,
+                settings: sp.GetRequiredService<ISettingsService>()));
 
         services.AddSingleton<IVpnProtocolService>(sp =>
             sp.GetRequiredService<ITrustTunnelService>());

@@ -41,6 +41,16 @@ internal static class TestEnvironment
         throw new FileNotFoundException("stub not found", name);
     }
 
+    /// <summary>Starts a stand-in server from stubs/ and returns it with the URL it prints.</summary>
+    public static (System.Diagnostics.Process Process, string Url) StartServer(string stub, params string[] args)
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo(Stub(stub)) { RedirectStandardOutput = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        var process = System.Diagnostics.Process.Start(psi)!;
+        var line = process.StandardOutput.ReadLine() ?? throw new InvalidOperationException(stub + " did not start");
+        return (process, line["listening on ".Length..]);
+    }
+
     public static async Task WaitUntilAsync(Func<bool> condition, int timeoutMs = 10000)
     {
         var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);

@@ -23,3 +23,18 @@ public sealed class UpdatesOptions
     /// </summary>
     public string? Channel { get; set; }
 }
+
+/// <summary>
+/// appsettings.json section <c>Installer</c>: where both installers look for releases.
+/// </summary>
+public sealed class InstallerOptions
+{
+    /// <summary>
+    /// github.com, or another host that answers GitHub's API under /api/v3/.
+    /// </summary>
+    public string GitHubApiBaseUrl { get; set; } = "https://github.com";
+    /// <summary>
+    /// <c>owner/repo</c> of the AmneziaWG tools' releases; empty lists none.
+    /// </summary>
+    public string AmneziaWgRepository { get; set; } = "";
+}

@@ -15,6 +15,7 @@ public sealed class LinuxPrivilegedHelper : IAsyncDisposable
     private readonly ILogger<LinuxPrivilegedHelper> _logger;
     private readonly SemaphoreSlim _startLock = new(1, 1);
     private readonly string _socketPath;
+    private readonly bool _externalHost;
     private Process? _hostProcess;
     private WindowsVpnServiceClient? _client;
 
@@ -25,6 +26,13 @@ public sealed class LinuxPrivilegedHelper : IAsyncDisposable
         _socketPath = !string.IsNullOrWhiteSpace(runtimeDir) && Directory.Exists(runtimeDir)
             ? Path.Combine(runtimeDir, $"talletia-helper-{Environment.ProcessId}.sock")
             : Path.Combine(Path.GetTempPath(), "TalleTia", $"helper-{Environment.ProcessId}.sock");
+    }
+
+    /// <summary>Хост уже слушает socketPath и запускать его не нужно (тесты поднимают его в своём процессе).</summary>
+    internal LinuxPrivilegedHelper(ILogger<LinuxPrivilegedHelper> logger, string socketPath) : this(logger)
+    {
+        _socketPath = socketPath;
+        _externalHost = true;
     }
 
     /// <summary>(stream, line) — строки вывода VPN-процесса; "stderr" означает поток ошибок.</summary>
@@ -42,57 +50,18 @@ public sealed class LinuxPrivilegedHelper : IAsyncDisposable
         await _startLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            if (_client is not null && _hostProcess is { HasExited: false })
+            if (_client is not null && (_externalHost || _hostProcess is { HasExited: false }))
                 return _client;
 
             if (_client is not null)
                 await _client.DisposeAsync().ConfigureAwait(false);
             _client = null;
-
-            Directory.CreateDirectory(Path.GetDirectoryName(_socketPath)!);
-            try { File.Delete(_socketPath); } catch { }
-
-            var psi = new ProcessStartInfo { UseShellExecute = false, CreateNoWindow = true };
-            if (!LinuxSignaling.IsRoot())
-            {
-                psi.FileName = LinuxSignaling.FindPkexec()
-                    ?? throw new InvalidOperationException("pkexec не найден: привилегированный хелпер запустить нельзя.");
-                foreach (var part in StartupService.BuildLaunchCommandParts())
-                    psi.ArgumentList.Add(part);
-            }
-            else
-            {
-                var parts = StartupService.BuildLaunchCommandParts();
-                psi.FileName = parts[0];
-                foreach (var part in parts.Skip(1))
-                    psi.ArgumentList.Add(part);
-            }
-            psi.ArgumentList.Add("--privileged-helper");
-            psi.ArgumentList.Add("--socket");
-            psi.ArgumentList.Add(_socketPath);
-
-            _logger.LogInformation("Starting privileged helper: {File} {Args}", psi.FileName, string.Join(" ", psi.ArgumentList));
-            var process = Process.Start(psi)
-                ?? throw new InvalidOperationException("Не удалось запустить привилегированный хелпер.");
-
-            // Ждём сокет до 30 с: pkexec может показывать окно ввода пароля.
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!File.Exists(_socketPath))
-            {
-                if (process.HasExited)
-                    throw new InvalidOperationException($"Привилегированный хелпер завершился с кодом {process.ExitCode}.");
-                if (DateTime.UtcNow > deadline)
-                {
-                    try { process.Kill(true); } catch { }
-                    throw new TimeoutException("Привилегированный хелпер не открыл сокет за 30 с.");
-                }
-                await Task.Delay(100, ct).ConfigureAwait(false);
-            }
+            if (!_externalHost)
+                _hostProcess = await StartHostAsync(ct).ConfigureAwait(false);
 
             var client = new WindowsVpnServiceClient(_logger, _socketPath);
             client.VpnLogReceived += (stream, line) => VpnLogReceived?.Invoke(stream, line);
             client.VpnExited += code => VpnExited?.Invoke(code);
-            _hostProcess = process;
             _client = client;
             return client;
         }
@@ -100,6 +69,51 @@ public sealed class LinuxPrivilegedHelper : IAsyncDisposable
         {
             _startLock.Release();
         }
+    }
+
+    private async Task<Process> StartHostAsync(CancellationToken ct)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(_socketPath)!);
+        try { File.Delete(_socketPath); } catch { }
+
+        var psi = new ProcessStartInfo { UseShellExecute = false, CreateNoWindow = true };
+        if (!LinuxSignaling.IsRoot())
+        {
+            psi.FileName = LinuxSignaling.FindPkexec()
+                ?? throw new InvalidOperationException("pkexec не найден: привилегированный хелпер запустить нельзя.");
+            foreach (var part in StartupService.BuildLaunchCommandParts())
+                psi.ArgumentList.Add(part);
+        }
+        else
+        {
+            var parts = StartupService.BuildLaunchCommandParts();
+            psi.FileName = parts[0];
+            foreach (var part in parts.Skip(1))
+                psi.ArgumentList.Add(part);
+        }
+        psi.ArgumentList.Add("--privileged-helper");
+        psi.ArgumentList.Add("--socket");
+        psi.ArgumentList.Add(_socketPath);
+
+        _logger.LogInformation("Starting privileged helper: {File} {Args}", psi.FileName, string.Join(" ", psi.ArgumentList));
+        var process = Process.Start(psi)
+            ?? throw new InvalidOperationException("Не удалось запустить привилегированный хелпер.");
+
+        // Ждём сокет до 30 с: pkexec может показывать окно ввода пароля.
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!File.Exists(_socketPath))
+        {
+            if (process.HasExited)
+                throw new InvalidOperationException($"Привилегированный хелпер завершился с кодом {process.ExitCode}.");
+            if (DateTime.UtcNow > deadline)
+            {
+                try { process.Kill(true); } catch { }
+                throw new TimeoutException("Привилегированный хелпер не открыл сокет за 30 с.");
+            }
+            await Task.Delay(100, ct).ConfigureAwait(false);
+        }
+
+        return process;
     }
 
     public async ValueTask DisposeAsync()

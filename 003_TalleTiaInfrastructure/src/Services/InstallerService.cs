@@ -79,9 +79,13 @@ public sealed class InstallerService : IInstallerService
         }, ct);
     }
 
-    public async Task<IReadOnlyList<CaviCoreReleaseInfo>> GetReleasesAsync(CancellationToken ct = default)
+    public Task<IReadOnlyList<CaviCoreReleaseInfo>> GetReleasesAsync(CancellationToken ct = default)
+        => GetReleasesAsync(GitHubOwner, GitHubRepo, ct);
+
+    /// <summary>Релизы любого репозитория; через это же AmneziaWgInstallerService.</summary>
+    internal async Task<IReadOnlyList<CaviCoreReleaseInfo>> GetReleasesAsync(string owner, string repo, CancellationToken ct)
     {
-        var releases = await _gitHub.Repository.Release.GetAll(GitHubOwner, GitHubRepo).ConfigureAwait(false);
+        var releases = await _gitHub.Repository.Release.GetAll(owner, repo).ConfigureAwait(false);
         var filtered = releases.Where(r => !r.Prerelease && !r.Draft);
         var latestId = filtered.OrderByDescending(r => r.PublishedAt ?? r.CreatedAt).FirstOrDefault()?.Id;
 
@@ -104,7 +108,12 @@ public sealed class InstallerService : IInstallerService
         ArgumentNullException.ThrowIfNull(progress);
 
         var asset = SelectAsset(release) ?? throw new InvalidOperationException($"В релизе {release.TagName} нет подходящего asset для {PlatformLabel()}.");
+        return await DownloadAssetAsync(release, asset, progress, ct).ConfigureAwait(false);
+    }
 
+    /// <summary>Скачивание выбранного asset с прогрессом и проверкой SHA256.</summary>
+    internal async Task<string> DownloadAssetAsync(CaviCoreReleaseInfo release, CaviCoreReleaseAsset asset, IProgress<DownloadProgress> progress, CancellationToken ct)
+    {
         var downloadDir = Path.Combine(Path.GetTempPath(), "TalleTia", "installer");
         Directory.CreateDirectory(downloadDir);
         var destination = Path.Combine(downloadDir, asset.Name);
@@ -166,6 +175,24 @@ public sealed class InstallerService : IInstallerService
             throw new FileNotFoundException("Архив для установки не найден.", archivePath);
         }
 
+        var stagingDir = await ExtractToStagingAsync(archivePath, ct).ConfigureAwait(false);
+
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+        {
+            await InstallWindowsAsync(stagingDir, ct).ConfigureAwait(false);
+        }
+        else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux) || RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+        {
+            await InstallUnixAsync(stagingDir, "trusttunnel_client", "/opt/trusttunnel", [], ct).ConfigureAwait(false);
+        }
+        else
+        {
+            throw new PlatformNotSupportedException("Установка TrustTunnel на этой ОС не поддерживается.");
+        }
+    }
+
+    internal static async Task<string> ExtractToStagingAsync(string archivePath, CancellationToken ct)
+    {
         var stagingDir = Path.Combine(Path.GetTempPath(), "TalleTia", "installer-stage");
         if (Directory.Exists(stagingDir))
         {
@@ -174,19 +201,7 @@ public sealed class InstallerService : IInstallerService
         Directory.CreateDirectory(stagingDir);
 
         await Task.Run(() => ExtractArchive(archivePath, stagingDir), ct).ConfigureAwait(false);
-
-        if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-        {
-            await InstallWindowsAsync(stagingDir, ct).ConfigureAwait(false);
-        }
-        else if (RuntimeInformation.IsOSPlatform(OSPlatform.Linux) || RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
-        {
-            await InstallUnixAsync(stagingDir, ct).ConfigureAwait(false);
-        }
-        else
-        {
-            throw new PlatformNotSupportedException("Установка TrustTunnel на этой ОС не поддерживается.");
-        }
+        return stagingDir;
     }
 
     public Task InstallServiceAsync(string configPath, CancellationToken ct = default)
@@ -232,7 +247,7 @@ public sealed class InstallerService : IInstallerService
         }
     }
 
-    private async Task<string?> TryGetVersionAsync(string binaryPath, CancellationToken ct)
+    internal async Task<string?> TryGetVersionAsync(string binaryPath, CancellationToken ct)
     {
         try
         {
@@ -318,7 +333,7 @@ public sealed class InstallerService : IInstallerService
         return $"{os}-{arch}";
     }
 
-    private static bool IsArchive(string name) =>
+    internal static bool IsArchive(string name) =>
         name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)
         || name.EndsWith(".tar.gz", StringComparison.OrdinalIgnoreCase)
         || name.EndsWith(".tgz", StringComparison.OrdinalIgnoreCase);
@@ -431,15 +446,15 @@ public sealed class InstallerService : IInstallerService
 
     private readonly Platform.LinuxPrivilegedHelper? _helper;
 
-    private async Task InstallUnixAsync(string stagingDir, CancellationToken ct)
+    internal async Task InstallUnixAsync(string stagingDir, string binaryName, string targetDir, string[] extraExecutables, CancellationToken ct)
     {
         var binarySource = EnumerateExtractedFiles(stagingDir)
-            .FirstOrDefault(f => Path.GetFileName(f).Equals("trusttunnel_client", StringComparison.Ordinal))
-            ?? throw new InvalidOperationException("В архиве не найден бинарник trusttunnel_client.");
+            .FirstOrDefault(f => Path.GetFileName(f).Equals(binaryName, StringComparison.Ordinal))
+            ?? throw new InvalidOperationException($"В архиве не найден бинарник {binaryName}.");
 
         var sourceDir = Path.GetFullPath(Path.GetDirectoryName(binarySource)!);
 
-        // Копируем весь распакованный каталог в /opt/trusttunnel через привилегированный хелпер.
+        // Копируем весь распакованный каталог в targetDir через привилегированный хелпер.
         if (_helper is null)
         {
             throw new InvalidOperationException(
@@ -448,11 +463,12 @@ public sealed class InstallerService : IInstallerService
         await _helper.SendAsync("install-files", new
         {
             sourceDir,
-            targetDir = "/opt/trusttunnel",
-            expectedBinaryName = "trusttunnel_client",
+            targetDir,
+            expectedBinaryName = binaryName,
+            extraExecutables,
         }, ct).ConfigureAwait(false);
 
-        _logger.LogInformation("TrustTunnelClient установлен в {Dir} (источник {Src})", "/opt/trusttunnel", sourceDir);
+        _logger.LogInformation("{Binary} установлен в {Dir} (источник {Src})", binaryName, targetDir, sourceDir);
     }
 
     private async Task InstallWindowsAsync(string stagingDir, CancellationToken ct)

@@ -52,7 +52,7 @@ public sealed class UpdateService : IUpdateService
     {
         try
         {
-            var feedUrls = GetFeedUrls();
+            var feedUrls = GetFeedUrls(_options);
             if (feedUrls.Count == 0)
             {
                 _logger.LogWarning("Updates:FeedBaseUrl не задан — обновления отключены.");
@@ -61,7 +61,7 @@ public sealed class UpdateService : IUpdateService
 
             // The check time is saved before any feed is contacted, so it records attempts,
             // including ones where every feed fails.
-            await UpdateLastCheckAsync(ct).ConfigureAwait(false);
+            await UpdateLastCheckAsync(_settingsService, _logger, ct).ConfigureAwait(false);
 
             Velopack.UpdateInfo? velopack = null;
             // Feeds are tried in order, primary then fallback; the first one whose check call
@@ -105,54 +105,13 @@ public sealed class UpdateService : IUpdateService
 
             var remoteVersion = ToVersion(velopack.TargetFullRelease.Version.ToString());
 
-            var skipped = _settingsService.Current.SkippedUpdateVersion;
-            // A skipped version suppresses any release at or below it, e.g. skipped 1.4.0 hides
-            // 1.3.9 and 1.4.0 but not 1.4.1.
-            if (!string.IsNullOrWhiteSpace(skipped)
-                && Version.TryParse(skipped, out var skippedVersion)
-                && skippedVersion >= remoteVersion)
-            {
-                _logger.LogInformation("Version {Version} is marked as skipped by user", remoteVersion);
+            if (await IsSuppressedAsync(_settingsService, CurrentVersion, remoteVersion, _logger, ct).ConfigureAwait(false))
                 return null;
-            }
-
-            // Таблетка от цикла: если Velopack уже подготовил эту версию, но процесс снова стартовал
-            // на старом семантическом номере, не спамим пользователя тем же релизом бесконечно.
-            // Если UI всё-таки заново запросил установку той же версии, не блокируем её.
-            var lastApplied = _settingsService.Current.LastAppliedUpdateVersion;
-            if (!string.IsNullOrWhiteSpace(lastApplied)
-                && Version.TryParse(lastApplied, out var lastAppliedVersion))
-            {
-                // Same version already applied yet still running older means the apply did not
-                // take; returning null stops offering it forever until the setting is cleared.
-                if (lastAppliedVersion == remoteVersion && CurrentVersion < remoteVersion)
-                {
-                    _logger.LogWarning("Update {Remote} was already attempted but current version is still {Current} — update did not apply. Suppressing to avoid update loop. Reset LastAppliedUpdateVersion or reinstall manually.",
-                        remoteVersion, CurrentVersion);
-                    return null;
-                }
-
-                // Running at or past the applied version means it succeeded, so the marker is
-                // cleared; a failed save only means this runs again next check.
-                if (CurrentVersion >= lastAppliedVersion)
-                {
-                    try
-                    {
-                        var settingsToCleanup = _settingsService.Current;
-                        settingsToCleanup.LastAppliedUpdateVersion = null;
-                        await _settingsService.SaveAsync(settingsToCleanup, ct).ConfigureAwait(false);
-                    }
-                    catch (Exception cleanupEx)
-                    {
-                        _logger.LogDebug(cleanupEx, "Failed to clear LastAppliedUpdateVersion");
-                    }
-                }
-            }
 
             // Cached by parsed version so DownloadAndInstallAsync can reuse the exact Velopack
             // object without another feed round trip.
             _pendingByVersion[remoteVersion] = velopack;
-            var changelogMarkdown = await TryDownloadVersionedReleaseNotesAsync(CurrentVersion, remoteVersion, ct).ConfigureAwait(false);
+            var changelogMarkdown = await TryDownloadVersionedReleaseNotesAsync(_http, _activeFeedUrl ?? BuildFeedUrl(), CurrentVersion, remoteVersion, _logger, ct).ConfigureAwait(false);
             if (string.IsNullOrWhiteSpace(changelogMarkdown))
             {
                 changelogMarkdown = BuildVelopackChangelog(velopack);
@@ -187,6 +146,60 @@ public sealed class UpdateService : IUpdateService
             _logger.LogWarning(ex, "Failed to check for updates");
             return null;
         }
+    }
+
+    /// <summary>
+    /// Правила пропуска версии (SkippedUpdateVersion) и защиты от цикла (LastAppliedUpdateVersion),
+    /// общие для Windows и Linux.
+    /// </summary>
+    internal static async Task<bool> IsSuppressedAsync(ISettingsService settingsService, Version currentVersion,
+        Version remoteVersion, ILogger logger, CancellationToken ct)
+    {
+        var skipped = settingsService.Current.SkippedUpdateVersion;
+        // A skipped version suppresses any release at or below it, e.g. skipped 1.4.0 hides
+        // 1.3.9 and 1.4.0 but not 1.4.1.
+        if (!string.IsNullOrWhiteSpace(skipped)
+            && Version.TryParse(skipped, out var skippedVersion)
+            && skippedVersion >= remoteVersion)
+        {
+            logger.LogInformation("Version {Version} is marked as skipped by user", remoteVersion);
+            return true;
+        }
+
+        // Таблетка от цикла: если Velopack уже подготовил эту версию, но процесс снова стартовал
+        // на старом семантическом номере, не спамим пользователя тем же релизом бесконечно.
+        // Если UI всё-таки заново запросил установку той же версии, не блокируем её.
+        var lastApplied = settingsService.Current.LastAppliedUpdateVersion;
+        if (!string.IsNullOrWhiteSpace(lastApplied)
+            && Version.TryParse(lastApplied, out var lastAppliedVersion))
+        {
+            // Same version already applied yet still running older means the apply did not
+            // take; suppressing it stops offering it forever until the setting is cleared.
+            if (lastAppliedVersion == remoteVersion && currentVersion < remoteVersion)
+            {
+                logger.LogWarning("Update {Remote} was already attempted but current version is still {Current} — update did not apply. Suppressing to avoid update loop. Reset LastAppliedUpdateVersion or reinstall manually.",
+                    remoteVersion, currentVersion);
+                return true;
+            }
+
+            // Running at or past the applied version means it succeeded, so the marker is
+            // cleared; a failed save only means this runs again next check.
+            if (currentVersion >= lastAppliedVersion)
+            {
+                try
+                {
+                    var settingsToCleanup = settingsService.Current;
+                    settingsToCleanup.LastAppliedUpdateVersion = null;
+                    await settingsService.SaveAsync(settingsToCleanup, ct).ConfigureAwait(false);
+                }
+                catch (Exception cleanupEx)
+                {
+                    logger.LogDebug(cleanupEx, "Failed to clear LastAppliedUpdateVersion");
+                }
+            }
+        }
+
+        return false;
     }
 
     public async Task DownloadAndInstallAsync(
@@ -258,7 +271,7 @@ public sealed class UpdateService : IUpdateService
 
         // Unlike the check path, this picks the first feed whose manager constructs, without
         // contacting the feed.
-        foreach (var feedUrl in GetFeedUrls())
+        foreach (var feedUrl in GetFeedUrls(_options))
         {
             try
             {
@@ -281,29 +294,32 @@ public sealed class UpdateService : IUpdateService
         return null;
     }
 
-    private List<string> GetFeedUrls()
+    internal static List<string> GetFeedUrls(UpdatesOptions options)
     {
         var urls = new List<string>();
-        var channel = string.IsNullOrWhiteSpace(_options.Channel) ? "stable" : _options.Channel.Trim();
+        var channel = string.IsNullOrWhiteSpace(options.Channel) ? "stable" : options.Channel.Trim();
         var runtimeIdentifier = GetRuntimeIdentifier();
 
-        if (!string.IsNullOrWhiteSpace(_options.FeedBaseUrl))
-            urls.Add($"{_options.FeedBaseUrl.TrimEnd('/')}/{channel}/{runtimeIdentifier}");
+        if (!string.IsNullOrWhiteSpace(options.FeedBaseUrl))
+            urls.Add($"{options.FeedBaseUrl.TrimEnd('/')}/{channel}/{runtimeIdentifier}");
 
-        if (!string.IsNullOrWhiteSpace(_options.FeedBaseUrlFallback))
-            urls.Add($"{_options.FeedBaseUrlFallback.TrimEnd('/')}/{channel}/{runtimeIdentifier}");
+        if (!string.IsNullOrWhiteSpace(options.FeedBaseUrlFallback))
+            urls.Add($"{options.FeedBaseUrlFallback.TrimEnd('/')}/{channel}/{runtimeIdentifier}");
 
         return urls;
     }
 
-    private async Task<string> TryDownloadVersionedReleaseNotesAsync(
+    internal static async Task<string> TryDownloadVersionedReleaseNotesAsync(
+        HttpClient http,
+        string feedUrl,
         Version currentVersion,
         Version remoteVersion,
+        ILogger logger,
         CancellationToken ct)
     {
         try
         {
-            var indexText = await _http.GetStringAsync(BuildReleaseNotesIndexUrl(), ct).ConfigureAwait(false);
+            var indexText = await http.GetStringAsync(feedUrl + "/release-notes/index.txt", ct).ConfigureAwait(false);
             var entries = ReleaseNotesHelper.ParseIndex(indexText, currentVersion, remoteVersion);
             if (entries.Count == 0)
                 return string.Empty;
@@ -311,7 +327,7 @@ public sealed class UpdateService : IUpdateService
             var notes = new List<string>();
             foreach (var entry in entries)
             {
-                using var response = await _http.GetAsync(BuildReleaseNoteUrl(entry.Tag), ct).ConfigureAwait(false);
+                using var response = await http.GetAsync(feedUrl + "/release-notes/" + entry.Tag + ".md", ct).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                     continue;
 
@@ -322,7 +338,7 @@ public sealed class UpdateService : IUpdateService
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            _logger.LogDebug(ex, "Не удалось загрузить versioned release notes для Windows-обновления");
+            logger.LogDebug(ex, "Не удалось загрузить versioned release notes");
             return string.Empty;
         }
     }
@@ -353,15 +369,6 @@ public sealed class UpdateService : IUpdateService
         notesByVersion[ToVersion(asset.Version.ToString())] = asset.NotesMarkdown;
     }
 
-    /// <summary>
-    /// Falls back to the primary feed URL when no feed has been activated yet.
-    /// </summary>
-    private string BuildReleaseNotesIndexUrl()
-        => (_activeFeedUrl ?? BuildFeedUrl()) + "/release-notes/index.txt";
-
-    private string BuildReleaseNoteUrl(string tag)
-        => (_activeFeedUrl ?? BuildFeedUrl()) + "/release-notes/" + tag + ".md";
-
     private string BuildFeedUrl()
     {
         var runtimeIdentifier = GetRuntimeIdentifier();
@@ -385,7 +392,7 @@ public sealed class UpdateService : IUpdateService
         return $"unknown-{arch}";
     }
 
-    private static Version ToVersion(string value)
+    internal static Version ToVersion(string value)
     {
         // Prerelease and build suffixes are dropped before parsing, e.g. "1.2.3-beta+7" becomes
         // 1.2.3; unparsable text becomes 0.0.0.
@@ -394,25 +401,28 @@ public sealed class UpdateService : IUpdateService
             : new Version(0, 0, 0);
     }
 
-    private async Task UpdateLastCheckAsync(CancellationToken ct)
+    internal static async Task UpdateLastCheckAsync(ISettingsService settingsService, ILogger logger, CancellationToken ct)
     {
         try
         {
-            var current = _settingsService.Current;
+            var current = settingsService.Current;
             current.LastUpdateCheck = DateTime.UtcNow;
-            await _settingsService.SaveAsync(current, ct).ConfigureAwait(false);
+            await settingsService.SaveAsync(current, ct).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
-            _logger.LogDebug(ex, "Failed to persist LastUpdateCheck");
+            logger.LogDebug(ex, "Failed to persist LastUpdateCheck");
         }
     }
 
-    private async Task RecordEventAsync(AppEventType type, string summary, CancellationToken ct)
+    private Task RecordEventAsync(AppEventType type, string summary, CancellationToken ct)
+        => RecordEventAsync(_eventRepository, _logger, type, summary, ct);
+
+    internal static async Task RecordEventAsync(IEventRepository eventRepository, ILogger logger, AppEventType type, string summary, CancellationToken ct)
     {
         try
         {
-            await _eventRepository.InsertAsync(new AppEvent
+            await eventRepository.InsertAsync(new AppEvent
             {
                 Type = type,
                 Summary = summary,
@@ -420,7 +430,7 @@ public sealed class UpdateService : IUpdateService
         }
         catch (Exception ex)
         {
-            _logger.LogDebug(ex, "Failed to record {Type} event", type);
+            logger.LogDebug(ex, "Failed to record {Type} event", type);
         }
     }
 }
