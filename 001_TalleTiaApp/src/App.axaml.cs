@@ -322,7 +322,7 @@ public class App : Avalonia.Application
                 }
 
                 // Silent policy: skip the modal entirely and install right away.
-                if (settingsService.Current.UpdatePolicy == UpdatePolicy.Silent)
+                if (settingsService.Current.UpdatePolicy == UpdatePolicy.AutoInstall)
                 {
                     // Under the silent policy, nothing installs while the command reports it
                     // cannot run.

@@ -35,7 +35,7 @@ namespace TalleTia.App;
 
 internal static class Program
 {
-    public static IServiceProvider Services { get; private set; } = null!;
+    public static IServiceProvider Services { get; internal set; } = null!;
 
     [STAThread]
     public static int Main(string[] args)
@@ -191,7 +191,7 @@ internal static class Program
             })
             .LogToTrace(Avalonia.Logging.LogEventLevel.Warning);
 
-    private static IServiceProvider BuildServiceProvider()
+    internal static IServiceProvider BuildServiceProvider()
     {
         var services = new ServiceCollection();
 
@@ -221,6 +221,7 @@ internal static class Program
         services.Configure<SubscriptionsOptions>(configuration.GetSection("Subscriptions"));
         services.Configure<UpdatesOptions>(configuration.GetSection("Updates"));
         services.Configure<InstallerOptions>(configuration.GetSection("Installer"));
+        services.Configure<ConnectivityOptions>(configuration.GetSection("Connectivity"));
         var installerOptions = configuration.GetSection("Installer").Get<InstallerOptions>() ?? new InstallerOptions();
         services.AddSingleton<ISettingsService, SettingsService>();
         services.AddSingleton<IStartupService, StartupService>();

@@ -12,8 +12,8 @@ public sealed class ThemeService
     private readonly ILogger<ThemeService> _logger;
     private readonly ThemeConfigLoader _configLoader;
 
-    public AppThemeMode CurrentMode { get; private set; } = AppThemeMode.Auto;
-    public AppTheme CurrentTheme { get; private set; } = AppTheme.Bririvo;
+    public AppThemeMode CurrentMode { get; private set; } = AppThemeMode.System;
+    public AppTheme CurrentTheme { get; private set; } = AppTheme.DemonesEngineer;
     public ThemeConfig CurrentConfig { get; private set; }
 
     public ThemeService(ILogger<ThemeService> logger, ThemeConfigLoader configLoader)
@@ -65,7 +65,7 @@ public sealed class ThemeService
         {
             AppThemeMode.Light => ThemeVariant.Light,
             AppThemeMode.Dark => ThemeVariant.Dark,
-            AppThemeMode.Auto => ThemeVariant.Default,
+            AppThemeMode.System => ThemeVariant.Default,
             _ => ThemeVariant.Default,
         };
 

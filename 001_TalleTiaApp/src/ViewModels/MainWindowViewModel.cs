@@ -104,10 +104,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public string InterfaceSelectorLabel => Services.Loc.Get("network_interface_label");
     public string InterfaceSelectorTooltip => Services.Loc.Get("network_interface_tooltip");
     public string InterfaceRefreshTooltip => Services.Loc.Get("network_interface_refresh");
-    public string SelectedProtocolLabel => SelectedProtocol == VpnProtocol.AmneziaWg ? "AmneziaWG" : "TrustTunnel";
+    public string SelectedProtocolLabel => SelectedProtocol == VpnProtocol.AmneziaWG ? "AmneziaWG" : "TrustTunnel";
     public string ProtocolSelectorTooltip => Services.Loc.Get("protocol_selector_tooltip");
     public bool IsTrustTunnelProtocolSelected => SelectedProtocol == VpnProtocol.TrustTunnel;
-    public bool IsAmneziaWgProtocolSelected => SelectedProtocol == VpnProtocol.AmneziaWg;
+    public bool IsAmneziaWgProtocolSelected => SelectedProtocol == VpnProtocol.AmneziaWG;
     /// <summary>
     /// The collection is empty until the first refresh finishes, which keeps the selector hidden
     /// during that time.
@@ -178,7 +178,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         };
         _settingsVm.NavigateToAmneziaWgInstallerRequested += () =>
         {
-            _installerVm.SelectedProtocol = VpnProtocol.AmneziaWg;
+            _installerVm.SelectedProtocol = VpnProtocol.AmneziaWG;
             NavigateTo(NavigationItem.Installer);
         };
         _dashboardVm.EditProfileRequested += OnEditProfileRequested;
@@ -255,7 +255,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     [RelayCommand]
     private Task SelectAmneziaWgProtocolAsync()
-        => SelectProtocolAsync(VpnProtocol.AmneziaWg);
+        => SelectProtocolAsync(VpnProtocol.AmneziaWG);
 
     private async Task SelectProtocolAsync(VpnProtocol protocol)
     {

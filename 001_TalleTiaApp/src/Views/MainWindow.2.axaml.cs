@@ -10,11 +10,6 @@ namespace TalleTia.App.Views;
 /// </summary>
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Crea el texto de un elemento enlazado a su nombre, recortado con puntos suspensivos.
     /// </summary>
@@ -25,9 +20,9 @@ public partial class MainWindow : Window
         {
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        // "Name" resolves against the item's DataContext; without such a property the text stays
-        // empty.
-        textBlock.Bind(TextBlock.TextProperty, new Binding("Name"));
+        // "DisplayName" resolves against the item's DataContext; without such a property the text
+        // stays empty.
+        textBlock.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
         return textBlock;
     }
 }

@@ -35,6 +35,28 @@ public partial class MainWindow : Window
         {
             UpdateWindowShellShape();
         };
+
+        // Any left press that reaches the window starts a move drag, not just a press on the title
+        // strip.
+        PointerPressed += OnPointerPressed;
+
+        // On Linux the header bar also starts a move drag when pressed.
+        if (OperatingSystem.IsOSPlatform("linux"))
+        {
+            HeaderBar.PointerPressed += OnPointerPressed;
+        }
+
+        UpdateTheme();
+
+        if (TryFindControl<Button>("MacMaximizeButton", out var macMaximize))
+        {
+            macMaximize.IsEnabled = false;
+        }
+
+        // The nav built in InitializeComponent shows until the license check finishes.
+        // InitNavAsync then rebuilds both lists. Its own try/catch turns a failing check into "no
+        // license".
+        _ = InitNavAsync();
     }
     private void ApplyPlatformChrome()
     {

@@ -27,6 +27,7 @@ using Material.Icons;
 using Material.Icons.Avalonia;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -36,58 +37,16 @@ namespace TalleTia.App.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Both lists are assigned in InitializeComponent, which the constructor runs first, so they
-    /// are set before any handler can use them.
+    /// Assigned in InitializeComponent, which the constructor runs first, so they are set before
+    /// any handler can use them.
     /// </summary>
     private ListBox SystemNav = null!;
     private ListBox MainNav = null!;
-
-    public MainWindow()
-    {
-        InitializeComponent();
-
-        // Any left press that reaches the window starts a move drag, not just a press on the title
-        // strip.
-        PointerPressed += OnPointerPressed;
-
-        // On Linux the header bar also starts a move drag when pressed.
-        if (OperatingSystem.IsOSPlatform("linux"))
-        {
-            if (TryFindControl<Border>("HeaderBar", out var header))
-            {
-                header.PointerPressed += OnPointerPressed;
-            }
-        }
-
-        UpdateTheme();
-
-        bool isMac = OperatingSystem.IsMacOS();
-        bool isWindows = OperatingSystem.IsWindows();
-
-        // Only the chrome panel for the running OS is shown. On any other OS both panels end up
-        // hidden, and the window relies on the drag and resize areas alone.
-        if (TryFindControl<StackPanel>("MacChromeButtons", out var macButtons))
-        {
-            macButtons.IsVisible = isMac;
-        }
-        if (TryFindControl<StackPanel>("WindowsChromeButtons", out var winButtons))
-        {
-            winButtons.IsVisible = isWindows;
-        }
-
-        if (TryFindControl<Button>("MacMaximizeButton", out var macMaximize))
-        {
-            macMaximize.IsEnabled = false;
-        }
-
-        // The nav built in InitializeComponent shows until the license check finishes.
-        // InitNavAsync then rebuilds both lists. Its own try/catch turns a failing check into "no
-        // license".
-        _ = InitNavAsync();
-    }
+    private Border WindowShell = null!, HeaderBar = null!, NavHeader = null!;
+    private StackPanel WindowsChromeButtons = null!, MacChromeButtons = null!;
 
     /// <summary>
-    /// The window is built in code with no system frame (SystemDecorations.None) and a transparent
+    /// The window is built in code with no system frame (WindowDecorations.None) and a transparent
     /// background. The rounded WindowShell border draws the visible frame. Controls made here are
     /// found by name only because they are registered in the NameScope at the end.
     /// </summary>
@@ -100,7 +59,7 @@ public partial class MainWindow : Window
         MinWidth = 900;
         MinHeight = 600;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
         Background = Brushes.Transparent;
 
@@ -108,7 +67,7 @@ public partial class MainWindow : Window
 
         var nameScope = new NameScope();
 
-        var navHeader = new Border
+        var navHeader = NavHeader = new Border
         {
             Name = "NavHeader",
             [Grid.RowProperty] = 0,
@@ -144,8 +103,8 @@ public partial class MainWindow : Window
                         Background = Brush.Parse("#E53935"),
                         CornerRadius = new CornerRadius(8),
                         Padding = new Thickness(6, 2, 6, 2),
-                        [!Visual.IsVisibleProperty] = new Binding("HasWarning"),
-                        [!ToolTip.TipProperty] = new Binding("Warning.Message"),
+                        [!Visual.IsVisibleProperty] = new Binding("HasUpdate"),
+                        [!ToolTip.TipProperty] = new Binding("Dashboard.UpdateAvailableLabel"),
                         Child = new TextBlock { Text = "!", Foreground = Brushes.White, FontWeight = FontWeight.Bold, FontSize = 11 },
                     },
                     new Grid
@@ -159,7 +118,7 @@ public partial class MainWindow : Window
                             new TextBlock
                             {
                                 [Grid.ColumnProperty] = 0,
-                                [!TextBlock.TextProperty] = new Binding("SelectedProtocolName"),
+                                [!TextBlock.TextProperty] = new Binding("SelectedProtocolLabel"),
                                 FontSize = 12,
                                 FontWeight = FontWeight.SemiBold,
                                 VerticalAlignment = VerticalAlignment.Center,
@@ -173,8 +132,8 @@ public partial class MainWindow : Window
                                 [!ToolTip.TipProperty] = new Binding("ProtocolSelectorTooltip"),
                                 Children =
                                 {
-                                    CreateProtocolToggle("TrustTunnel", "trusttunnel.png", "IsTrustTunnelSelected", "SelectTrustTunnelCommand"),
-                                    CreateProtocolToggle("AmneziaWG", "amneziawg.png", "IsAmneziaWgSelected", "SelectAmneziaWgCommand"),
+                                    CreateProtocolToggle("TrustTunnel", "trusttunnel.png", "IsTrustTunnelProtocolSelected", "SelectTrustTunnelProtocolCommand"),
+                                    CreateProtocolToggle("AmneziaWG", "amneziawg.png", "IsAmneziaWgProtocolSelected", "SelectAmneziaWgProtocolCommand"),
                                 }
                             },
                         }
@@ -188,13 +147,8 @@ public partial class MainWindow : Window
             Name = "SystemNav",
             Classes = { "nav" },
             Padding = new Thickness(8, 0, 8, 8),
-            Items =
-            {
-                CreateNavItem(NavigationItem.Settings, MaterialIconKind.Cog, "SettingsLabel"),
-                CreateNavItem(NavigationItem.Profile, MaterialIconKind.Account, "ProfileLabel"),
-                CreateNavItem(NavigationItem.AdminGate, MaterialIconKind.ShieldLock, "AdminPanelLabel"),
-            }
         };
+        AddSystemNavItems(SystemNav);
         SystemNav.SelectionChanged += SystemNav_OnSelectionChanged;
 
         var systemSection = new StackPanel
@@ -210,7 +164,7 @@ public partial class MainWindow : Window
                 },
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("SystemNavHeader"),
+                    [!TextBlock.TextProperty] = new Binding("SystemSectionLabel"),
                     FontSize = 11,
                     FontWeight = FontWeight.SemiBold,
                     Opacity = 0.55,
@@ -226,11 +180,12 @@ public partial class MainWindow : Window
             Spacing = 6,
             Margin = new Thickness(16, 8, 16, 12),
             VerticalAlignment = VerticalAlignment.Bottom,
+            [!Visual.IsVisibleProperty] = new Binding("HasActiveProfileForInterface"),
             Children =
             {
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("NetworkInterfaceLabel"),
+                    [!TextBlock.TextProperty] = new Binding("InterfaceSelectorLabel"),
                     FontSize = 11,
                     FontWeight = FontWeight.SemiBold,
                     Opacity = 0.65,
@@ -258,7 +213,7 @@ public partial class MainWindow : Window
                             MaxDropDownHeight = 280,
                             HorizontalAlignment = HorizontalAlignment.Stretch,
                             Margin = new Thickness(8, 0, 6, 0),
-                            [!ToolTip.TipProperty] = new Binding("NetworkInterfaceTooltip"),
+                            [!ToolTip.TipProperty] = new Binding("InterfaceSelectorTooltip"),
                             ItemTemplate = new FuncDataTemplate<VpnNetworkInterfaceItem>((_, _) => BuildNetworkInterfaceItemTemplate()),
                         },
                         new Button
@@ -269,18 +224,18 @@ public partial class MainWindow : Window
                             Padding = new Thickness(7, 5, 7, 5),
                             HorizontalContentAlignment = HorizontalAlignment.Center,
                             VerticalContentAlignment = VerticalAlignment.Center,
-                            [!ToolTip.TipProperty] = new Binding("RefreshNetworkInterfacesTooltip"),
+                            [!ToolTip.TipProperty] = new Binding("InterfaceRefreshTooltip"),
                             Content = new MaterialIcon { Kind = MaterialIconKind.Refresh, Width = 16, Height = 16 },
                         },
                     }
                 },
                 new TextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("NetworkInterfaceError"),
+                    [!TextBlock.TextProperty] = new Binding("InterfaceSelectorError"),
                     FontSize = 10,
                     Foreground = Brush.Parse("#EA4335"),
                     TextWrapping = TextWrapping.Wrap,
-                    [!Visual.IsVisibleProperty] = new Binding("NetworkInterfaceError") { Converter = StringConverters.IsNotNullOrEmpty },
+                    [!Visual.IsVisibleProperty] = new Binding("InterfaceSelectorError") { Converter = StringConverters.IsNotNullOrEmpty },
                 },
             }
         };
@@ -290,14 +245,9 @@ public partial class MainWindow : Window
             Name = "MainNav",
             [Grid.RowProperty] = 1,
             Classes = { "nav" },
-            Items =
-            {
-                CreateNavItem(NavigationItem.Dashboard, MaterialIconKind.ViewDashboard, "DashboardLabel"),
-                CreateNavItem(NavigationItem.ServerManagement, MaterialIconKind.DatabaseCog, "ServersLabel"),
-                CreateNavItem(NavigationItem.Diagnostics, MaterialIconKind.LogicGate, "DiagnosticsLabel"),
-            },
-            SelectedIndex = 0,
         };
+        AddMainNavItems(MainNav);
+        MainNav.SelectedIndex = 0;
         MainNav.SelectionChanged += MainNav_OnSelectionChanged;
 
         var navPane = new Border
@@ -313,7 +263,7 @@ public partial class MainWindow : Window
             }
         };
 
-        var headerBar = new Border
+        var headerBar = HeaderBar = new Border
         {
             Name = "HeaderBar",
             [DockPanel.DockProperty] = Dock.Top,
@@ -322,7 +272,7 @@ public partial class MainWindow : Window
             BorderThickness = new Thickness(0, 0, 0, 1),
             Child = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("CurrentPage.Title"),
+                [!TextBlock.TextProperty] = new Binding("CurrentView.Header"),
                 FontSize = 22,
                 FontWeight = FontWeight.SemiBold,
             },
@@ -336,7 +286,7 @@ public partial class MainWindow : Window
                 headerBar,
                 new TransitioningContentControl
                 {
-                    [!ContentControl.ContentProperty] = new Binding("CurrentPage"),
+                    [!ContentControl.ContentProperty] = new Binding("CurrentView"),
                     Padding = new Thickness(24),
                     HorizontalContentAlignment = HorizontalAlignment.Stretch,
                     VerticalContentAlignment = VerticalAlignment.Stretch,
@@ -347,15 +297,15 @@ public partial class MainWindow : Window
 
         var mainLayout = new Grid
         {
-            [!Visual.IsVisibleProperty] = new Binding("!IsFullScreenViewVisible"),
+            [!Visual.IsVisibleProperty] = new Binding("!IsOnboarding"),
             ColumnDefinitions = new ColumnDefinitions("220,*"),
             Children = { navPane, contentArea }
         };
 
         var fullScreenHost = new ContentControl
         {
-            [!ContentControl.ContentProperty] = new Binding("FullScreenView"),
-            [!Visual.IsVisibleProperty] = new Binding("IsFullScreenViewVisible"),
+            [!ContentControl.ContentProperty] = new Binding("Onboarding"),
+            [!Visual.IsVisibleProperty] = new Binding("IsOnboarding"),
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
             VerticalContentAlignment = VerticalAlignment.Stretch,
             ZIndex = 20,
@@ -392,7 +342,7 @@ public partial class MainWindow : Window
         };
         closeButton.Click += OnClose;
 
-        var windowsChromeButtons = new StackPanel
+        var windowsChromeButtons = WindowsChromeButtons = new StackPanel
         {
             Name = "WindowsChromeButtons",
             Orientation = Avalonia.Layout.Orientation.Horizontal,
@@ -413,7 +363,7 @@ public partial class MainWindow : Window
         macMaximizeButton.Click += OnMaximizeRestore;
         macMaximizeButton.IsEnabled = false;
 
-        var macChromeButtons = new StackPanel
+        var macChromeButtons = MacChromeButtons = new StackPanel
         {
             Name = "MacChromeButtons",
             Orientation = Avalonia.Layout.Orientation.Horizontal,
@@ -428,14 +378,14 @@ public partial class MainWindow : Window
 
         var modalHost = new ContentControl
         {
-            [!ContentControl.ContentProperty] = new Binding("ModalView"),
-            [!Visual.IsVisibleProperty] = new Binding("IsModalVisible"),
+            [!ContentControl.ContentProperty] = new Binding("Tutorial"),
+            [!Visual.IsVisibleProperty] = new Binding("IsTutorialActive"),
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
             VerticalContentAlignment = VerticalAlignment.Stretch,
             ZIndex = 30,
         };
 
-        var windowShell = new Border
+        var windowShell = WindowShell = new Border
         {
             Name = "WindowShell",
             [!Border.BackgroundProperty] = new DynamicResourceExtension("WindowBackground"),
@@ -656,6 +606,34 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// The full system set: Settings and About. The Installer is reached from Settings only.
+    /// </summary>
+    private static void AddSystemNavItems(ListBox list)
+    {
+        list.Items.Add(CreateNavItem(NavigationItem.Settings, MaterialIconKind.Cog, "NavSettingsLabel"));
+        list.Items.Add(CreateNavItem(NavigationItem.About, MaterialIconKind.Information, "NavAboutLabel"));
+    }
+
+    /// <summary>
+    /// The full main set, in MainWindowViewModel's label order.
+    /// </summary>
+    private static void AddMainNavItems(ListBox list)
+    {
+        list.Items.Add(CreateNavItem(NavigationItem.Dashboard, MaterialIconKind.ViewDashboard, "NavDashboardLabel"));
+        list.Items.Add(CreateNavItem(NavigationItem.Logs, MaterialIconKind.FormatListBulleted, "NavLogsLabel"));
+        list.Items.Add(CreateNavItem(NavigationItem.History, MaterialIconKind.History, "NavHistoryLabel"));
+        list.Items.Add(CreateNavItem(NavigationItem.Diagnostics, MaterialIconKind.Stethoscope, "NavDiagnosticsLabel"));
+    }
+
+    private bool TryFindControl<T>(string name, [NotNullWhen(true)] out T? control) where T : Control
+    {
+        control = this.FindControl<T>(name);
+        return control is not null;
+    }
+
+    private static Control BuildNetworkInterfaceItemTemplate() => BuildTrimmedItemText();
+
+    /// <summary>
     /// IsChecked is bound one way, so the checked state always comes from the view model and the
     /// toggle never writes it back. A click only runs the command.
     /// </summary>
@@ -772,7 +750,7 @@ public partial class MainWindow : Window
                 };
                 systemNav.Items.Add(licenseItem);
                 // Selecting the entry fires SystemNav_OnSelectionChanged, which navigates to the
-                // license page when the DataContext is a MainViewModel.
+                // license page when the DataContext is a MainWindowViewModel.
                 systemNav.SelectedIndex = 0;
             }
 
@@ -790,95 +768,13 @@ public partial class MainWindow : Window
         if (TryFindControl<ListBox>("SystemNav", out var systemNavRestore))
         {
             systemNavRestore.Items.Clear();
-            systemNavRestore.Items.Add(new ListBoxItem
-            {
-                Tag = NavigationItem.Settings,
-                Content = new StackPanel
-                {
-                    Orientation = Avalonia.Layout.Orientation.Horizontal,
-                    Spacing = 10,
-                    Children =
-                    {
-                        new Material.Icons.Avalonia.MaterialIcon { Kind = Material.Icons.MaterialIconKind.Cog, Width = 18, Height = 18, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
-                        new TextBlock { Text = "Settings", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }
-                    }
-                }
-            });
-            systemNavRestore.Items.Add(new ListBoxItem
-            {
-                Tag = NavigationItem.Profile,
-                Content = new StackPanel
-                {
-                    Orientation = Avalonia.Layout.Orientation.Horizontal,
-                    Spacing = 10,
-                    Children =
-                    {
-                        new Material.Icons.Avalonia.MaterialIcon { Kind = Material.Icons.MaterialIconKind.Account, Width = 18, Height = 18, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
-                        new TextBlock { Text = "Profile", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }
-                    }
-                }
-            });
-            systemNavRestore.Items.Add(new ListBoxItem
-            {
-                Tag = NavigationItem.AdminGate,
-                Content = new StackPanel
-                {
-                    Orientation = Avalonia.Layout.Orientation.Horizontal,
-                    Spacing = 10,
-                    Children =
-                    {
-                        new Material.Icons.Avalonia.MaterialIcon { Kind = Material.Icons.MaterialIconKind.ShieldLock, Width = 18, Height = 18, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
-                        new TextBlock { Text = "Admin Panel", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }
-                    }
-                }
-            });
+            AddSystemNavItems(systemNavRestore);
         }
 
         if (TryFindControl<ListBox>("MainNav", out var mainNavRestore))
         {
             mainNavRestore.Items.Clear();
-            mainNavRestore.Items.Add(new ListBoxItem
-            {
-                Tag = NavigationItem.Dashboard,
-                Content = new StackPanel
-                {
-                    Orientation = Avalonia.Layout.Orientation.Horizontal,
-                    Spacing = 10,
-                    Children =
-                    {
-                        new Material.Icons.Avalonia.MaterialIcon { Kind = Material.Icons.MaterialIconKind.ViewDashboard, Width = 18, Height = 18, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
-                        new TextBlock { Text = "Dashboard", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }
-                    }
-                }
-            });
-            mainNavRestore.Items.Add(new ListBoxItem
-            {
-                Tag = NavigationItem.ServerManagement,
-                Content = new StackPanel
-                {
-                    Orientation = Avalonia.Layout.Orientation.Horizontal,
-                    Spacing = 10,
-                    Children =
-                    {
-                        new Material.Icons.Avalonia.MaterialIcon { Kind = Material.Icons.MaterialIconKind.DatabaseCog, Width = 18, Height = 18, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
-                        new TextBlock { Text = "Servers", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }
-                    }
-                }
-            });
-            mainNavRestore.Items.Add(new ListBoxItem
-            {
-                Tag = NavigationItem.Diagnostics,
-                Content = new StackPanel
-                {
-                    Orientation = Avalonia.Layout.Orientation.Horizontal,
-                    Spacing = 10,
-                    Children =
-                    {
-                        new Material.Icons.Avalonia.MaterialIcon { Kind = Material.Icons.MaterialIconKind.LogicGate, Width = 18, Height = 18, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center },
-                        new TextBlock { Text = "Diagnostics", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center }
-                    }
-                }
-            });
+            AddMainNavItems(mainNavRestore);
             // Selecting Dashboard runs MainNav_OnSelectionChanged, which clears the SystemNav
             // selection and navigates.
             mainNavRestore.SelectedIndex = 0;
@@ -886,13 +782,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Does nothing unless the DataContext is a MainViewModel and an Application exists. Each brush
+    /// Does nothing unless the DataContext is a MainWindowViewModel and an Application exists. Each brush
     /// is replaced only when the matching app resource is a Color. Otherwise the window's current
     /// resource stays.
     /// </summary>
     private void UpdateTheme()
     {
-        if (!(DataContext is MainViewModel vm)) return;
+        if (!(DataContext is MainWindowViewModel vm)) return;
         var app = Application.Current;
         if (app is null) return;
 
@@ -916,18 +812,6 @@ public partial class MainWindow : Window
             BeginMoveDrag(e);
         }
     }
-
-    private void OnMinimize(object? sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
-
-    /// <summary>
-    /// Normal becomes Maximized. Any other state, Minimized included, goes back to Normal.
-    /// </summary>
-    private void OnMaximizeRestore(object? sender, RoutedEventArgs e)
-    {
-        WindowState = WindowState == WindowState.Normal ? WindowState.Maximized : WindowState.Normal;
-    }
-
-    private void OnClose(object? sender, RoutedEventArgs e) => Close();
 
     /// <summary>
     /// Builds its own storage and services on every call. It falls back to in-memory storage when
@@ -1000,83 +884,5 @@ public partial class MainWindow : Window
         return DateTime.TryParse(expVal, out var expiresAt)
             && expiresAt.ToUniversalTime() > DateTime.UtcNow
             && verifier.VerifyLineEnvelope(lines);
-    }
-
-    private void TitleBar_OnPointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
-        {
-            BeginMoveDrag(e);
-        }
-    }
-
-    private void TitleBar_OnDoubleTapped(object? sender, TappedEventArgs e)
-    {
-        // Handled stops the double tap from bubbling further once the state has been toggled.
-        WindowState = WindowState == WindowState.Normal ? WindowState.Maximized : WindowState.Normal;
-        e.Handled = true;
-    }
-
-    private void OnResizePointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        // Resizing is offered only in the Normal state. A maximized or minimized window ignores
-        // the grips.
-        if (WindowState != WindowState.Normal)
-        {
-            return;
-        }
-
-        if (sender is not Border border || border.Tag is not string edge)
-        {
-            return;
-        }
-
-        var edgeValue = edge switch
-        {
-            "West" => WindowEdge.West,
-            "East" => WindowEdge.East,
-            "North" => WindowEdge.North,
-            "South" => WindowEdge.South,
-            "NorthWest" => WindowEdge.NorthWest,
-            "NorthEast" => WindowEdge.NorthEast,
-            "SouthWest" => WindowEdge.SouthWest,
-            "SouthEast" => WindowEdge.SouthEast,
-            _ => (WindowEdge?)null,
-        };
-
-        if (edgeValue is not null)
-        {
-            BeginResizeDrag(edgeValue.Value, e);
-        }
-    }
-
-    private void SystemNav_OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
-    {
-        if (e.AddedItems.Count == 0 || e.AddedItems[0] is not ListBoxItem item || item.Tag is not NavigationItem navItem)
-        {
-            return;
-        }
-
-        if (DataContext is MainViewModel viewModel)
-        {
-            // The two lists act as one selection. Clearing the other list raises its handler with
-            // no added items, which returns early, so only one navigation happens.
-            MainNav.SelectedItem = null;
-            viewModel.NavigateTo(navItem);
-        }
-    }
-
-    private void MainNav_OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
-    {
-        if (e.AddedItems.Count == 0 || e.AddedItems[0] is not ListBoxItem item || item.Tag is not NavigationItem navItem)
-        {
-            return;
-        }
-
-        if (DataContext is MainViewModel viewModel)
-        {
-            SystemNav.SelectedItem = null;
-            viewModel.NavigateTo(navItem);
-        }
     }
 }

@@ -3,12 +3,18 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Media;
 
 namespace TalleTia.App.Views;
 
 public partial class PopupOverlay : UserControl
 {
+    public PopupOverlay()
+    {
+        InitializeComponent();
+    }
+
     /// <summary>
     /// This is a fallback list: the first family installed on the platform is used, so each OS gets
     /// a monospace face.

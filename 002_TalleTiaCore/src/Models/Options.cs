@@ -38,3 +38,22 @@ public sealed class InstallerOptions
     /// </summary>
     public string AmneziaWgRepository { get; set; } = "";
 }
+
+/// <summary>
+/// appsettings.json section <c>Connectivity</c>: the probes that tell "no internet" from "server
+/// unreachable". TCP probes are <c>host:port</c>; two plain strings rather than an array, because
+/// the binder appends to array defaults instead of replacing them.
+/// </summary>
+public sealed class ConnectivityOptions
+{
+    public string TcpProbePrimary { get; set; } = "1.1.1.1:53";
+    public string TcpProbeSecondary { get; set; } = "8.8.8.8:53";
+    /// <summary>
+    /// Any HTTP status from this address counts as reachable.
+    /// </summary>
+    public string HttpProbeUrl { get; set; } = "http://1.1.1.1/";
+    /// <summary>
+    /// The body is either a bare IP address or has a line <c>ip=&lt;address&gt;</c>.
+    /// </summary>
+    public string PublicIpUrl { get; set; } = "https://1.1.1.1/cdn-cgi/trace";
+}

@@ -511,9 +511,13 @@ public sealed class ConfigRepository : IConfigRepository
         }
         table["listener"] = newListener;
 
-        // Stored [[rule]] entries survive when extras carry no rules; an empty list cannot clear
-        // them.
-        if (extras?.RoutingRules is { Count: > 0 } rules)
+        // Stored [[rule]] entries survive when extras carry no rule list (null); a non-null empty
+        // list removes them.
+        if (extras?.RoutingRules is { Count: 0 })
+        {
+            table.Remove("rule");
+        }
+        else if (extras?.RoutingRules is { Count: > 0 } rules)
         {
             var ruleArr = new TomlTableArray();
             foreach (var r in rules)

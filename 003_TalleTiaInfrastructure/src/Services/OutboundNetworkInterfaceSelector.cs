@@ -151,7 +151,7 @@ public static class OutboundNetworkInterfaceSelector
         };
     }
 
-    private static bool HasDefaultGateway(NetworkInterface networkInterface)
+    public static bool HasDefaultGateway(NetworkInterface networkInterface)
     {
         try
         {

@@ -7,8 +7,14 @@ namespace TalleTia.App.ViewModels.Configs;
 
 public sealed class AccessRuleItem
 {
-    public string Cidr { get; init; }
-    public string ClientRandomPrefix { get; init; }
+    /// <summary>
+    /// Null when the rule has no CIDR; the row template then hides the CIDR line.
+    /// </summary>
+    public string? Cidr { get; init; }
+    /// <summary>
+    /// Null when the rule has no client random prefix; the row template then hides the prefix line.
+    /// </summary>
+    public string? ClientRandomPrefix { get; init; }
     public RuleAction Action { get; init; }
     /// <summary>
     /// Any action other than Deny is labelled and coloured as allow.

@@ -1,549 +1,738 @@
-using Avalonia.Threading;
-using TalleTia.Core;
-using TalleTia.Core.Acl;
-using TalleTia.Core.Acl.Parsers;
-using TalleTia.Core.Enums;
-using TalleTia.Infrastructure.Configuration;
-using TalleTia.Infrastructure.Security.Keychain;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using System;
 using System.Collections.Generic;
-using System.Globalization;
+using System.Collections.ObjectModel;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using TalleTia.App.Services;
+using TalleTia.Core.Enums;
+using TalleTia.Core.Interfaces;
+using TalleTia.Core.Models;
+using TalleTia.Infrastructure.Common;
+using TalleTia.Infrastructure.Repositories;
+using Microsoft.Extensions.Logging;
 
 namespace TalleTia.App.ViewModels.Configs;
 
-public sealed partial class ConfigEditorViewModel : ObservableObject, IDisposable
+/// <summary>
+/// Editor of one TrustTunnel profile. The stored TOML is kept as the base and the form is applied
+/// on top of it, so keys the form does not show survive a save. The geoip/geosite selection is
+/// stored next to the profile through the geo data repository.
+/// </summary>
+public sealed partial class ConfigEditorViewModel : ViewModelBase, IDisposable
 {
-    public sealed record RuleRow(RuleAction Action, string RuleText, bool CanDelete);
-    public sealed record PortRuleRow(RuleAction Action, int Port, bool CanDelete);
-    public sealed record ParseIssueRow(int Line, string Text, string Message);
-    /// <summary>
-    /// Baseline for change detection. Record equality compares each member with its own Equals:
-    /// strings and enums match by value, and the rule sets and port lists match by whatever
-    /// equality their types define.
-    /// </summary>
-    private sealed record EditorSnapshot(
-        string ConfigName,
-        string EndpointHostname,
-        string EndpointAddresses,
-        bool HasIpv6,
-        bool SkipVerification,
-        string UpstreamProtocol,
-        string Certificate,
-        string Username,
-        string ClientRandom,
-        RuleAction DefaultFilteringAction,
-        RuleAction DefaultRoutingAction,
-        TalleTia.Core.RuleSet? FilteringRules,
-        TalleTia.Core.RuleSet? RoutingRules,
-        IReadOnlyList<int>? PortForwardingBlacklistRules,
-        IReadOnlyList<int>? PortForwardingExclusionRules,
-        TalleTia.Core.RuleSet? ExclusionRules);
+    private readonly IConfigRepository _configRepository;
+    private readonly ITrustTunnelService _vpnService;
+    private readonly IGeoDataRepository _geoDataRepository;
+    private readonly IGeoIpReader _geoIpReader;
+    private readonly IGeoSiteReader _geoSiteReader;
+    private readonly ILogger<ConfigEditorViewModel> _logger;
+    private readonly IReadOnlyCollection<string> _existingNames;
+    private readonly string _originalName;
+    private readonly VpnProtocol _protocol;
+    private readonly IDisposable _stateSubscription;
 
     /// <summary>
-    /// Each edit restarts the countdown, so only the last edit of a burst saves. Edits at 0, 100
-    /// and 250 ms give one save near 550 ms.
+    /// The TOML the profile was opened with; empty for a new profile. Save applies the form to it.
     /// </summary>
-    private static readonly TimeSpan PersistDebounce = TimeSpan.FromMilliseconds(300);
-    private readonly DispatcherTimer _persistDebounceTimer;
+    private readonly string _raw;
 
-    private readonly TalleTia.Infrastructure.TrustTunnel.Services.ITrustTunnelService? _trustTunnelService;
-    private readonly IDebugTraceSink? _debugTraceSink;
-    private readonly ProtocolType _protocol;
-    private readonly ConfigProfileStore? _store;
-    private readonly ConfigProfile? _profile;
-    private readonly DpiObfuscationSettings? _localDpiProfile;
-    private readonly IEditorAufgaben _editor;
-    private readonly ConfigPassword? _configPassword;
-    private readonly EndpointPasswordStore? _endpointPasswordStore;
+    public bool IsNew { get; }
+    public string Title { get; }
 
-    private string? _certificateFilePath;
-    private TalleTia.Core.RuleSet? _initialFilteringRules;
-    private TalleTia.Core.RuleSet? _initialRoutingRules;
-    private IReadOnlyList<int>? _initialPortForwardingBlacklistRules;
-    private IReadOnlyList<int>? _initialPortForwardingExclusionRules;
-    private TalleTia.Core.RuleSet? _initialExclusionRules;
-    private bool _isDisposed;
-    private CancellationTokenSource? _ruleValidationCts;
-    private EditorSnapshot? _lastPersistedSnapshot;
-    private RuleSetEditorSession? _filteringSession;
-    private RuleSetEditorSession? _routingSession;
-    private RuleSetEditorSession? _exclusionSession;
-    private string _activeExecutorHint = "—";
+    // Profile
+    [ObservableProperty] private string _name = "";
+
+    // Endpoint
+    [ObservableProperty] private string _hostname = "";
+    [ObservableProperty] private string _addressesText = "";
+    [ObservableProperty] private string _customSni = "";
+    [ObservableProperty] private string _username = "";
+    [ObservableProperty] private string _password = "";
+    [ObservableProperty] private string _clientRandom = "";
+    [ObservableProperty] private string _certificate = "";
+    [ObservableProperty] private bool _hasIpv6 = true;
+    [ObservableProperty] private bool _skipVerification;
+    [ObservableProperty] private bool _antiDpi;
+    [ObservableProperty] private string _dnsUpstreamsText = "";
+    [ObservableProperty] private TransportProtocol _transport = TransportProtocol.Http2;
+    [ObservableProperty] private string _credentialsFile = "";
+
+    // Listener
+    [ObservableProperty] private bool _tunMode = true;
+    [ObservableProperty] private decimal? _socks5Port;
+    [ObservableProperty] private string _boundInterface = "";
+
+    // Routing
+    [ObservableProperty] private VpnMode _vpnMode = VpnMode.General;
+    [ObservableProperty] private bool _killSwitchEnabled;
+    [ObservableProperty] private string _includedRoutesText = "";
+    [ObservableProperty] private string _excludedRoutesText = "";
+    [ObservableProperty] private string _exclusionsText = "";
+
+    // Rule input row
+    [ObservableProperty] private string _newRuleCidr = "";
+    [ObservableProperty] private string _newRulePrefix = "";
+    [ObservableProperty] private RuleAction _newRuleAction = RuleAction.Allow;
+
+    // GeoIP / geosite
+    [ObservableProperty] private string _geoIpDatPath = "";
+    [ObservableProperty] private GeoRouteTarget _newGeoIpTarget = GeoRouteTarget.ExcludedRoutes;
+    [ObservableProperty] private string _geoSiteDatPath = "";
+
+    [ObservableProperty] private string? _statusMessage;
+    [ObservableProperty] private bool _hasError;
+
+    [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
+    [NotifyCanExecuteChangedFor(nameof(TestConnectionCommand))]
+    private bool _isBusy;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsEditable))]
+    [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
+    [NotifyCanExecuteChangedFor(nameof(TestConnectionCommand))]
+    private bool _isLockedByActiveConnection;
 
     /// <summary>
-    /// Editor without a store or profile. Both persist paths return early, so edits made here are
-    /// never saved.
+    /// Order is the evaluation order of the <c>[[rule]]</c> tables.
     /// </summary>
+    public ObservableCollection<AccessRuleItem> Rules { get; } = new();
+    public ObservableCollection<GeoIpSelectionItem> GeoIpRules { get; } = new();
+    public ObservableCollection<GeoCategoryPickItem> GeoIpCategories { get; } = new();
+    public ObservableCollection<GeoSiteSelectionItem> GeoSites { get; } = new();
+    public ObservableCollection<GeoCategoryPickItem> GeoSiteCategories { get; } = new();
+
+    public IReadOnlyList<TransportProtocol> TransportOptions { get; } =
+        [TransportProtocol.Http1, TransportProtocol.Http2, TransportProtocol.Quic];
+    public IReadOnlyList<VpnMode> VpnModeOptions { get; } = [VpnMode.General, VpnMode.Selective];
+    public IReadOnlyList<RuleAction> RuleActionOptions { get; } = [RuleAction.Allow, RuleAction.Deny];
+    public IReadOnlyList<GeoRouteTarget> GeoRouteTargetOptions { get; } =
+        [GeoRouteTarget.IncludedRoutes, GeoRouteTarget.ExcludedRoutes];
+
+    public event EventHandler<VpnConfig>? Saved;
+    public event EventHandler? Cancelled;
+    /// <summary>
+    /// Raised after a successful save started by the test button, with the same snapshot as Saved.
+    /// </summary>
+    public event EventHandler<VpnConfig>? TestConnectionRequested;
+
     public ConfigEditorViewModel(
-        TalleTia.Infrastructure.TrustTunnel.Services.ITrustTunnelService? trustTunnelService = null,
-        ILocalizationService? loc = null)
+        IConfigRepository configRepository,
+        ITrustTunnelService vpnService,
+        IGeoDataRepository geoDataRepository,
+        IGeoIpReader geoIpReader,
+        IGeoSiteReader geoSiteReader,
+        ILogger<ConfigEditorViewModel> logger,
+        VpnConfig? editTarget,
+        IReadOnlyCollection<string> existingNames)
     {
-        _trustTunnelService = trustTunnelService;
-        _protocol = ProtocolType.TrustTunnel;
-        _editor = new TrustTunnelEditorAufgaben(new TalleTia.Core.TrustTunnelConfigCodec());
-        _configPassword = null;
-        _endpointPasswordStore = null;
-        _localDpiProfile = null;
-        _persistDebounceTimer = new DispatcherTimer { Interval = PersistDebounce };
-        // Stopping first makes each burst save once. ConfigureAwait(true) keeps the rest of the
-        // save on the UI thread, and the save is never cancelled.
-        _persistDebounceTimer.Tick += async (_, _) =>
-        {
-            _persistDebounceTimer.Stop();
-            await PersistIfChangedAsync(flushProxy: false, CancellationToken.None).ConfigureAwait(true);
-        };
-        // Order matters. The editor is cleared and its defaults set before the sessions load empty
-        // rule sets, and only then is the baseline snapshot taken.
-        _editor.Clear();
-        _filteringSession = NewSession();
-        _routingSession = NewSession();
-        _exclusionSession = NewSession();
-        _editor.DefaultFilteringAction = RuleAction.Allow;
-        _editor.DefaultRoutingAction = RuleAction.Allow;
-        SyncActionOptions();
-        _filteringSession.SetFromRuleSet(null);
-        _routingSession.SetFromRuleSet(null);
-        _exclusionSession.SetFromRuleSet(null);
-        // Baseline of the empty state, so a tick with no edits writes nothing.
-        _lastPersistedSnapshot = CaptureSnapshot();
-        _loc = loc ?? new LocalizationService();
-        // From here on, the loading gate no longer blocks the debounce and persist paths.
-        _isLoading = false;
-    }
+        _configRepository = configRepository;
+        _vpnService = vpnService;
+        _geoDataRepository = geoDataRepository;
+        _geoIpReader = geoIpReader;
+        _geoSiteReader = geoSiteReader;
+        _logger = logger;
+        _existingNames = existingNames;
 
-    public ConfigEditorViewModel(
-        ConfigProfileStore store,
-        ConfigProfile profile,
-        TalleTia.Infrastructure.TrustTunnel.Services.ITrustTunnelService? trustTunnelService = null,
-        ConfigPassword? configPassword = null,
-        EndpointPasswordStore? endpointPasswordStore = null,
-        DpiObfuscationSettings? localDpiProfile = null,
-        ILocalizationService? loc = null,
-        IDebugTraceSink? debugTraceSink = null)
-    {
-        // Both are required, and their presence is what lets the persist paths save.
-        ArgumentNullException.ThrowIfNull(store);
-        ArgumentNullException.ThrowIfNull(profile);
-        _store = store;
-        _profile = profile;
-        _trustTunnelService = trustTunnelService;
-        _configPassword = configPassword;
-        _endpointPasswordStore = endpointPasswordStore;
-        _localDpiProfile = localDpiProfile;
-        _debugTraceSink = debugTraceSink;
-        // The profile's protocol decides which tabs are shown.
-        _protocol = profile.Protocol;
-        _editor = new TrustTunnelEditorAufgaben(new TalleTia.Core.TrustTunnelConfigCodec());
-        _persistDebounceTimer = new DispatcherTimer { Interval = PersistDebounce };
-        // Same single-shot tick as in the other constructor.
-        _persistDebounceTimer.Tick += async (_, _) =>
+        if (editTarget is null)
         {
-            _persistDebounceTimer.Stop();
-            await PersistIfChangedAsync(flushProxy: false, CancellationToken.None).ConfigureAwait(true);
-        };
-
-        _editor.Clear();
-        _filteringSession = NewSession();
-        _routingSession = NewSession();
-        _exclusionSession = NewSession();
-        _editor.DefaultFilteringAction = RuleAction.Allow;
-        _editor.DefaultRoutingAction = RuleAction.Allow;
-        SyncActionOptions();
-        _filteringSession.SetFromRuleSet(null);
-        _routingSession.SetFromRuleSet(null);
-        _exclusionSession.SetFromRuleSet(null);
-        _loc = loc ?? new LocalizationService();
-        // Baseline taken after the defaults are applied and before the profile name and password
-        // are copied in.
-        _lastPersistedSnapshot = CaptureSnapshot();
-
-        _configName = profile.Name;
-        // The password is stored under the profile id only when one was passed; a null store skips
-        // this.
-        if (configPassword is not null)
-        {
-            endpointPasswordStore?.Store(profile.Id, configPassword);
+            IsNew = true;
+            _originalName = "";
+            _protocol = VpnProtocol.TrustTunnel;
+            _raw = "";
+            Title = Loc.Get("config_editor_title_new");
+            Name = GenerateUniqueName("trusttunnel-profile", existingNames);
+            TunMode = true;
+            Transport = TransportProtocol.Http2;
+            HasIpv6 = true;
+            VpnMode = VpnMode.General;
+            DnsUpstreamsText = JoinLines(ConfigRepository.DefaultDnsUpstreams);
+            IncludedRoutesText = JoinLines(ConfigRepository.DefaultIncludedRoutes);
+            ExcludedRoutesText = JoinLines(ConfigRepository.DefaultExcludedRoutes);
         }
-        // Plain text kept in memory; null when no password was given.
-        _endpointPasswordPlaintext = configPassword?.ToString();
-        UpdateEndpointPasswordMask();
-    }
-}
-
-public sealed partial class ConfigEditorViewModel
-{
-    public IRelayCommand GoBackCommand { get; }
-
-    public IAsyncRelayCommand SaveCommand { get; }
-
-    public IAsyncRelayCommand OpenTestCommand { get; }
-
-    public IRelayCommand OpenAddRulePopupCommand { get; }
-
-    public IRelayCommand CloseAddRulePopupCommand { get; }
-
-    public IRelayCommand AddRuleCommand { get; }
-
-    public IRelayCommand TogglePortForwardingHelpCommand { get; }
-
-    public IRelayCommand ToggleCertificateHelpCommand { get; }
-
-    public IRelayCommand ToggleUsernameHelpCommand { get; }
-
-    public IRelayCommand CloseCertificateHelpCommand { get; }
-
-    public IRelayCommand CloseUsernameHelpCommand { get; }
-
-    public IRelayCommand TogglePasswordVisibilityCommand { get; }
-
-    public IRelayCommand GoToServerTabCommand { get; }
-
-    public IRelayCommand GoToClientRandomTabCommand { get; }
-
-    public IRelayCommand SelectCertificateFileCommand { get; }
-
-    public IRelayCommand ClearCertificateFileCommand { get; }
-
-    public IRelayCommand AddPortForwardingRuleCommand { get; }
-
-    public IRelayCommand OpenAddPortForwardingRulePopupCommand { get; }
-
-    public IRelayCommand CloseAddPortForwardingRulePopupCommand { get; }
-
-    public IRelayCommand RemovePortForwardingRuleCommand { get; }
-
-    public IRelayCommand DismissParseIssueCommand { get; }
-
-    public IRelayCommand ToggleExclusionsNormalizeCommand { get; }
-
-    public IRelayCommand<RuleRow?> EditRuleCommand { get; }
-
-    public IRelayCommand SaveAddRuleCommand { get; }
-
-    public string[] ProtocolOptions { get; } = ["http2", "http3"];
-
-    public IReadOnlyList<RuleAction> ActionOptions { get; private set; } = [RuleAction.Allow, RuleAction.Block];
-
-    public RuleAction NewAction
-    {
-        get;
-        set => SetProperty(ref field, value);
-    }
-
-    public string AddRuleError
-    {
-        get;
-        set => SetProperty(ref field, value);
-    } = string.Empty;
-
-    public IReadOnlyList<RouteMode> RouteModeOptions { get; } = [RouteMode.VpnSystemProxy, RouteMode.SystemProxy, RouteMode.Vpn];
-}
-
-public sealed partial class ConfigEditorViewModel
-{
-    /// <summary>
-    /// Only filtering and routing issues count toward this flag; exclusion issues are not part of
-    /// it.
-    /// </summary>
-    public bool HasAnyParseIssues => FilteringParseIssues.Count > 0 || RoutingParseIssues.Count > 0;
-
-    /// <summary>
-    /// Exclusion notes count only while the exclusions tab is shown, which is for AmneziaWg
-    /// profiles.
-    /// </summary>
-    public bool HasAnyActiveNormalizationNotes =>
-        FilteringHasActiveNormalizationNotes
-        || RoutingHasActiveNormalizationNotes
-        || (ShowExclusionsTab && ExclusionsHasActiveNormalizationNotes);
-
-    /// <summary>
-    /// Builds a new list on every read, so a caller holding an earlier list does not see later
-    /// issues.
-    /// </summary>
-    public IReadOnlyList<ParseIssueRow> FilteringParseIssueRows =>
-        FilteringParseIssues.Select(x => new ParseIssueRow(x.Line, x.Text, x.Message)).ToList();
-
-    public IReadOnlyList<ParseIssueRow> RoutingParseIssueRows =>
-        RoutingParseIssues.Select(x => new ParseIssueRow(x.Line, x.Text, x.Message)).ToList();
-
-    public string ParseIssueGoToLineLabel => Loc.T("parse.go_to_line");
-
-    /// <summary>
-    /// Outside index 5 the count is the sum of four lists. For example, 2 filtering, 3 routing, 1
-    /// blacklist and 0 exclusion ports read "6 rules".
-    /// </summary>
-    public string AllRowsCountLabel =>
-        ActiveTabIndex == 5
-            ? $"{Exclusions.Count} rules"
-            : $"{Filtering.Count + Routing.Count + PortForwardingBlacklist.Count + PortForwardingExclusion.Count} rules";
-
-    public bool HasSessionChanges => _hasSessionChanges;
-
-    public string HideTunnelingParamsToggleLabel =>
-        IsTrustTunnelTunnelingHidden ? Loc.T("editor.show_tunneling") : Loc.T("editor.hide_tunneling");
-
-    public bool IsPersisting => _isPersisting;
-
-    public string DismissParseIssueTooltip => Loc.T("parse.dismiss");
-
-    public string EditRuleLoadbalancingTooltip => Loc.T("parse.edit_loadbalancing");
-
-    public string AddRuleFromExclusionsTooltip => Loc.T("parse.add_rule_from_exclusions");
-
-    public string ActivateDisableTooltip => Loc.T("parse.activate_disable");
-
-    /// <summary>
-    /// Hidden only for TrustTunnel profiles whose exclusion text has content yet yields no lines.
-    /// </summary>
-    public bool IsTrustTunnelTunnelingHidden =>
-        _protocol == ProtocolType.TrustTunnel
-        && HasAnyTrustTunnelExclusionParseIssues(HostnamesText, CidrsText);
-
-    /// <summary>
-    /// True when the input holds non-blank text but BuildLines finds no line. Two blank inputs give
-    /// false; the space only joins the texts for the blank test.
-    /// </summary>
-    public bool HasAnyTrustTunnelExclusionParseIssues(string hostnamesRaw, string cidrsRaw) =>
-        UpstreamExclusionsPayload.BuildLines(hostnamesRaw, cidrsRaw).Count == 0
-        && !string.IsNullOrWhiteSpace($"{hostnamesRaw} {cidrsRaw}");
-
-    public IReadOnlyList<RuleRow> FilteringRows { get; private set; } = [];
-
-    public IReadOnlyList<RuleRow> RoutingRows { get; private set; } = [];
-
-    public IReadOnlyList<RuleRow> ExclusionRows { get; private set; } = [];
-
-    /// <summary>
-    /// Port rules become RuleRow with the port as invariant-culture text (8080 → "8080"), so one
-    /// template shows every row. The order is blacklist, port exclusions, filtering, routing;
-    /// exclusion rows are left out. A new list is built on every read.
-    /// </summary>
-    public IReadOnlyList<RuleRow> AllRows => PortForwardingBlacklistRows
-        .Select(x => new RuleRow(x.Action, x.Port.ToString(CultureInfo.InvariantCulture), x.CanDelete))
-        .Concat(PortForwardingExclusionRows.Select(x => new RuleRow(x.Action, x.Port.ToString(CultureInfo.InvariantCulture), x.CanDelete)))
-        .Concat(FilteringRows)
-        .Concat(RoutingRows)
-        .ToList();
-
-    public IReadOnlyList<PortRuleRow> PortForwardingBlacklistRows { get; private set; } = [];
-
-    public IReadOnlyList<PortRuleRow> PortForwardingExclusionRows { get; private set; } = [];
-}
-
-public sealed partial class ConfigEditorViewModel
-{
-    /// <summary>
-    /// Schedules a save instead of writing now. Does nothing while loading or without a store and
-    /// profile.
-    /// </summary>
-    private void DebouncedPersistIfChanged()
-    {
-        if (_isLoading || _store is null || _profile is null)
+        else
         {
-            return;
-        }
+            IsNew = false;
+            _originalName = editTarget.Name;
+            _protocol = editTarget.Protocol;
+            Title = Loc.Get("config_editor_title_edit");
 
-        // Applied before the timer starts, so the save that follows already carries the forced
-        // value.
-        ApplyExclusionsNormalizeToggleToEditor();
-        // Stop then Start restarts the full 300 ms interval instead of keeping the earlier
-        // deadline.
-        _persistDebounceTimer.Stop();
-        _persistDebounceTimer.Start();
-    }
-
-    /// <summary>
-    /// Writes only when the snapshot differs from the last saved one, unless flushProxy forces a
-    /// write plus a flush of the password store. The baseline moves only after both steps succeed.
-    /// </summary>
-    private async Task PersistIfChangedAsync(bool flushProxy, CancellationToken cancellationToken)
-    {
-        if (_isLoading || _store is null || _profile is null)
-        {
-            return;
-        }
-
-        // Taken before the await, so edits made during the save differ from the new baseline and
-        // trigger another save.
-        var snapshot = CaptureSnapshot();
-        if (_lastPersistedSnapshot is not null && snapshot == _lastPersistedSnapshot && !flushProxy)
-        {
-            return;
-        }
-
-        // Exposed through IsPersisting while the write and the optional flush run.
-        _isPersisting = true;
-        try
-        {
-            await PersistFromUiAsync(cancellationToken).ConfigureAwait(true);
-            if (flushProxy && _endpointPasswordStore is not null)
+            try
             {
-                await _endpointPasswordStore.FlushAsync().ConfigureAwait(true);
+                _raw = _configRepository.LoadRawAsync(editTarget.Name).GetAwaiter().GetResult() ?? "";
+            }
+            catch (Exception ex)
+            {
+                // Without the stored text the save rebuilds the file from the form alone.
+                _logger.LogWarning(ex, "Не удалось прочитать TOML профиля {Name}", editTarget.Name);
+                _raw = "";
             }
 
-            _lastPersistedSnapshot = snapshot;
+            LoadFields(editTarget, ConfigRepository.ExtractExtras(_raw));
+
+            try
+            {
+                var selection = _geoDataRepository.LoadAsync(editTarget.Name).GetAwaiter().GetResult();
+                if (selection is not null)
+                    LoadGeoSelection(selection);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Не удалось прочитать geo-выбор профиля {Name}", editTarget.Name);
+            }
         }
-        catch
+
+        Header = Title;
+
+        Loc.LanguageChanged += OnLanguageChanged;
+
+        // Sets the lock before subscribing so the view starts in the right state even if the
+        // stream has not yet emitted.
+        UpdateActiveConnectionLock(_vpnService.CurrentState);
+        _stateSubscription = _vpnService.StateStream.Subscribe(state =>
         {
-            // Keep current snapshot unchanged so the next save attempt retries.
+            // Posted to the UI thread because the lock changes bound properties and the
+            // CanExecute state of Save and Test.
+            Dispatcher.UIThread.Post(() => UpdateActiveConnectionLock(state));
+        });
+    }
+
+    /// <summary>
+    /// A route or DNS list missing from the stored file is shown as the defaults, because those
+    /// are what the repository writes for a missing list on save.
+    /// </summary>
+    private void LoadFields(VpnConfig config, VpnProfileExtras extras)
+    {
+        Name = config.Name;
+        Hostname = extras.Hostname ?? "";
+        AddressesText = JoinLines(extras.Addresses);
+        CustomSni = extras.CustomSni ?? "";
+        Username = extras.Username ?? "";
+        Password = extras.Password ?? "";
+        ClientRandom = extras.ClientRandom ?? "";
+        Certificate = extras.Certificate ?? "";
+        HasIpv6 = extras.HasIpv6;
+        SkipVerification = extras.SkipVerification;
+        AntiDpi = extras.AntiDpi;
+        DnsUpstreamsText = JoinLines(extras.DnsUpstreams ?? ConfigRepository.DefaultDnsUpstreams);
+        Transport = config.Transport;
+        CredentialsFile = config.CredentialsFile;
+
+        TunMode = config.TunMode;
+        Socks5Port = config.Socks5Port;
+        BoundInterface = extras.BoundInterface ?? "";
+
+        VpnMode = extras.VpnMode ?? VpnMode.General;
+        KillSwitchEnabled = extras.KillSwitchEnabled ?? false;
+        IncludedRoutesText = JoinLines(extras.IncludedRoutes ?? ConfigRepository.DefaultIncludedRoutes);
+        ExcludedRoutesText = JoinLines(extras.ExcludedRoutes ?? ConfigRepository.DefaultExcludedRoutes);
+        ExclusionsText = JoinLines(extras.Exclusions);
+
+        Rules.Clear();
+        foreach (var rule in extras.RoutingRules ?? [])
+        {
+            Rules.Add(new AccessRuleItem
+            {
+                Cidr = rule.Cidr,
+                ClientRandomPrefix = rule.ClientRandomPrefix,
+                Action = rule.Action
+            });
+        }
+    }
+
+    private void LoadGeoSelection(GeoDataSelection selection)
+    {
+        GeoIpDatPath = selection.GeoIp?.DatPath ?? "";
+        foreach (var entry in selection.GeoIp?.Categories ?? [])
+            GeoIpRules.Add(new GeoIpSelectionItem { Category = entry.Category, Target = entry.Target });
+
+        GeoSiteDatPath = selection.GeoSite?.DatPath ?? "";
+        foreach (var entry in selection.GeoSite?.Categories ?? [])
+            GeoSites.Add(new GeoSiteSelectionItem { Category = entry.Category });
+    }
+
+    private void OnLanguageChanged()
+    {
+        OnPropertyChanged(nameof(ProfileSectionLabel));
+        OnPropertyChanged(nameof(NameLabel));
+        OnPropertyChanged(nameof(EndpointSectionLabel));
+        OnPropertyChanged(nameof(HostnameLabel));
+        OnPropertyChanged(nameof(AddressesLabel));
+        OnPropertyChanged(nameof(AddressesHintLabel));
+        OnPropertyChanged(nameof(CustomSniLabel));
+        OnPropertyChanged(nameof(UsernameLabel));
+        OnPropertyChanged(nameof(PasswordLabel));
+        OnPropertyChanged(nameof(ClientRandomLabel));
+        OnPropertyChanged(nameof(ClientRandomHintLabel));
+        OnPropertyChanged(nameof(HasIpv6Label));
+        OnPropertyChanged(nameof(SkipVerificationLabel));
+        OnPropertyChanged(nameof(AntiDpiLabel));
+        OnPropertyChanged(nameof(CertificateLabel));
+        OnPropertyChanged(nameof(DnsUpstreamsLabel));
+        OnPropertyChanged(nameof(TransportLabel));
+        OnPropertyChanged(nameof(CredentialsFileLabel));
+        OnPropertyChanged(nameof(ListenerSectionLabel));
+        OnPropertyChanged(nameof(TunModeLabel));
+        OnPropertyChanged(nameof(Socks5PortLabel));
+        OnPropertyChanged(nameof(BoundInterfaceLabel));
+        OnPropertyChanged(nameof(RoutingSectionLabel));
+        OnPropertyChanged(nameof(VpnModeLabel));
+        OnPropertyChanged(nameof(KillSwitchLabel));
+        OnPropertyChanged(nameof(IncludedRoutesLabel));
+        OnPropertyChanged(nameof(ExcludedRoutesLabel));
+        OnPropertyChanged(nameof(ExclusionsLabel));
+        OnPropertyChanged(nameof(RulesSectionLabel));
+        OnPropertyChanged(nameof(RuleCidrLabel));
+        OnPropertyChanged(nameof(RulePrefixLabel));
+        OnPropertyChanged(nameof(RuleActionLabel));
+        OnPropertyChanged(nameof(AddRuleLabel));
+        OnPropertyChanged(nameof(GeoIpSectionLabel));
+        OnPropertyChanged(nameof(GeoIpDatLabel));
+        OnPropertyChanged(nameof(GeoIpTargetLabel));
+        OnPropertyChanged(nameof(AddGeoIpLabel));
+        OnPropertyChanged(nameof(GeoSiteSectionLabel));
+        OnPropertyChanged(nameof(GeoSiteDatLabel));
+        OnPropertyChanged(nameof(AddGeoSiteLabel));
+        OnPropertyChanged(nameof(LoadCategoriesLabel));
+        OnPropertyChanged(nameof(TestConnectionLabel));
+        OnPropertyChanged(nameof(LockedLabel));
+        OnPropertyChanged(nameof(SaveLabel));
+        OnPropertyChanged(nameof(CancelLabel));
+        OnPropertyChanged(nameof(BrowseLabel));
+    }
+
+    public string ProfileSectionLabel => Loc.Get("config_editor_section_profile");
+    public string NameLabel => Loc.Get("config_editor_name");
+    public string EndpointSectionLabel => Loc.Get("config_editor_section_endpoint");
+    public string HostnameLabel => Loc.Get("config_editor_hostname");
+    public string AddressesLabel => Loc.Get("config_editor_addresses");
+    public string AddressesHintLabel => Loc.Get("config_editor_addresses_hint");
+    public string CustomSniLabel => Loc.Get("config_editor_custom_sni");
+    public string UsernameLabel => Loc.Get("config_editor_username");
+    public string PasswordLabel => Loc.Get("config_editor_password");
+    public string ClientRandomLabel => Loc.Get("config_editor_client_random");
+    public string ClientRandomHintLabel => Loc.Get("config_editor_client_random_hint");
+    public string HasIpv6Label => Loc.Get("config_editor_has_ipv6");
+    public string SkipVerificationLabel => Loc.Get("config_editor_skip_verification");
+    public string AntiDpiLabel => Loc.Get("config_editor_anti_dpi");
+    public string CertificateLabel => Loc.Get("config_editor_certificate");
+    public string DnsUpstreamsLabel => Loc.Get("config_editor_dns_upstreams");
+    public string TransportLabel => Loc.Get("config_editor_transport");
+    public string CredentialsFileLabel => Loc.Get("config_editor_credentials_file");
+    public string ListenerSectionLabel => Loc.Get("config_editor_section_listener");
+    public string TunModeLabel => Loc.Get("config_editor_tun_mode");
+    public string Socks5PortLabel => Loc.Get("config_editor_socks_port");
+    public string BoundInterfaceLabel => Loc.Get("config_editor_bound_interface");
+    public string RoutingSectionLabel => Loc.Get("config_editor_section_routing");
+    public string VpnModeLabel => Loc.Get("config_editor_vpn_mode");
+    public string KillSwitchLabel => Loc.Get("config_editor_kill_switch");
+    public string IncludedRoutesLabel => Loc.Get("config_editor_included_routes");
+    public string ExcludedRoutesLabel => Loc.Get("config_editor_excluded_routes");
+    public string ExclusionsLabel => Loc.Get("config_editor_exclusions");
+    public string RulesSectionLabel => Loc.Get("config_editor_section_rules");
+    public string RuleCidrLabel => Loc.Get("config_editor_rule_cidr");
+    public string RulePrefixLabel => Loc.Get("config_editor_rule_prefix");
+    public string RuleActionLabel => Loc.Get("config_editor_rule_action");
+    public string AddRuleLabel => Loc.Get("config_editor_add_rule");
+    public string GeoIpSectionLabel => Loc.Get("config_editor_section_geoip");
+    public string GeoIpDatLabel => Loc.Get("config_editor_geoip_dat");
+    public string GeoIpTargetLabel => Loc.Get("config_editor_geoip_target");
+    public string AddGeoIpLabel => Loc.Get("config_editor_add_geoip");
+    public string GeoSiteSectionLabel => Loc.Get("config_editor_section_geosite");
+    public string GeoSiteDatLabel => Loc.Get("config_editor_geosite_dat");
+    public string AddGeoSiteLabel => Loc.Get("config_editor_add_geosite");
+    public string LoadCategoriesLabel => Loc.Get("config_editor_load_categories");
+    public string TestConnectionLabel => Loc.Get("config_editor_test_connection");
+    public string LockedLabel => Loc.Get("config_editor_locked");
+    public string SaveLabel => Loc.Get("editor_save");
+    public string CancelLabel => Loc.Get("editor_cancel");
+    public string BrowseLabel => Loc.Get("editor_browse");
+
+    /// <summary>
+    /// Bound by every input and every row button of the view.
+    /// </summary>
+    public bool IsEditable => !IsLockedByActiveConnection;
+
+    private void UpdateActiveConnectionLock(VpnState state)
+    {
+        // The lock compares against the name the profile was opened with, not the edited Name, so
+        // typing a new name does not lift it. It holds only while the service reports Connected or
+        // Connecting; a new profile is never locked.
+        IsLockedByActiveConnection =
+            !IsNew &&
+            state.Status is VpnStatus.Connected or VpnStatus.Connecting &&
+            string.Equals(state.ActiveConfigName, _originalName, StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// Gates Save and Test, so neither runs while busy or while the profile is connected.
+    /// </summary>
+    private bool CanSave => !IsBusy && IsEditable;
+
+    [RelayCommand(CanExecute = nameof(CanSave))]
+    private async Task SaveAsync()
+    {
+        await SaveCoreAsync().ConfigureAwait(true);
+    }
+
+    /// <summary>
+    /// Saves exactly like Save (Saved included), then asks the host to test the saved profile.
+    /// </summary>
+    [RelayCommand(CanExecute = nameof(CanSave))]
+    private async Task TestConnectionAsync()
+    {
+        var visual = await SaveCoreAsync().ConfigureAwait(true);
+        if (visual is not null)
+            TestConnectionRequested?.Invoke(this, visual);
+    }
+
+    /// <summary>
+    /// Returns the saved snapshot, or null when the save was rejected or failed; the reason is
+    /// then in StatusMessage.
+    /// </summary>
+    private async Task<VpnConfig?> SaveCoreAsync()
+    {
+        try
+        {
+            IsBusy = true;
+            HasError = false;
+            StatusMessage = null;
+
+            if (string.IsNullOrWhiteSpace(Name))
+            {
+                StatusMessage = Loc.Get("config_editor_error_name_empty");
+                HasError = true;
+                return null;
+            }
+
+            // Re-saving under the unchanged name is allowed. The comparison is ordinal, so a
+            // case-only rename counts as a change.
+            var renamed = !string.Equals(Name, _originalName, StringComparison.Ordinal);
+            if (renamed && _existingNames.Contains(Name))
+            {
+                StatusMessage = Loc.Get("config_editor_error_name_exists");
+                HasError = true;
+                return null;
+            }
+
+            var visual = BuildVisualSnapshot();
+            var raw = ConfigRepository.ApplyVisualToRaw(_raw, visual, BuildExtrasSnapshot());
+            var selection = BuildGeoSelection();
+
+            // A rename removes the profile and its geo selection under the original name before
+            // saving under the new one.
+            if (!IsNew && renamed)
+            {
+                await _configRepository.DeleteAsync(_originalName).ConfigureAwait(true);
+                await _geoDataRepository.DeleteAsync(_originalName).ConfigureAwait(true);
+            }
+
+            await _configRepository.SaveRawAsync(Name, raw).ConfigureAwait(true);
+            // An empty selection removes the stored one.
+            await _geoDataRepository.SaveAsync(Name, selection).ConfigureAwait(true);
+
+            Saved?.Invoke(this, visual);
+            return visual;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Ошибка сохранения профиля TrustTunnel {Name}", Name);
+            StatusMessage = ex.Message;
+            HasError = true;
+            return null;
         }
         finally
         {
-            // Cleared on success, failure and cancellation alike.
-            _isPersisting = false;
+            IsBusy = false;
+        }
+    }
+
+    [RelayCommand]
+    private void Cancel() => Cancelled?.Invoke(this, EventArgs.Empty);
+
+    /// <summary>
+    /// The endpoint is the first address line; the port is used only in SOCKS mode.
+    /// </summary>
+    private VpnConfig BuildVisualSnapshot()
+    {
+        return new VpnConfig
+        {
+            Name = Name,
+            Protocol = _protocol,
+            Endpoint = SplitLines(AddressesText).FirstOrDefault() ?? "",
+            CredentialsFile = CredentialsFile.Trim(),
+            Transport = Transport,
+            TunMode = TunMode,
+            Socks5Port = TunMode || Socks5Port is null ? null : (int)Socks5Port.Value
+        };
+    }
+
+    /// <summary>
+    /// Blank strings become null (the key is removed) and an empty DNS list becomes null (the
+    /// repository writes its defaults). The rule list is never null: an empty one clears the
+    /// stored <c>[[rule]]</c> tables.
+    /// </summary>
+    private VpnProfileExtras BuildExtrasSnapshot()
+    {
+        var dns = SplitLines(DnsUpstreamsText);
+        return new VpnProfileExtras
+        {
+            Hostname = NullIfBlank(Hostname),
+            Addresses = SplitLines(AddressesText),
+            CustomSni = NullIfBlank(CustomSni),
+            HasIpv6 = HasIpv6,
+            Username = NullIfBlank(Username),
+            // The password is kept exactly as typed; only a blank one is dropped.
+            Password = string.IsNullOrWhiteSpace(Password) ? null : Password,
+            ClientRandom = NullIfBlank(ClientRandom),
+            SkipVerification = SkipVerification,
+            Certificate = NullIfBlank(Certificate),
+            AntiDpi = AntiDpi,
+            DnsUpstreams = dns.Count > 0 ? dns : null,
+            BoundInterface = BoundInterface.Trim(),
+            RoutingRules = Rules
+                .Select(r => new RoutingRule
+                {
+                    Cidr = r.Cidr,
+                    ClientRandomPrefix = r.ClientRandomPrefix,
+                    Action = r.Action
+                })
+                .ToList(),
+            VpnMode = VpnMode,
+            KillSwitchEnabled = KillSwitchEnabled,
+            IncludedRoutes = SplitLines(IncludedRoutesText),
+            ExcludedRoutes = SplitLines(ExcludedRoutesText),
+            Exclusions = SplitLines(ExclusionsText)
+        };
+    }
+
+    private GeoDataSelection BuildGeoSelection()
+    {
+        return new GeoDataSelection
+        {
+            GeoIp = new GeoIpSelection
+            {
+                DatPath = NullIfBlank(GeoIpDatPath),
+                Categories = GeoIpRules
+                    .Select(g => new GeoCategoryEntry { Category = g.Category, Target = g.Target })
+                    .ToList()
+            },
+            GeoSite = new GeoSiteSelection
+            {
+                DatPath = NullIfBlank(GeoSiteDatPath),
+                Categories = GeoSites
+                    .Select(g => new GeoSiteCategoryEntry { Category = g.Category })
+                    .ToList()
+            }
+        };
+    }
+
+    /// <summary>
+    /// CIDR and prefix may both be empty: such a rule is a catch-all.
+    /// </summary>
+    [RelayCommand]
+    private void AddRule()
+    {
+        Rules.Add(new AccessRuleItem
+        {
+            Cidr = NullIfBlank(NewRuleCidr),
+            ClientRandomPrefix = NullIfBlank(NewRulePrefix),
+            Action = NewRuleAction
+        });
+        NewRuleCidr = "";
+        NewRulePrefix = "";
+    }
+
+    [RelayCommand]
+    private void MoveRuleUp(AccessRuleItem? item)
+    {
+        if (item is null) return;
+        var index = Rules.IndexOf(item);
+        if (index > 0)
+            Rules.Move(index, index - 1);
+    }
+
+    [RelayCommand]
+    private void MoveRuleDown(AccessRuleItem? item)
+    {
+        if (item is null) return;
+        var index = Rules.IndexOf(item);
+        if (index >= 0 && index < Rules.Count - 1)
+            Rules.Move(index, index + 1);
+    }
+
+    [RelayCommand]
+    private void RemoveRule(AccessRuleItem? item)
+    {
+        if (item is not null)
+            Rules.Remove(item);
+    }
+
+    [RelayCommand]
+    private async Task BrowseGeoIpDatAsync()
+    {
+        var path = await PickDatFileAsync(GeoIpDatLabel).ConfigureAwait(true);
+        if (path is null) return;
+        GeoIpDatPath = path;
+        await LoadGeoIpCategoriesAsync().ConfigureAwait(true);
+    }
+
+    [RelayCommand]
+    private async Task BrowseGeoSiteDatAsync()
+    {
+        var path = await PickDatFileAsync(GeoSiteDatLabel).ConfigureAwait(true);
+        if (path is null) return;
+        GeoSiteDatPath = path;
+        await LoadGeoSiteCategoriesAsync().ConfigureAwait(true);
+    }
+
+    [RelayCommand]
+    private async Task LoadGeoIpCategoriesAsync()
+    {
+        await LoadCategoriesAsync(GeoIpCategories, GeoIpDatPath, _geoIpReader.ListCategories).ConfigureAwait(true);
+    }
+
+    [RelayCommand]
+    private async Task LoadGeoSiteCategoriesAsync()
+    {
+        await LoadCategoriesAsync(GeoSiteCategories, GeoSiteDatPath, _geoSiteReader.ListCategories).ConfigureAwait(true);
+    }
+
+    /// <summary>
+    /// The file is read off the UI thread. A blank path only clears the list; a missing or
+    /// unreadable file clears it and reports the error in StatusMessage.
+    /// </summary>
+    private async Task LoadCategoriesAsync(
+        ObservableCollection<GeoCategoryPickItem> target,
+        string datPath,
+        Func<string, IReadOnlyList<string>> listCategories)
+    {
+        target.Clear();
+        var path = datPath.Trim();
+        if (path.Length == 0) return;
+
+        try
+        {
+            var categories = await Task.Run(() => listCategories(path)).ConfigureAwait(true);
+            foreach (var category in categories)
+                target.Add(new GeoCategoryPickItem { Category = category });
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Не удалось прочитать категории из {Path}", path);
+            StatusMessage = ex.Message;
+            HasError = true;
         }
     }
 
     /// <summary>
-    /// The editor never writes <c>normalize_exclusions</c> in <c>vpn.toml</c>.
+    /// Checked categories are added with the chosen target and unchecked; a category already in
+    /// the list is not added twice.
     /// </summary>
-    private void ApplyExclusionsNormalizeToggleToEditor() => _editor.NormalizeExclusions = false;
-}
-
-public sealed partial class ConfigEditorViewModel : ObservableObject
-{
-    public string GoBackLabel => Loc.T("editor.back");
-
-    /// <summary>
-    /// Precedence: a live save in flight wins over a running debug ping, which wins over the plain
-    /// save label.
-    /// </summary>
-    public string SaveLabel => _isTrustTunnelLiveSaveInFlight
-        ? Loc.T("editor.save_live_busy")
-        : (_isRunningDebugPing ? Loc.T("editor.stop") : Loc.T("editor.save"));
-
-    public string OpenTestLabel => Loc.T("editor.test");
-
-    public int ActiveTabIndex
+    [RelayCommand]
+    private void AddGeoIpCategories()
     {
-        get;
-        set => SetProperty(ref field, value);
+        foreach (var pick in GeoIpCategories.Where(c => c.IsChecked).ToList())
+        {
+            if (!GeoIpRules.Any(r => string.Equals(r.Category, pick.Category, StringComparison.OrdinalIgnoreCase)))
+                GeoIpRules.Add(new GeoIpSelectionItem { Category = pick.Category, Target = NewGeoIpTarget });
+            pick.IsChecked = false;
+        }
     }
 
-    public string EndpointHostnameLabel => Loc.T("editor.hostname");
-
-    public string EndpointAddressesLabel => Loc.T("editor.addresses");
-
-    public string ClientRandomTabLabel => Loc.T("editor.clientrandom.tab");
-
-    public string NewEntryTabLabel => Loc.T("editor.new_entry_tab");
-
-    public string CertificateLabel => Loc.T("editor.certificate");
-
-    public string HostnameText
+    [RelayCommand]
+    private void RemoveGeoIpRule(GeoIpSelectionItem? item)
     {
-        get;
-        set => SetProperty(ref field, value);
-    } = string.Empty;
+        if (item is not null)
+            GeoIpRules.Remove(item);
+    }
 
-    public string AddressesText
+    [RelayCommand]
+    private void AddGeoSiteCategories()
     {
-        get;
-        set => SetProperty(ref field, value);
-    } = string.Empty;
-}
+        foreach (var pick in GeoSiteCategories.Where(c => c.IsChecked).ToList())
+        {
+            if (!GeoSites.Any(s => string.Equals(s.Category, pick.Category, StringComparison.OrdinalIgnoreCase)))
+                GeoSites.Add(new GeoSiteSelectionItem { Category = pick.Category });
+            pick.IsChecked = false;
+        }
+    }
 
-public sealed partial class ConfigEditorViewModel : ObservableObject
-{
-    public string FilteringParseIssuesTitle => Loc.T("tab.filtering") + " — " + Loc.T("badge.parse_issues").ToUpperInvariant();
-
-    public string RoutingParseIssuesTitle => Loc.T("tab.routing") + " — " + Loc.T("badge.parse_issues").ToUpperInvariant();
-
-    public string ExclusionsParseIssuesTitle => Loc.T("tab.exclusions") + " — " + Loc.T("badge.parse_issues").ToUpperInvariant();
-
-    public string EndpointPasswordLabel => Loc.T("editor.password");
-
-    public string EndpointPasswordMask
+    [RelayCommand]
+    private void RemoveGeosite(GeoSiteSelectionItem? item)
     {
-        get;
-        private set => SetProperty(ref field, value);
-    } = "••••••••••••••••";
+        if (item is not null)
+            GeoSites.Remove(item);
+    }
 
-    public bool IsEndpointPasswordVisible { get; private set; }
-
-    public string SkipVerificationLabel => Loc.T("editor.skip_verification");
-
-    public string UpstreamProtocolLabel => Loc.T("settings.upstream_protocol");
-
-    public string UpstreamProtocolHintLabel => Loc.T("editor.upstream_protocol_hint");
-
-    public string CertificateHintLabel => Loc.T("editor.certificate_hint");
-
-    public string UsernameLabel => Loc.T("editor.username");
-
-    public string UsernameHintLabel => Loc.T("editor.username_hint");
-
-    public string CertificateFileDisplay
+    private static async Task<string?> PickDatFileAsync(string title)
     {
-        get;
-        private set => SetProperty(ref field, value);
-    } = string.Empty;
+        // Without a desktop lifetime and main window no dialog can open; null leaves the path
+        // unchanged.
+        if (Application.Current?.ApplicationLifetime
+            is not IClassicDesktopStyleApplicationLifetime { MainWindow: { } window })
+            return null;
 
-    public bool CanClearCertificateFile => !string.IsNullOrWhiteSpace(_certificateFilePath);
+        var options = new FilePickerOpenOptions
+        {
+            Title = title,
+            AllowMultiple = false,
+            FileTypeFilter = new[]
+            {
+                new FilePickerFileType("DAT") { Patterns = new[] { "*.dat" } }
+            }
+        };
 
-    public string SelectCertificateFileButtonLabel => Loc.T("editor.cert_file_button");
+        var files = await window.StorageProvider.OpenFilePickerAsync(options).ConfigureAwait(true);
+        // Storage without a local path is treated like a cancelled dialog.
+        return files.Count > 0 ? files[0].TryGetLocalPath() : null;
+    }
 
-    public string ClearCertificateFileButtonLabel => Loc.T("editor.cert_file_clear");
-
-    public string CertificateFileHintLabel => Loc.T("editor.cert_file_hint");
-
-    public string ClientRandomLabel => Loc.T("editor.clientrandom");
-
-    public string ClientRandomHintLabel => Loc.T("editor.clientrandom_hint");
-
-    public string ShowClientRandomAdvancedLabel => Loc.T("editor.clientrandom_show_advanced");
-
-    public string HideClientRandomAdvancedLabel => Loc.T("editor.clientrandom_hide_advanced");
-
-    public string LengthPrefixedHintLabel => Loc.T("editor.cr.hint");
-
-    public string FingerprintLabel => Loc.T("editor.clientrandom.fingerprint");
-}
-
-public sealed partial class ConfigEditorViewModel
-{
-    public string FilteringTabLabel => Loc.T("tab.filtering");
-
-    public string RoutingTabLabel => Loc.T("tab.routing");
-
-    public string PortForwardingTabLabel => Loc.T("tab.port_forwarding");
-
-    public string ExclusionsTabLabel => Loc.T("tab.exclusions");
-
-    public string AllRowsTabLabel => Loc.T("tab.all_rows");
+    private static string? NullIfBlank(string? value)
+        => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
     /// <summary>
-    /// Holds four titles; the exclusions tab has no entry here.
+    /// One entry per non-blank line, trimmed; accepts \n and \r\n.
     /// </summary>
-    public IReadOnlyList<string> TabTitles => [FilteringTabLabel, RoutingTabLabel, PortForwardingTabLabel, AllRowsTabLabel];
+    private static List<string> SplitLines(string? text)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return [];
+        return text
+            .Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+            .ToList();
+    }
+
+    private static string JoinLines(IReadOnlyList<string>? lines)
+        => lines is null ? "" : string.Join("\n", lines);
 
     /// <summary>
-    /// AmneziaWg profiles get port forwarding and exclusions; every other protocol gets filtering,
-    /// routing and all rows.
+    /// Returns the base name when it is free; otherwise appends -2, -3, and so on. For example,
+    /// with "trusttunnel-profile" and "trusttunnel-profile-2" taken, it returns
+    /// "trusttunnel-profile-3". The loop always ends because the collection is finite.
     /// </summary>
-    public bool ShowFilteringTab => _protocol != ProtocolType.AmneziaWg;
+    public static string GenerateUniqueName(string baseName, IReadOnlyCollection<string> existingNames)
+    {
+        if (!existingNames.Contains(baseName)) return baseName;
+        var i = 2;
+        while (true)
+        {
+            var candidate = $"{baseName}-{i}";
+            if (!existingNames.Contains(candidate)) return candidate;
+            i++;
+        }
+    }
 
-    public bool ShowRoutingTab => _protocol != ProtocolType.AmneziaWg;
-
-    public bool ShowPortForwardingTab => _protocol == ProtocolType.AmneziaWg;
-
-    public bool ShowExclusionsTab => _protocol == ProtocolType.AmneziaWg;
-
-    public bool ShowAllRowsTab => _protocol != ProtocolType.AmneziaWg;
-
-    public string PortForwardingDescription => Loc.T("editor.port_forwarding.desc");
-
-    public string PortForwardingBlacklistTitle => Loc.T("editor.port_forwarding.blacklist.title");
-
-    public string PortForwardingExclusionTitle => Loc.T("editor.port_forwarding.exclusion.title");
-
-    public string PortForwardingOpenAddPopupLabel => Loc.T("editor.port_forwarding.open_add");
-
-    public string AmneziaWgExclusionsDescription => Loc.T("editor.exclusions.desc");
+    public void Dispose()
+    {
+        // Loc.LanguageChanged is a static event that holds this instance until it is unsubscribed
+        // here.
+        Loc.LanguageChanged -= OnLanguageChanged;
+        _stateSubscription.Dispose();
+    }
 }

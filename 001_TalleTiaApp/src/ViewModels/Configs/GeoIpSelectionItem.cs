@@ -9,6 +9,6 @@ public sealed class GeoIpSelectionItem
     /// <summary>
     /// Any target other than Included is labelled and coloured as excluded.
     /// </summary>
-    public string TargetLabel => Target == GeoRouteTarget.Included ? "included_routes" : "excluded_routes";
-    public string TargetColor => Target == GeoRouteTarget.Included ? "#1E88E5" : "#43A047";
+    public string TargetLabel => Target == GeoRouteTarget.IncludedRoutes ? "included_routes" : "excluded_routes";
+    public string TargetColor => Target == GeoRouteTarget.IncludedRoutes ? "#1E88E5" : "#43A047";
 }

@@ -681,7 +681,7 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
 
         TalleTia.Core.Models.AmneziaWgConfig? awgConfig = null;
         TalleTia.Core.Models.VpnConfig? config;
-        if (protocol == VpnProtocol.AmneziaWg)
+        if (protocol == VpnProtocol.AmneziaWG)
         {
             awgConfig = await LoadActiveAmneziaConfigAsync().ConfigureAwait(true);
             // These early returns happen before IsBusy is set, so no reset is needed.
@@ -697,7 +697,7 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
             {
                 Name = awgConfig.Name,
                 Endpoint = awgConfig.Endpoint,
-                Protocol = VpnProtocol.AmneziaWg
+                Protocol = VpnProtocol.AmneziaWG
             };
         }
         else
@@ -718,7 +718,7 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
 
             // AmneziaWG skips the endpoint TCP probe and checks only general connectivity. The
             // other protocol probes the endpoint first.
-            var preflight = protocol == VpnProtocol.AmneziaWg
+            var preflight = protocol == VpnProtocol.AmneziaWG
                 ? (await HasInternetAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(true) ? null : Loc.Get("dashboard_error_no_internet"))
                 : await CheckPreflightAsync(config.Endpoint).ConfigureAwait(true);
             if (preflight is not null)
@@ -729,7 +729,7 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
                 return;
             }
 
-            if (protocol == VpnProtocol.AmneziaWg && awgConfig is not null)
+            if (protocol == VpnProtocol.AmneziaWG && awgConfig is not null)
             {
                 var amneziaService = _serviceProvider.GetRequiredService<IAmneziaWgService>();
                 await amneziaService.ConnectAsync(config).ConfigureAwait(true);
@@ -842,7 +842,7 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
             IsBusy = true;
             // This is routed by the saved protocol. Profile selection is disabled while Connecting
             // or Connected, so SelectProfile cannot switch the protocol under a live tunnel.
-            if (_settingsService.Current.ActiveProtocol == VpnProtocol.AmneziaWg)
+            if (_settingsService.Current.ActiveProtocol == VpnProtocol.AmneziaWG)
             {
                 var amneziaService = _serviceProvider.GetRequiredService<IAmneziaWgService>();
                 await amneziaService.DisconnectAsync().ConfigureAwait(true);
@@ -888,7 +888,7 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
         {
             IsBusy = true;
             ErrorMessage = null;
-            if (_settingsService.Current.ActiveProtocol == VpnProtocol.AmneziaWg)
+            if (_settingsService.Current.ActiveProtocol == VpnProtocol.AmneziaWG)
             {
                 var amneziaService = _serviceProvider.GetRequiredService<IAmneziaWgService>();
                 await amneziaService.ForceStopAsync().ConfigureAwait(true);
@@ -944,7 +944,7 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
                 {
                     items.Add(new ProfileItem(c.Name, c.Endpoint,
                         string.Equals(c.Name, activeName, StringComparison.Ordinal),
-                        VpnProtocol.AmneziaWg));
+                        VpnProtocol.AmneziaWG));
                 }
             }
 
@@ -1010,7 +1010,7 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
     private async Task OpenNewProfileEditorAsync()
     {
         // Create editor without config → new profile mode
-        if (ProfileProtocolFilter == VpnProtocol.AmneziaWg)
+        if (ProfileProtocolFilter == VpnProtocol.AmneziaWG)
         {
             OpenAmneziaEditor(null);
             return;
@@ -1066,7 +1066,7 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
 
         try
         {
-            if (item.Protocol == VpnProtocol.AmneziaWg)
+            if (item.Protocol == VpnProtocol.AmneziaWG)
             {
                 var awgRepo = _serviceProvider.GetRequiredService<IAmneziaWgConfigRepository>();
                 await awgRepo.DeleteAsync(item.Name).ConfigureAwait(true);
@@ -1101,7 +1101,7 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
     {
         if (item is null || !CanOpenEditor(item)) return;
 
-        if (item.Protocol == VpnProtocol.AmneziaWg)
+        if (item.Protocol == VpnProtocol.AmneziaWG)
         {
             OpenAmneziaEditor(item.Name);
             return;
@@ -1278,7 +1278,7 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
             current.ActiveConfigPath = finalName;
             // An imported AmneziaWG profile becomes active together with its protocol, so Connect
             // takes the AmneziaWG path.
-            current.ActiveProtocol = VpnProtocol.AmneziaWg;
+            current.ActiveProtocol = VpnProtocol.AmneziaWG;
             await _settingsService.SaveAsync(current).ConfigureAwait(true);
             ActiveConfigName = finalName;
             await LoadProfilesAsync().ConfigureAwait(true);
@@ -1546,14 +1546,15 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
                 return;
             }
 
-            // A missing name falls back to the feed URL.
+            // A missing name falls back to the API URL; the service id and token are the
+            // credentials, and the prefix is the configured default.
             var subscription = new TalleTia.Core.Models.Subscription
             {
-                Name = parsed.Name ?? parsed.FeedUrl,
-                Url = parsed.FeedUrl,
-                Login = parsed.Login,
-                Password = parsed.Password,
-                TlsPrefix = parsed.TlsPrefix
+                Name = string.IsNullOrWhiteSpace(parsed.ServiceName) ? parsed.ApiUrl : parsed.ServiceName,
+                Url = parsed.ApiUrl,
+                Login = parsed.ServiceId,
+                Password = parsed.ApiToken,
+                TlsPrefix = _subscriptionsOptions.DefaultTlsPrefix ?? ""
             };
 
             var confirmed = await MessageBox.ShowConfirmAsync(

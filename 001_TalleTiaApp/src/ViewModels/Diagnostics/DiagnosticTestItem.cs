@@ -31,7 +31,7 @@ public sealed partial class DiagnosticTestItem : ObservableObject
     /// </summary>
     public void Reset()
     {
-        Status = DiagnosticTestStatus.Waiting;
+        Status = DiagnosticTestStatus.Pending;
         Duration = null;
         RawOutput = null;
         Recommendation = null;

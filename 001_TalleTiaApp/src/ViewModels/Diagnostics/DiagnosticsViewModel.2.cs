@@ -25,26 +25,26 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
             var exists = await ((IVpnProtocolService)awgService).IsBinaryInstalledAsync().ConfigureAwait(false);
             if (!exists)
             {
-                return new TestOutcome(DiagnosticTestStatus.Error,
+                return new TestOutcome(DiagnosticTestStatus.Failure,
                     "Бинарник awg-quick не найден в стандартных путях и в PATH.",
                     "Установите AmneziaWG через вкладку «Установщик» либо укажите путь к awg-quick в настройках.");
             }
             var version = await ((IVpnProtocolService)awgService).GetBinaryVersionAsync().ConfigureAwait(false);
             // A binary with unknown version still passes; only its absence is an Error.
             var versionStr = version is null ? "awg-quick найден, версия недоступна." : $"awg-quick найден. Версия: {version}";
-            return new TestOutcome(DiagnosticTestStatus.Passed, versionStr);
+            return new TestOutcome(DiagnosticTestStatus.Success, versionStr);
         }
 
         var exists2 = await ((IVpnProtocolService)_vpnService).IsBinaryInstalledAsync().ConfigureAwait(false);
         if (!exists2)
         {
-            return new TestOutcome(DiagnosticTestStatus.Error,
+            return new TestOutcome(DiagnosticTestStatus.Failure,
                 "Бинарник trusttunnel_client не найден в стандартных путях и в PATH.",
                 "Установите клиент через вкладку «Установщик» либо укажите путь к бинарнику в настройках.");
         }
         var version2 = await ((IVpnProtocolService)_vpnService).GetBinaryVersionAsync().ConfigureAwait(false);
         var versionStr2 = version2 is null ? "Бинарник найден, версия недоступна." : $"Бинарник найден. Версия: {version2}";
-        return new TestOutcome(DiagnosticTestStatus.Passed, versionStr2);
+        return new TestOutcome(DiagnosticTestStatus.Success, versionStr2);
     }
 
     private async Task<TestOutcome> TestConfigValidationAsync(CancellationToken ct)
@@ -69,7 +69,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
             // advice.
             if (!File.Exists(path))
             {
-                return new TestOutcome(DiagnosticTestStatus.Error,
+                return new TestOutcome(DiagnosticTestStatus.Failure,
                     $"Файл .conf не найден: {path}",
                     "Сохраните профиль повторно или пересоздайте его.");
             }
@@ -78,7 +78,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
             var awgResult = await ((IVpnProtocolService)awgService).ValidateConfigAsync(path, ct).ConfigureAwait(false);
             if (awgResult.IsValid)
             {
-                return new TestOutcome(DiagnosticTestStatus.Passed, $"Конфиг AmneziaWG валиден: {path}");
+                return new TestOutcome(DiagnosticTestStatus.Success, $"Конфиг AmneziaWG валиден: {path}");
             }
 
             // TrimEnd drops the newline left by the last AppendLine.
@@ -88,7 +88,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
             {
                 sbA.AppendLine($"  • {error}");
             }
-            return new TestOutcome(DiagnosticTestStatus.Error,
+            return new TestOutcome(DiagnosticTestStatus.Failure,
                 sbA.ToString().TrimEnd(),
                 "Откройте профиль в редакторе и заполните все обязательные поля (PrivateKey, Address, PublicKey, Endpoint).");
         }
@@ -96,7 +96,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
         var ttPath = _configRepository.GetConfigFilePath(config.Name);
         if (!File.Exists(ttPath))
         {
-            return new TestOutcome(DiagnosticTestStatus.Error,
+            return new TestOutcome(DiagnosticTestStatus.Failure,
                 $"Файл профиля не найден: {ttPath}",
                 "Сохраните профиль повторно или пересоздайте его.");
         }
@@ -104,7 +104,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
         var result = await ((IVpnProtocolService)_vpnService).ValidateConfigAsync(ttPath, ct).ConfigureAwait(false);
         if (result.IsValid)
         {
-            return new TestOutcome(DiagnosticTestStatus.Passed, $"Конфиг валиден: {ttPath}");
+            return new TestOutcome(DiagnosticTestStatus.Success, $"Конфиг валиден: {ttPath}");
         }
 
         var sb = new StringBuilder();
@@ -114,7 +114,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
             sb.AppendLine($"  • {error}");
         }
 
-        return new TestOutcome(DiagnosticTestStatus.Error,
+        return new TestOutcome(DiagnosticTestStatus.Failure,
             sb.ToString().TrimEnd(),
             "Откройте профиль в редакторе и устраните ошибки TOML.");
     }
@@ -146,8 +146,10 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
 
         // These probes run one after the other, each up to 4 s. They only decide between Warning
         // and Error when HTTP failed.
-        var tcpCloudflare = await ProbeTcpAsync("1.1.1.1", 53, TimeSpan.FromSeconds(4), ct).ConfigureAwait(false);
-        var tcpGoogle = await ProbeTcpAsync("8.8.8.8", 53, TimeSpan.FromSeconds(4), ct).ConfigureAwait(false);
+        TryParseEndpoint(_connectivityOptions.TcpProbePrimary, out var primaryHost, out var primaryPort);
+        TryParseEndpoint(_connectivityOptions.TcpProbeSecondary, out var secondaryHost, out var secondaryPort);
+        var tcpCloudflare = await ProbeTcpAsync(primaryHost, primaryPort, TimeSpan.FromSeconds(4), ct).ConfigureAwait(false);
+        var tcpGoogle = await ProbeTcpAsync(secondaryHost, secondaryPort, TimeSpan.FromSeconds(4), ct).ConfigureAwait(false);
         sb.AppendLine();
         sb.AppendLine("TCP fallback:");
         sb.AppendLine("  " + tcpCloudflare.RawOutput);
@@ -159,7 +161,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
             return new TestOutcome(
                 context?.DirectChecksMayUseExistingTunnel == true
                     ? DiagnosticTestStatus.Warning
-                    : DiagnosticTestStatus.Passed,
+                    : DiagnosticTestStatus.Success,
                 sb.ToString().TrimEnd(),
                 context?.DirectChecksMayUseExistingTunnel == true
                     ? "Для чистого сравнения «без TT» запустите диагностику при отключённом VPN."
@@ -173,7 +175,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
                 "TCP до публичных адресов проходит, но HTTP-проверка не ответила. Проверьте DNS, прокси или фильтрацию HTTPS.");
         }
 
-        return new TestOutcome(DiagnosticTestStatus.Error,
+        return new TestOutcome(DiagnosticTestStatus.Failure,
             sb.ToString().TrimEnd(),
             "Нет подтверждённого доступа в интернет без TrustTunnel. Сначала восстановите базовую сеть.");
     }
@@ -196,13 +198,13 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
             sw.Stop();
             if (addresses.Length == 0)
             {
-                return new TestOutcome(DiagnosticTestStatus.Error,
+                return new TestOutcome(DiagnosticTestStatus.Failure,
                     $"DNS-резолвинг {host} вернул пустой список.",
                     "Проверьте доступность DNS-серверов.");
             }
 
             var sample = string.Join(", ", addresses.Select(static a => a.ToString()));
-            return new TestOutcome(DiagnosticTestStatus.Passed,
+            return new TestOutcome(DiagnosticTestStatus.Success,
                 $"Адреса ({addresses.Length}) за {sw.ElapsedMilliseconds} мс: {sample}");
         }
         catch (OperationCanceledException)
@@ -211,7 +213,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
         }
         catch (Exception ex)
         {
-            return new TestOutcome(DiagnosticTestStatus.Error,
+            return new TestOutcome(DiagnosticTestStatus.Failure,
                 $"Не удалось разрешить {host}: {ex.Message}",
                 "Проверьте DNS и сетевое подключение.");
         }
@@ -240,7 +242,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
                 if (reply.Status == IPStatus.Success)
                 {
                     return new TestOutcome(
-                        DiagnosticTestStatus.Passed,
+                        DiagnosticTestStatus.Success,
                         $"Хост {host} отвечает на ICMP (RTT={reply.RoundtripTime}мс). " +
                         $"UDP-порт {port} не проверяется — WireGuard сервер не отвечает на незапрошенные UDP-пакеты.");
                 }
@@ -268,11 +270,11 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
 
         if (result.Success)
         {
-            return new TestOutcome(DiagnosticTestStatus.Passed, raw);
+            return new TestOutcome(DiagnosticTestStatus.Success, raw);
         }
 
         return new TestOutcome(
-            DiagnosticTestStatus.Error,
+            DiagnosticTestStatus.Failure,
             raw,
             "Эндпоинт недоступен по TCP без TrustTunnel. Проверьте сеть, фаервол, порт и корректность host:port.");
     }
@@ -324,12 +326,12 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
             // is 10%, which is an Error.
             if (stats.ReceivedCount == 0)
             {
-                status = DiagnosticTestStatus.Error;
+                status = DiagnosticTestStatus.Failure;
                 advice = "Все пакеты потеряны. Эндпоинт недоступен или ICMP заблокирован на маршруте.";
             }
             else if (lossPercent > 5)
             {
-                status = DiagnosticTestStatus.Error;
+                status = DiagnosticTestStatus.Failure;
                 advice = "Высокие потери пакетов. Проверьте сеть (Wi-Fi, кабель, провайдер).";
             }
             else if (lossPercent > 1 || stats.JitterMs > 50 || stats.AvgMs > 250 || stats.MaxMs > 600)
@@ -343,7 +345,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
             }
             else
             {
-                status = DiagnosticTestStatus.Passed;
+                status = DiagnosticTestStatus.Success;
             }
 
             var report = new StringBuilder()

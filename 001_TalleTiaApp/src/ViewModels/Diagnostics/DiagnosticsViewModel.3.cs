@@ -6,15 +6,7 @@ using Avalonia;
 using Avalonia.Input.Platform;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Platform.Storage;
-using TalleTia.App.Services.Alerts;
-using TalleTia.App.Services.Diagnostics;
-using TalleTia.App.Services.Elevation;
-using TalleTia.App.Services.Endpoint;
-using TalleTia.App.Services.VpnClient;
 using TalleTia.App.ViewModels;
-using TalleTia.Core.Abstractions;
-using TalleTia.Infrastructure.Diagnostics.SingBox;
-using TalleTia.UI;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 

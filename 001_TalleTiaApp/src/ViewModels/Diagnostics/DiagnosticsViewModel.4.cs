@@ -4,7 +4,6 @@ using TalleTia.Core.Enums;
 using TalleTia.Core.Interfaces;
 using TalleTia.Core.Models;
 using TalleTia.Infrastructure.Common;
-using TalleTia.App.Services.Diagnostics;
 
 namespace TalleTia.App.ViewModels.Diagnostics;
 
@@ -28,7 +27,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
 
         // AmneziaWg is handed to its own check before any state checks, so the session-reuse and
         // Connecting rules below do not apply to it.
-        if (_settingsService.Current.ActiveProtocol == VpnProtocol.AmneziaWg)
+        if (_settingsService.Current.ActiveProtocol == VpnProtocol.AmneziaWG)
         {
             return await TestAmneziaWgInterfaceAsync(ct).ConfigureAwait(false);
         }
@@ -124,7 +123,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
                 ct.ThrowIfCancellationRequested();
                 context?.AppendTrustTunnelLine("[DIAG] Таймаут ожидания состояния Connected/Error.");
                 return new TestOutcome(
-                    DiagnosticTestStatus.Failed,
+                    DiagnosticTestStatus.Failure,
                     $"TrustTunnel не дошёл до Connected/Error за 40 секунд.\nЛог: {context?.TrustTunnelLogPath ?? "—"}",
                     "Откройте лог диагностики TrustTunnel и проверьте последние ошибки pinger/TLS/socket.");
             }
@@ -142,7 +141,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
                 }
 
                 return new TestOutcome(
-                    DiagnosticTestStatus.Failed,
+                    DiagnosticTestStatus.Failure,
                     details,
                     analysis.Recommendation ?? "Смотрите отдельный лог TrustTunnel в отчёте: там должны быть строки endpoint-pinger/TLS/socket перед отказом.");
             }
@@ -161,7 +160,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
                 }
 
                 return new TestOutcome(
-                    DiagnosticTestStatus.Failed,
+                    DiagnosticTestStatus.Failure,
                     details,
                     analysis.Recommendation ?? "Проверьте последние строки TrustTunnel-лога: соединение успело подняться, но серверная сессия закрылась почти сразу.");
             }
@@ -184,7 +183,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
                 }
 
                 return new TestOutcome(
-                    DiagnosticTestStatus.Failed,
+                    DiagnosticTestStatus.Failure,
                     details,
                     analysis.Recommendation ?? "Проверьте последние строки TrustTunnel-лога: соединение поднялось, но сразу потеряло серверную сессию.");
             }
@@ -203,7 +202,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
         {
             context?.AppendTrustTunnelLine($"[DIAG] Ошибка запуска пробного подключения: {ex.Message}");
             return new TestOutcome(
-                DiagnosticTestStatus.Failed,
+                DiagnosticTestStatus.Failure,
                 $"Не удалось запустить TrustTunnel: {ex.Message}\nЛог: {context?.TrustTunnelLogPath ?? "—"}",
                 "Проверьте бинарник, права на TUN/WinTun и активный профиль.");
         }

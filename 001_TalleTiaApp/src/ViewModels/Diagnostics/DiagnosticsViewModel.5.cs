@@ -69,7 +69,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
                 // warning.
                 return new TestOutcome(
                     response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden
-                        ? DiagnosticTestStatus.Failed
+                        ? DiagnosticTestStatus.Failure
                         : DiagnosticTestStatus.Warning,
                     $"HTTP {(int)response.StatusCode} {response.ReasonPhrase}\n{json}",
                     "Проверьте API URL, срок действия токена и доступность Core backend.");

@@ -14,19 +14,17 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls.ApplicationLifetimes;
 using TalleTia.App.Services;
-using TalleTia.Core.Constants;
 using TalleTia.Core.Enums;
 using TalleTia.Core.Interfaces;
-using TalleTia.Core.Messages;
 using TalleTia.Core.Models;
 using TalleTia.Core.Services;
-using TalleTia.Core.Utilities;
 using TalleTia.Infrastructure.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using Serilog;
 using Serilog.Configuration;
 using Serilog.Core;
@@ -50,6 +48,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
     private readonly IConfigRepository _configRepository;
     private readonly ISettingsService _settingsService;
     private readonly IServiceProvider _serviceProvider;
+    private readonly ConnectivityOptions _connectivityOptions;
     private readonly ILogger<DiagnosticsViewModel> _logger;
 
     private CancellationTokenSource? _runCts;
@@ -62,12 +61,14 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
         IConfigRepository configRepository,
         ISettingsService settingsService,
         IServiceProvider serviceProvider,
+        IOptions<ConnectivityOptions> connectivityOptions,
         ILogger<DiagnosticsViewModel> logger)
     {
         _vpnService = vpnService;
         _configRepository = configRepository;
         _settingsService = settingsService;
         _serviceProvider = serviceProvider;
+        _connectivityOptions = connectivityOptions.Value;
         _logger = logger;
         HeaderKey = "nav_diagnostics";
 
@@ -155,7 +156,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
     {
         DiagnosticTestStatus.Success => Loc.Get("diagnostics_verdict_success"),
         DiagnosticTestStatus.Warning => Loc.Get("diagnostics_verdict_warning"),
-        DiagnosticTestStatus.Error => Loc.Get("diagnostics_verdict_failure"),
+        DiagnosticTestStatus.Failure => Loc.Get("diagnostics_verdict_failure"),
         DiagnosticTestStatus.Running => Loc.Get("diagnostics_verdict_running"),
         _ => Loc.Get("diagnostics_verdict_pending")
     };
@@ -289,7 +290,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "Diagnostics run failed");
-            OverallVerdict = DiagnosticTestStatus.Error;
+            OverallVerdict = DiagnosticTestStatus.Failure;
         }
         finally
         {
@@ -481,7 +482,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
         // gateway gives Warning, merged with any DPI advice. Otherwise local DPI tools alone give
         // Warning.
         if (usableInterfaces.Length == 0)
-            return new TestOutcome(DiagnosticTestStatus.Error, sb.ToString().TrimEnd(), "Система не показывает активных сетевых интерфейсов. Проверьте сетевой адаптер и подключение.");
+            return new TestOutcome(DiagnosticTestStatus.Failure, sb.ToString().TrimEnd(), "Система не показывает активных сетевых интерфейсов. Проверьте сетевой адаптер и подключение.");
         if (!usableInterfaces.Any(HasDefaultGateway))
             return new TestOutcome(DiagnosticTestStatus.Warning, sb.ToString().TrimEnd(), JoinRecommendations("Не найден default gateway. Интернет может работать только через статические маршруты или VPN.", BuildLocalDpiToolsRecommendation(dpiTools)));
 

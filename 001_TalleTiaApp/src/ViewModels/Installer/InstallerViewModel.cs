@@ -27,10 +27,10 @@ public sealed partial class InstallerViewModel : ViewModelBase
     public bool IsTrustTunnelMode => SelectedProtocol is VpnProtocol.TrustTunnel;
 
     /// <summary>True while <see cref="SelectedProtocol"/> is AmneziaWG.</summary>
-    public bool IsAmneziaWgMode => SelectedProtocol is VpnProtocol.AmneziaWg;
+    public bool IsAmneziaWgMode => SelectedProtocol is VpnProtocol.AmneziaWG;
 
     public IReadOnlyList<VpnProtocol> AvailableProtocols { get; } =
-        new[] { VpnProtocol.TrustTunnel, VpnProtocol.AmneziaWg };
+        new[] { VpnProtocol.TrustTunnel, VpnProtocol.AmneziaWG };
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsTrustTunnelMode))]
@@ -128,7 +128,7 @@ public sealed partial class InstallerViewModel : ViewModelBase
     /// only fails when the call runs, and is then caught like any other step error.
     /// </summary>
     private dynamic ActiveInstaller =>
-        SelectedProtocol == VpnProtocol.AmneziaWg ? _amneziaWgInstaller : _installerService;
+        SelectedProtocol == VpnProtocol.AmneziaWG ? _amneziaWgInstaller : _installerService;
     public string DetectionNotFoundLabel =>
         IsAmneziaWgMode ? Loc.Get("installer_detection_not_found_awg") : Loc.Get("installer_detection_not_found");
     public string DetectionVersionLabel => Loc.Get("installer_detection_version");

@@ -72,7 +72,7 @@ public sealed partial class LogsViewModel : ViewModelBase, IDisposable
     [
         null,
         LogLevel.Debug,
-        LogLevel.Information,
+        LogLevel.Info,
         LogLevel.Warning,
         LogLevel.Error
     ];

@@ -128,17 +128,17 @@ public sealed partial class OnboardingWizardViewModel : ViewModelBase
 
     // ==================== Step visibility ====================
     public bool IsStepWelcome => CurrentStep == OnboardingStep.Welcome;
-    public bool IsStepTheme => CurrentStep == OnboardingStep.Theme;
-    public bool IsStepCli => CurrentStep == OnboardingStep.Cli;
+    public bool IsStepTheme => CurrentStep == OnboardingStep.ThemeSelect;
+    public bool IsStepCli => CurrentStep == OnboardingStep.CliInstall;
     public bool IsStepFinish => CurrentStep == OnboardingStep.Finish;
-    public bool IsPrincessSelected => SelectedTheme == AppTheme.Princess;
-    public bool IsDemonessSelected => SelectedTheme == AppTheme.Demoness;
+    public bool IsPrincessSelected => SelectedTheme == AppTheme.SleepyPrincess;
+    public bool IsDemonessSelected => SelectedTheme == AppTheme.DemonesEngineer;
     public bool IsCliReady => CliDetected;
     public bool BackVisible => CurrentStep != OnboardingStep.Welcome && CurrentStep != OnboardingStep.Finish;
 
     public bool ProgressStep1Active => (int)CurrentStep >= (int)OnboardingStep.Welcome;
-    public bool ProgressStep2Active => (int)CurrentStep >= (int)OnboardingStep.Theme;
-    public bool ProgressStep3Active => (int)CurrentStep >= (int)OnboardingStep.Cli;
+    public bool ProgressStep2Active => (int)CurrentStep >= (int)OnboardingStep.ThemeSelect;
+    public bool ProgressStep3Active => (int)CurrentStep >= (int)OnboardingStep.CliInstall;
     public bool ProgressStep4Active => (int)CurrentStep >= (int)OnboardingStep.Finish;
 
     // ==================== Localized strings ====================
@@ -184,16 +184,16 @@ public sealed partial class OnboardingWizardViewModel : ViewModelBase
         switch (CurrentStep)
         {
             case OnboardingStep.Welcome:
-                CurrentStep = OnboardingStep.Theme;
+                CurrentStep = OnboardingStep.ThemeSelect;
                 break;
-            case OnboardingStep.Theme:
-                CurrentStep = OnboardingStep.Cli;
+            case OnboardingStep.ThemeSelect:
+                CurrentStep = OnboardingStep.CliInstall;
                 // The step switches before detection, so the CLI page and its busy state show
                 // while detection runs. Detection failures are caught inside, so Next still
                 // finishes.
                 await DetectCliAsync().ConfigureAwait(true);
                 break;
-            case OnboardingStep.Cli:
+            case OnboardingStep.CliInstall:
                 CurrentStep = OnboardingStep.Finish;
                 break;
             case OnboardingStep.Finish:
@@ -209,8 +209,8 @@ public sealed partial class OnboardingWizardViewModel : ViewModelBase
         // Welcome and Finish map to themselves. CanExecuteBack already blocks Back on those steps.
         CurrentStep = CurrentStep switch
         {
-            OnboardingStep.Theme => OnboardingStep.Welcome,
-            OnboardingStep.Cli => OnboardingStep.Theme,
+            OnboardingStep.ThemeSelect => OnboardingStep.Welcome,
+            OnboardingStep.CliInstall => OnboardingStep.ThemeSelect,
             _ => CurrentStep,
         };
         OnPropertyChanged(nameof(StepOfLabel));
@@ -241,7 +241,7 @@ public sealed partial class OnboardingWizardViewModel : ViewModelBase
         SelectedTheme = theme;
 
         // Apply immediately so the preview shows the chosen flavour.
-        var mode = theme == AppTheme.Princess ? AppThemeMode.Light : AppThemeMode.Dark;
+        var mode = theme == AppTheme.SleepyPrincess ? AppThemeMode.Light : AppThemeMode.Dark;
         // Princess pairs with Light. Every other theme pairs with Dark.
         _themeService.Apply(mode, theme);
 
@@ -367,6 +367,8 @@ public sealed partial class OnboardingWizardViewModel : ViewModelBase
     [RelayCommand]
     private void SkipCli()
     {
+        // Only the CLI step can be skipped; Next stays disabled there until the CLI is detected.
+        if (CurrentStep != OnboardingStep.CliInstall) return;
         // Skipping never checks detection. CompleteAsync records TrustTunnel only if CliDetected
         // is true, apart from the empty-list fallback.
         CurrentStep = OnboardingStep.Finish;
@@ -374,6 +376,17 @@ public sealed partial class OnboardingWizardViewModel : ViewModelBase
     }
 
     // ==================== Guards ====================
+
+    /// <summary>
+    /// Theme selection needs a picked theme and the CLI step a detected CLI (SkipCli leaves it
+    /// otherwise). Every other step, Finish included, can always go on.
+    /// </summary>
+    private bool CanExecuteNext() => CurrentStep switch
+    {
+        OnboardingStep.ThemeSelect => SelectedTheme is not null,
+        OnboardingStep.CliInstall => CliDetected,
+        _ => true,
+    };
 
     private bool CanExecuteBack() => BackVisible;
 
@@ -389,7 +402,7 @@ public sealed partial class OnboardingWizardViewModel : ViewModelBase
         if (CliDetected)
             s.InstalledProtocols.Add(VpnProtocol.TrustTunnel);
         if (AmneziaWgDetected || InstallAmneziaWg)
-            s.InstalledProtocols.Add(VpnProtocol.AmneziaWg);
+            s.InstalledProtocols.Add(VpnProtocol.AmneziaWG);
         // The list is never saved empty. For example, if the CLI is not found, AmneziaWG is not
         // found and the opt-in is cleared, the result is [TrustTunnel].
         if (s.InstalledProtocols.Count == 0)

@@ -122,8 +122,8 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
     /// <summary>Список тем, доступных пользователю.</summary>
     public IReadOnlyList<AppTheme> ThemeOptions { get; } = new[]
     {
-        AppTheme.Light,
-        AppTheme.Dark
+        AppTheme.SleepyPrincess,
+        AppTheme.DemonesEngineer
     };
 
     /// <summary>
@@ -136,9 +136,9 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
     /// <summary>Список политик обновления.</summary>
     public IReadOnlyList<UpdatePolicy> UpdatePolicyOptions { get; } = new[]
     {
-        UpdatePolicy.Off,
-        UpdatePolicy.CheckOnStartup,
-        UpdatePolicy.CheckDaily
+        UpdatePolicy.AutoInstall,
+        UpdatePolicy.NotifyOnly,
+        UpdatePolicy.Never
     };
 
     // -------------------------------------------------------------------
@@ -365,9 +365,9 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
             // Current is changed in place; only SaveAsync below writes it to disk.
             var settings = _settingsService.Current;
             settings.Theme           = Theme;
-            // Derived from Theme: Dark gives Dark, and any other value gives Light. OnThemeChanged
+            // Derived from Theme: DemonesEngineer gives Dark, and any other value gives Light. OnThemeChanged
             // uses the same mapping.
-            settings.ThemeMode       = Theme == AppTheme.Dark ? AppThemeMode.Dark : AppThemeMode.Light;
+            settings.ThemeMode       = Theme == AppTheme.DemonesEngineer ? AppThemeMode.Dark : AppThemeMode.Light;
             settings.Language        = NormalizeLanguage(Language);
             settings.UpdatePolicy    = UpdatePolicy;
             settings.MinimizeToTrayOnClose = MinimizeToTrayOnClose;
@@ -549,7 +549,7 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
             return;
         }
 
-        AppThemeMode mode = value == AppTheme.Dark ? AppThemeMode.Dark : AppThemeMode.Light;
+        AppThemeMode mode = value == AppTheme.DemonesEngineer ? AppThemeMode.Dark : AppThemeMode.Light;
         // Applied immediately; it is persisted only when the user saves.
         _themeService.Apply(mode, value);
         ClearStatus();

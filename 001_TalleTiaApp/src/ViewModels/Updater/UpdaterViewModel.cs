@@ -63,9 +63,9 @@ public sealed partial class UpdaterViewModel : ObservableObject, IDisposable
         {
             // A changelog that is only whitespace counts as empty and shows the localized
             // placeholder.
-            if (!string.IsNullOrWhiteSpace(PendingUpdate?.Changelog))
+            if (!string.IsNullOrWhiteSpace(PendingUpdate?.ChangelogMarkdown))
             {
-                return PendingUpdate.Changelog;
+                return PendingUpdate.ChangelogMarkdown;
             }
 
             return Loc.Get("update_changelog_empty");
@@ -98,7 +98,7 @@ public sealed partial class UpdaterViewModel : ObservableObject, IDisposable
         // Set a non-null Progress immediately so the UI switches from the
         // "Skip version" button to the progress bar without waiting for
         // the first DownloadProgress tick from the update service.
-        Progress = new DownloadProgress(0, PendingUpdate.FileSizeBytes, 0);
+        Progress = new DownloadProgress(0, PendingUpdate.AssetSize, 0);
         try
         {
             // Reports are posted to the UI thread because Progress drives bound controls.

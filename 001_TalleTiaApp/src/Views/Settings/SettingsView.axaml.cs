@@ -19,4 +19,9 @@ public sealed partial class SettingsView : UserControl
     {
         InitializeComponent();
     }
+
+    /// <summary>A tap anywhere on the path row puts the caret in its text box.</summary>
+    private void FocusBinaryPath(object? sender, TappedEventArgs e) => BinaryPathTextBox.Focus();
+
+    private void FocusAmneziaWgBinaryPath(object? sender, TappedEventArgs e) => AmneziaWgBinaryPathTextBox.Focus();
 }
