@@ -41,6 +41,7 @@ public class MainWindowTests
             var settings = HeadlessApp.Services.GetRequiredService<ISettingsService>();
             var fresh = HeadlessApp.Services.GetRequiredService<MainWindowViewModel>();
             Assert.True(fresh.IsOnboarding);
+            Assert.NotEqual("nav_dashboard", fresh.NavDashboardLabel);
             var window = new MainWindow { DataContext = fresh };
             window.Show();
             Assert.Contains(window.GetVisualDescendants(), v => v is TalleTia.App.Views.Onboarding.OnboardingWizardView);

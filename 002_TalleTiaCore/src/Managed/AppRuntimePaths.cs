@@ -6,5 +6,5 @@ namespace TalleTia.Core.Managed;
 public static class AppRuntimePaths
 {
     public static string GetDataDirectory()
-        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TalleTia");
+        => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "TalleTia");
 }

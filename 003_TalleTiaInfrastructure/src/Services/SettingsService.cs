@@ -90,7 +90,7 @@ public sealed class SettingsService : ISettingsService
 
     public static string GetAppDataDirectory()
     {
-        var appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TalleTia");
+        var appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "TalleTia");
         Directory.CreateDirectory(appData);
         return appData;
     }

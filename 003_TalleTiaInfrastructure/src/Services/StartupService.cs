@@ -130,7 +130,7 @@ public sealed class StartupService(ILogger<StartupService> logger) : IStartupSer
         // An unset or blank XDG_CONFIG_HOME falls back to the per-user config folder.
         if (string.IsNullOrWhiteSpace(configRoot))
         {
-            configRoot = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            configRoot = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
         }
 
         return Path.Combine(configRoot, "autostart", DesktopFileName);
