@@ -1,7 +1,13 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using System.Net;
+using System.Net.Sockets;
+using Avalonia.Interactivity;
 using Avalonia.VisualTree;
+using Microsoft.Extensions.Options;
+using TalleTia.App.Views.Dialogs;
+using TalleTia.Core.Models;
 using Microsoft.Extensions.DependencyInjection;
 using TalleTia.App;
 using TalleTia.App.ViewModels;
@@ -19,8 +25,18 @@ public static class HeadlessApp
     {
         Program.Services = Program.BuildServiceProvider();
         Program.Services.GetRequiredService<TalleTia.Infrastructure.Database.DatabaseInitializer>().InitializeAsync().GetAwaiter().GetResult();
-        return HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
+        // The "is there internet" probes point at a listener on this machine.
+        ProbeListener.Start();
+        var connectivity = Program.Services.GetRequiredService<IOptions<ConnectivityOptions>>().Value;
+        connectivity.TcpProbePrimary = connectivity.TcpProbeSecondary = $"127.0.0.1:{((IPEndPoint)ProbeListener.LocalEndpoint).Port}";
+        var session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp), AvaloniaTestIsolationLevel.PerAssembly);
+        // Message boxes are answered with their primary button, as a user who confirms.
+        session.Dispatch(() => Window.WindowOpenedEvent.AddClassHandler<MessageBoxWindow>(
+            (box, _) => box.PrimaryButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent))), CancellationToken.None).Wait();
+        return session;
     });
+
+    private static readonly TcpListener ProbeListener = new(IPAddress.Loopback, 0);
 
     public static HeadlessUnitTestSession Session => LazySession.Value;
 
@@ -28,9 +44,12 @@ public static class HeadlessApp
 
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
-    public static Task RunAsync(Func<Task> action) => Session.Dispatch(action, CancellationToken.None);
+    /// <summary>Runs on the App's dispatcher, which keeps running until the action's task ends.</summary>
+    public static Task RunAsync(Func<Task> action)
+        => Session.Dispatch(async () => { await action(); return true; }, CancellationToken.None);
 }
 
+[Collection("App")]
 public class MainWindowTests
 {
     [Fact]

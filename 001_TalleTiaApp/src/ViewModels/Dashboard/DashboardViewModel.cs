@@ -35,6 +35,8 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
     private readonly IDisposable _stateSubscription;
     private readonly IDisposable? _amneziaStateSubscription;
 
+    private readonly ConnectivityOptions _connectivityOptions;
+
     public string StatusImageSource => BuildStatusImageUri(_themeService.CurrentTheme, Status);
 
     public DashboardViewModel(
@@ -48,9 +50,11 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
         ILogger<DashboardViewModel> logger,
         ISubscriptionRepository subscriptionRepository,
         ISubscriptionService subscriptionService,
-        IOptions<SubscriptionsOptions> subscriptionsOptions)
+        IOptions<SubscriptionsOptions> subscriptionsOptions,
+        IOptions<ConnectivityOptions> connectivityOptions)
     {
         _vpnService = vpnService;
+        _connectivityOptions = connectivityOptions.Value;
         _settingsService = settingsService;
         _configRepository = configRepository;
         _deeplinkService = deeplinkService;
@@ -750,7 +754,7 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
         }
     }
 
-    private static async Task<string?> CheckPreflightAsync(string? endpoint)
+    private async Task<string?> CheckPreflightAsync(string? endpoint)
     {
         if (!TryParseEndpoint(endpoint, out var host, out var port))
         {
@@ -773,14 +777,19 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
             : Loc.Get("dashboard_error_no_internet");
     }
 
-    private static async Task<bool> HasInternetAsync(TimeSpan timeout)
+    private async Task<bool> HasInternetAsync(TimeSpan timeout)
     {
-        // Two independent super-stable hosts; success of any one means the internet is reachable.
+        // Two independent stable hosts (Connectivity:TcpProbePrimary/Secondary, host:port);
+        // success of any one means the internet is reachable.
         var results = await Task.WhenAll(
-            TryTcpConnectAsync("1.1.1.1", 53, timeout),
-            TryTcpConnectAsync("8.8.8.8", 53, timeout)).ConfigureAwait(false);
+            ProbeAsync(_connectivityOptions.TcpProbePrimary),
+            ProbeAsync(_connectivityOptions.TcpProbeSecondary)).ConfigureAwait(false);
         // Both probes run in parallel, so the wait is one timeout, not two.
         return results.Any(ok => ok);
+
+        Task<bool> ProbeAsync(string address) => TryParseEndpoint(address, out var host, out var port)
+            ? TryTcpConnectAsync(host, port, timeout)
+            : Task.FromResult(false);
     }
 
     private static async Task<bool> TryTcpConnectAsync(string host, int port, TimeSpan timeout)
