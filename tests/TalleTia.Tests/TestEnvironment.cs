@@ -2,6 +2,10 @@ using System.Runtime.CompilerServices;
 using Microsoft.Extensions.Logging.Abstractions;
 using TalleTia.Infrastructure.Database;
 
+// Tests share the data folder, the stand-in client processes (force stop kills them all by
+// name) and the App's service provider, so they run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TalleTia.Tests;
 
 /// <summary>
