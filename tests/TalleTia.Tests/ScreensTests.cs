@@ -1,0 +1,99 @@
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Extensions.DependencyInjection;
+using TalleTia.App.Services;
+using TalleTia.App.ViewModels;
+using TalleTia.App.ViewModels.About;
+using TalleTia.App.ViewModels.History;
+using TalleTia.App.ViewModels.Logs;
+using TalleTia.App.ViewModels.Settings;
+using TalleTia.Core.Enums;
+using TalleTia.Core.Interfaces;
+
+namespace TalleTia.Tests;
+
+/// <summary>Logs, History, About and Settings, reached by navigating MainWindowViewModel (the licence gate hides the nav).</summary>
+[Collection("App")]
+public class ScreensTests
+{
+    private static T Get<T>() where T : notnull => HeadlessApp.Services.GetRequiredService<T>();
+
+    private static T Open<T>(NavigationItem item) where T : ViewModelBase
+    {
+        var main = Get<MainWindowViewModel>();
+        main.NavigateTo(item);
+        return Assert.IsType<T>(main.CurrentView);
+    }
+
+    [Fact]
+    public async Task AfterASession_LogsShowFilterAndClear_HistoryListsIt_AboutShowsClientVersion()
+    {
+        var endpoint = new TcpListener(IPAddress.Loopback, 0);
+        endpoint.Start();
+        await HeadlessApp.RunAsync(async () =>
+        {
+            var name = "logged-" + Guid.NewGuid().ToString("N")[..6];
+            await Get<IConfigRepository>().SaveRawAsync(name, $"[endpoint]\nhostname = \"127.0.0.1\"\naddresses = [\"{endpoint.LocalEndpoint}\"]\n\n[listener.socks]\naddress = \"127.0.0.1:1080\"\n");
+            var vpn = Get<ITrustTunnelService>();
+            vpn.BinaryPath = TestEnvironment.Stub("trusttunnel_client");
+            await vpn.ConnectAsync((await Get<IConfigRepository>().LoadAsync(name))!);
+            await TestEnvironment.WaitUntilAsync(() => vpn.CurrentState.Status == VpnStatus.Connected);
+            await vpn.DisconnectAsync();
+            // Log rows reach the database in 500 ms batches.
+            await TestEnvironment.WaitUntilAsync(() => Get<ILogRepository>().GetBySourceAsync("TrustTunnel", searchText: endpoint.LocalEndpoint!.ToString()).Result.Count > 0);
+
+            var logs = Open<LogsViewModel>(NavigationItem.Logs);
+            logs.TunnelProtocolFilter = VpnProtocol.TrustTunnel;
+            await logs.RefreshCommand.ExecuteAsync(null);
+            Assert.Contains(logs.TrustTunnelLogs, e => e.Message.Contains("Using endpoint " + endpoint.LocalEndpoint));
+            logs.TunnelSearchText = "Successfully connected";
+            await TestEnvironment.WaitUntilAsync(() => logs.TrustTunnelLogs.Count > 0 && logs.TrustTunnelLogs.All(e => e.Message.Contains("Successfully connected")));
+            await logs.ClearTunnelLogsCommand.ExecuteAsync(null);
+            Assert.Empty(logs.TrustTunnelLogs);
+            Assert.Empty(await Get<ILogRepository>().GetBySourceAsync("TrustTunnel"));
+
+            var history = Open<HistoryViewModel>(NavigationItem.History);
+            await history.RefreshCommand.ExecuteAsync(null);
+            var row = history.Sessions.First(s => s.ConfigName == name);
+            Assert.Equal(SessionStatus.Success, row.Status);
+            Assert.Contains(history.Events, e => e.Type == AppEventType.VpnConnected);
+
+            var about = Open<AboutViewModel>(NavigationItem.About);
+            await about.RefreshCommand.ExecuteAsync(null);
+            Assert.Equal("1.0.0", about.TrustTunnelVersionText);
+        });
+        endpoint.Stop();
+    }
+
+    [Fact]
+    public async Task Settings_ThemeAndLanguageApplyAtOnce_SaveWritesPathsAndAutostartEntry()
+    {
+        await HeadlessApp.RunAsync(async () =>
+        {
+            var settings = Open<SettingsViewModel>(NavigationItem.Settings);
+            var theme = Get<ThemeService>();
+            var autostart = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "autostart", "alvavik-vpn.desktop");
+
+            settings.Language = "en";
+            Assert.Equal("Settings", Loc.Get("nav_settings"));
+            settings.Language = "ru";
+            Assert.NotEqual("Settings", Loc.Get("nav_settings"));
+            settings.Theme = AppTheme.SleepyPrincess;
+            Assert.Equal(AppTheme.SleepyPrincess, theme.CurrentTheme);
+
+            settings.BinaryPath = " " + TestEnvironment.Stub("trusttunnel_client") + " ";
+            settings.AutoStart = true;
+            await settings.SaveCommand.ExecuteAsync(null);
+            Assert.False(settings.HasError, settings.StatusMessage);
+            Assert.True(File.Exists(autostart));
+            Assert.Equal(TestEnvironment.Stub("trusttunnel_client"), Get<ITrustTunnelService>().BinaryPath);
+            var json = await File.ReadAllTextAsync(Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "TalleTia", "settings.json"));
+            Assert.Contains("\"Theme\": \"SleepyPrincess\"", json);
+            Assert.Contains("\"AutoStart\": true", json);
+
+            settings.AutoStart = false;
+            await settings.SaveCommand.ExecuteAsync(null);
+            Assert.False(File.Exists(autostart));
+        });
+    }
+}
