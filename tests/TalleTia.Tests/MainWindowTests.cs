@@ -23,6 +23,10 @@ public static class HeadlessApp
 {
     private static readonly Lazy<HeadlessUnitTestSession> LazySession = new(() =>
     {
+        // appsettings.json beside the program points the installers at the release server stand-in.
+        ReleaseServer = TestEnvironment.StartServer("release-server", "--dir", Path.Combine(TestEnvironment.Root, "releases-app"));
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"),
+            $$"""{ "Installer": { "GitHubApiBaseUrl": "{{ReleaseServer.Url}}", "AmneziaWgRepository": "amnezia-vpn/amneziawg-tools" } }""");
         Program.Services = Program.BuildServiceProvider();
         Program.Services.GetRequiredService<TalleTia.Infrastructure.Database.DatabaseInitializer>().InitializeAsync().GetAwaiter().GetResult();
         // The "is there internet" probes point at a listener on this machine.
@@ -39,6 +43,8 @@ public static class HeadlessApp
     private static readonly TcpListener ProbeListener = new(IPAddress.Loopback, 0);
 
     public static HeadlessUnitTestSession Session => LazySession.Value;
+
+    public static (System.Diagnostics.Process Process, string Url) ReleaseServer { get; private set; }
 
     public static IServiceProvider Services => Program.Services;
 

@@ -434,7 +434,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
         return ParsePingOutput(stdout, count);
     }
 
-    private static PingStats ParsePingOutput(string output, int expectedSent)
+    internal static PingStats ParsePingOutput(string output, int expectedSent)
     {
         // GNU iputils summary:
         //   20 packets transmitted, 20 received, 0% packet loss, time 9573ms

@@ -63,7 +63,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
         string RawOutput,
         string? Recommendation = null);
 
-    private readonly record struct PingStats(
+    internal readonly record struct PingStats(
         int SentCount,
         int ReceivedCount,
         double MinMs,
@@ -244,7 +244,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
     /// Failure outranks Warning, which outranks Success. Pending, Running and Skipped stages do not
     /// count; with none left the verdict is Pending.
     /// </summary>
-    private void RecalculateVerdict()
+    internal void RecalculateVerdict()
     {
         var statuses = Tests
             .Select(t => t.Status)
