@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -28,10 +29,10 @@ public sealed class TrayIconService
     {
         var app = Application.Current ?? throw new InvalidOperationException("Application is not running.");
 
-        // На Linux значок показывает хост StatusNotifier через сессионную шину; без шины его нет.
-        if (OperatingSystem.IsLinux() && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS")))
+        // На Linux значок показывает хост StatusNotifier на сессионной шине; без него значка нет.
+        if (OperatingSystem.IsLinux() && !HasStatusNotifierHost())
         {
-            _logger.LogInformation("No session D-Bus: tray icon is not available");
+            _logger.LogInformation("No StatusNotifier host on the session D-Bus: tray icon is not available");
             return;
         }
 
@@ -55,6 +56,33 @@ public sealed class TrayIconService
         _trayIcon.Clicked += (_, _) => ShowWindowFromDock();
         TrayIcon.SetIcons(app, new TrayIcons { _trayIcon });
         App.IsTrayInitialized = true;
+    }
+
+    /// <summary>Есть ли на сессионной шине org.kde.StatusNotifierWatcher (спрашиваем через dbus-send).</summary>
+    private static bool HasStatusNotifierHost()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DBUS_SESSION_BUS_ADDRESS")))
+            return false;
+        try
+        {
+            var psi = new ProcessStartInfo("dbus-send")
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            foreach (var arg in new[] { "--session", "--print-reply", "--dest=org.freedesktop.DBus", "/org/freedesktop/DBus",
+                         "org.freedesktop.DBus.NameHasOwner", "string:org.kde.StatusNotifierWatcher" })
+                psi.ArgumentList.Add(arg);
+            using var process = Process.Start(psi);
+            if (process is null) return false;
+            var output = process.StandardOutput.ReadToEnd();
+            return process.WaitForExit(3000) && process.ExitCode == 0 && output.Contains("boolean true", StringComparison.Ordinal);
+        }
+        catch (Exception)
+        {
+            return false;
+        }
     }
 
     public void ShowWindowFromDock()
