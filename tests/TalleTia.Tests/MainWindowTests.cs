@@ -25,8 +25,14 @@ public static class HeadlessApp
     {
         // appsettings.json beside the program points the installers at the release server stand-in.
         ReleaseServer = TestEnvironment.StartServer("release-server", "--dir", Path.Combine(TestEnvironment.Root, "releases-app"));
+        UpdateFeed = TestEnvironment.StartServer("update-feed", "--dir", Path.Combine(TestEnvironment.Root, "feed-app"), "--version", "999.0.0");
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"),
-            $$"""{ "Installer": { "GitHubApiBaseUrl": "{{ReleaseServer.Url}}", "AmneziaWgRepository": "amnezia-vpn/amneziawg-tools" } }""");
+            $$"""
+            {
+              "Installer": { "GitHubApiBaseUrl": "{{ReleaseServer.Url}}", "AmneziaWgRepository": "amnezia-vpn/amneziawg-tools" },
+              "Updates": { "FeedBaseUrl": "{{UpdateFeed.Url}}" }
+            }
+            """);
         Program.Services = Program.BuildServiceProvider();
         Program.Services.GetRequiredService<TalleTia.Infrastructure.Database.DatabaseInitializer>().InitializeAsync().GetAwaiter().GetResult();
         // The "is there internet" probes point at a listener on this machine.
@@ -45,6 +51,8 @@ public static class HeadlessApp
     public static HeadlessUnitTestSession Session => LazySession.Value;
 
     public static (System.Diagnostics.Process Process, string Url) ReleaseServer { get; private set; }
+
+    public static (System.Diagnostics.Process Process, string Url) UpdateFeed { get; private set; }
 
     public static IServiceProvider Services => Program.Services;
 
