@@ -51,6 +51,8 @@ public class AroundTheWindowTests
             await main.Updater.SkipVersionCommand.ExecuteAsync(null);
             Assert.Equal("999.0.0", Get<ISettingsService>().Current.SkippedUpdateVersion);
             Assert.Null(await Get<IUpdateService>().CheckForUpdateAsync());
+            Get<ISettingsService>().Current.SkippedUpdateVersion = null;
+            await Get<ISettingsService>().SaveAsync(Get<ISettingsService>().Current);
         });
     }
 

@@ -13,6 +13,7 @@ public class UpdateServiceTests
     {
         var (server, url) = TestEnvironment.StartServer("update-feed", "--dir", Path.Combine(TestEnvironment.Root, "feed"), "--version", "999.0.0");
         var settings = new SettingsService(NullLogger<SettingsService>.Instance);
+        settings.Current.SkippedUpdateVersion = settings.Current.LastAppliedUpdateVersion = null;
         var service = new LinuxPackageUpdateService(settings, new EventRepository(await TestEnvironment.NewDatabaseAsync()),
             Options.Create(new UpdatesOptions { FeedBaseUrl = "http://127.0.0.1:9/unreachable", FeedBaseUrlFallback = url }),
             NullLogger<LinuxPackageUpdateService>.Instance);
