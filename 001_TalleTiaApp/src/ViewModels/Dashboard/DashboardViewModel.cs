@@ -814,7 +814,7 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
     /// keep the default 443 and still succeed, while ":8443" fails because the host is empty. Ports
     /// outside 1–65535 are ignored, not rejected.
     /// </summary>
-    private static bool TryParseEndpoint(string? endpoint, out string host, out int port)
+    internal static bool TryParseEndpoint(string? endpoint, out string host, out int port)
     {
         host = string.Empty;
         port = 443;

@@ -387,28 +387,9 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
         }
     }
 
-    private async Task<string?> PickSaveFileAsync(string suggestedName, string ext)
-    {
-        // Without a desktop lifetime and main window no dialog can open; null makes the export do
-        // nothing.
-        if (Application.Current?.ApplicationLifetime
-            is not IClassicDesktopStyleApplicationLifetime { MainWindow: { } window })
-            return null;
-
-        var options = new FilePickerSaveOptions
-        {
-            SuggestedFileName = $"{suggestedName}-{DateTime.Now:yyyyMMdd-HHmmss}.{ext}",
-            DefaultExtension = ext,
-            FileTypeChoices = new[]
-            {
-                new FilePickerFileType(ext.ToUpperInvariant()) { Patterns = new[] { "*." + ext } }
-            }
-        };
-
-        var file = await window.StorageProvider.SaveFilePickerAsync(options).ConfigureAwait(true);
-        // Storage without a local path also yields null and is treated like a cancelled dialog.
-        return file?.TryGetLocalPath();
-    }
+    /// <summary>The same save picker as the Logs screen.</summary>
+    private static Task<string?> PickSaveFileAsync(string suggestedName, string ext)
+        => Logs.LogsViewModel.PickSaveFileAsync(suggestedName, ext);
 
     /// <summary>
     /// The routing and address tables as the OS tools print them. Null on platforms without a known
@@ -946,39 +927,9 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
         }
     }
 
-    /// <summary>
-    /// The endpoint is split at the last colon. "host:8443" gives port 8443. "host" and "host:abc"
-    /// keep the default 443 and still succeed, while ":8443" fails because the host is empty. Ports
-    /// outside 1–65535 are ignored, not rejected.
-    /// </summary>
+    /// <summary>The Dashboard's rule: split at the last colon, default port 443.</summary>
     private static bool TryParseEndpoint(string? endpoint, out string host, out int port)
-    {
-        host = string.Empty;
-        port = 443;
-        if (string.IsNullOrWhiteSpace(endpoint))
-        {
-            return false;
-        }
-
-        var trimmed = endpoint.Trim();
-        var lastColon = trimmed.LastIndexOf(':');
-        if (lastColon < 0)
-        {
-            host = trimmed;
-            return host.Length > 0;
-        }
-
-        host = trimmed[..lastColon].Trim();
-        if (int.TryParse(trimmed[(lastColon + 1)..].Trim(),
-            NumberStyles.Integer,
-            CultureInfo.InvariantCulture,
-            out var parsed) && parsed > 0 && parsed <= 65535)
-        {
-            port = parsed;
-        }
-
-        return host.Length > 0;
-    }
+        => Dashboard.DashboardViewModel.TryParseEndpoint(endpoint, out host, out port);
 
     /// <summary>
     /// Ten minutes before the run started, so server lines logged just before the client's first

@@ -411,7 +411,7 @@ public sealed partial class LogsViewModel : ViewModelBase, IDisposable
         return $"\"{escaped}\"";
     }
 
-    private async Task<string?> PickSaveFileAsync(string suggestedName, string ext)
+    internal static async Task<string?> PickSaveFileAsync(string suggestedName, string ext)
     {
         // Without a desktop lifetime and main window no dialog can open; null makes the export do
         // nothing.
