@@ -93,6 +93,22 @@ public class MainWindowTests
             var only = Assert.IsType<ListBoxItem>(Assert.Single(systemNav.Items));
             Assert.Equal(NavigationItem.License, only.Tag);
             Assert.IsType<DashboardViewModel>(vm.CurrentView);
+
+            // Every screen's view builds inside the window (reached by navigating the view model).
+            foreach (var (item, view) in new (NavigationItem, Type)[]
+                     {
+                         (NavigationItem.Logs, typeof(TalleTia.App.Views.Logs.LogsView)),
+                         (NavigationItem.History, typeof(TalleTia.App.Views.History.HistoryView)),
+                         (NavigationItem.Diagnostics, typeof(TalleTia.App.Views.Diagnostics.DiagnosticsView)),
+                         (NavigationItem.Installer, typeof(TalleTia.App.Views.Installer.InstallerView)),
+                         (NavigationItem.Settings, typeof(TalleTia.App.Views.Settings.SettingsView)),
+                         (NavigationItem.About, typeof(TalleTia.App.Views.About.AboutView)),
+                         (NavigationItem.Dashboard, typeof(TalleTia.App.Views.Dashboard.DashboardView)),
+                     })
+            {
+                vm.NavigateTo(item);
+                await TestEnvironment.WaitUntilAsync(() => window.GetVisualDescendants().Any(v => v.GetType() == view));
+            }
         });
     }
 }
