@@ -31,6 +31,12 @@ public sealed class BytesToHumanReadableConverter : IValueConverter
             return null;
         }
 
+        return Format(size, culture);
+    }
+
+    /// <summary>The same text for code that shows byte counts without a binding (History rows).</summary>
+    public static string Format(double size, CultureInfo culture)
+    {
         // Whole bytes below 1 KB, then one decimal per 1024 step; the separator follows the
         // binding culture.
         var unit = 0;

@@ -717,16 +717,7 @@ public sealed partial class ConfigEditorViewModel : ViewModelBase, IDisposable
     /// "trusttunnel-profile-3". The loop always ends because the collection is finite.
     /// </summary>
     public static string GenerateUniqueName(string baseName, IReadOnlyCollection<string> existingNames)
-    {
-        if (!existingNames.Contains(baseName)) return baseName;
-        var i = 2;
-        while (true)
-        {
-            var candidate = $"{baseName}-{i}";
-            if (!existingNames.Contains(candidate)) return candidate;
-            i++;
-        }
-    }
+        => AmneziaWgConfigEditorViewModel.GenerateUniqueName(baseName, existingNames);
 
     public void Dispose()
     {

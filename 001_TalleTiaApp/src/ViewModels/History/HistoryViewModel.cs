@@ -3,6 +3,7 @@ using System.Globalization;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using TalleTia.App.Converters;
 using TalleTia.App.Services;
 using TalleTia.Core.Enums;
 using TalleTia.Core.Interfaces;
@@ -93,8 +94,8 @@ public sealed record HistorySessionRow(
         s.ConfigName,
         s.StartedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
         s.EndedAt is { } ended ? (ended - s.StartedAt).ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture) : "—",
-        FormatBytes(s.BytesUploaded),
-        FormatBytes(s.BytesDownloaded),
+        BytesToHumanReadableConverter.Format(s.BytesUploaded, CultureInfo.CurrentCulture),
+        BytesToHumanReadableConverter.Format(s.BytesDownloaded, CultureInfo.CurrentCulture),
         s.Status,
         Loc.Get(s.Status switch
         {
@@ -103,19 +104,6 @@ public sealed record HistorySessionRow(
             _ => "history_status_interrupted",
         }),
         s.ErrorMessage);
-
-    private static string FormatBytes(long bytes)
-    {
-        string[] units = ["B", "KB", "MB", "GB", "TB"];
-        double value = bytes;
-        var unit = 0;
-        while (value >= 1024 && unit < units.Length - 1)
-        {
-            value /= 1024;
-            unit++;
-        }
-        return unit == 0 ? $"{bytes} B" : value.ToString("0.#", CultureInfo.InvariantCulture) + " " + units[unit];
-    }
 }
 
 public sealed record HistoryEventRow(string TimeText, AppEventType Type, string Summary)
