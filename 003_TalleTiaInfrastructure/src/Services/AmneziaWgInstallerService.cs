@@ -18,13 +18,6 @@ public sealed class AmneziaWgInstallerService : IAmneziaWgInstallerService
 {
     private const string TargetDir = "/opt/amneziawg";
 
-    private static readonly string[] BinaryPaths =
-    [
-        "/opt/amneziawg/awg-quick",
-        "/usr/local/bin/awg-quick",
-        "/usr/bin/awg-quick",
-    ];
-
     private readonly InstallerService _installer;
     private readonly ISettingsService? _settings;
     private readonly string? _repository;
@@ -45,7 +38,7 @@ public sealed class AmneziaWgInstallerService : IAmneziaWgInstallerService
 
     public async Task<DetectionResult> DetectAsync(CancellationToken ct = default)
     {
-        var path = EnumerateCandidatePaths().FirstOrDefault(File.Exists);
+        var path = AmneziaWgService.AwgQuickCandidates(_settings?.Current.AmneziaWgBinaryPath).FirstOrDefault(File.Exists);
         if (path is null)
             return new DetectionResult(false);
 
@@ -87,16 +80,6 @@ public sealed class AmneziaWgInstallerService : IAmneziaWgInstallerService
 
         var stagingDir = await InstallerService.ExtractToStagingAsync(archivePath, ct).ConfigureAwait(false);
         await _installer.InstallUnixAsync(stagingDir, "awg-quick", TargetDir, ["awg"], ct).ConfigureAwait(false);
-    }
-
-    private IEnumerable<string> EnumerateCandidatePaths()
-    {
-        if (!string.IsNullOrWhiteSpace(_settings?.Current.AmneziaWgBinaryPath))
-            yield return _settings.Current.AmneziaWgBinaryPath;
-        foreach (var path in BinaryPaths)
-            yield return path;
-        foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
-            yield return Path.Combine(dir, "awg-quick");
     }
 
     /// <summary>Журнал общего кода InstallerService пишется под категорией этого сервиса.</summary>

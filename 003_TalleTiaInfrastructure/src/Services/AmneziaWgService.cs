@@ -217,17 +217,17 @@ public sealed partial class AmneziaWgService : IAmneziaWgService
         return staged;
     }
 
-    private string? ResolveBinary()
+    private string? ResolveBinary() => AwgQuickCandidates(BinaryPath).FirstOrDefault(File.Exists);
+
+    /// <summary>Where awg-quick is looked for: the configured path, the usual folders, then PATH.</summary>
+    internal static IEnumerable<string> AwgQuickCandidates(string? configuredPath)
     {
-        if (!string.IsNullOrWhiteSpace(BinaryPath) && File.Exists(BinaryPath))
-            return BinaryPath;
+        if (!string.IsNullOrWhiteSpace(configuredPath))
+            yield return configuredPath;
         foreach (var candidate in new[] { "/opt/amneziawg/awg-quick", "/usr/local/bin/awg-quick", "/usr/bin/awg-quick" })
-            if (File.Exists(candidate))
-                return candidate;
-        return (Environment.GetEnvironmentVariable("PATH") ?? "")
-            .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
-            .Select(d => Path.Combine(d, "awg-quick"))
-            .FirstOrDefault(File.Exists);
+            yield return candidate;
+        foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
+            yield return Path.Combine(dir, "awg-quick");
     }
 
     /// <summary>Запуск awg-quick; каждая строка вывода уходит в LogStream и в журнал.</summary>
