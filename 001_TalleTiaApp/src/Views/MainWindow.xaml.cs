@@ -10,6 +10,7 @@ using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
@@ -807,7 +808,10 @@ public partial class MainWindow : Window
 
     private void OnPointerPressed(object? sender, PointerPressedEventArgs e)
     {
-        if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+        // A ComboBox opens on release and leaves the press unhandled, so a press inside one (its
+        // box or its drop-down items) never starts the move drag.
+        if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed
+            && (e.Source as ILogical)?.FindLogicalAncestorOfType<ComboBox>(includeSelf: true) is null)
         {
             BeginMoveDrag(e);
         }
