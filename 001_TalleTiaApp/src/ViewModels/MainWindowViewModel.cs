@@ -221,13 +221,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
             && e.PropertyName != nameof(DashboardViewModel.Status))
             return;
 
-        // Both properties can change what the interface controls allow. The command's CanExecute
-        // is re-queried on the UI thread.
+        // Both properties can change what the interface controls and the protocol toggles allow.
+        // The commands' CanExecute is re-queried on the UI thread.
         Dispatcher.UIThread.Post(() =>
         {
             OnPropertyChanged(nameof(CanChangeNetworkInterface));
             OnPropertyChanged(nameof(CanRefreshNetworkInterfaces));
             RefreshNetworkInterfacesCommand.NotifyCanExecuteChanged();
+            SelectTrustTunnelProtocolCommand.NotifyCanExecuteChanged();
+            SelectAmneziaWgProtocolCommand.NotifyCanExecuteChanged();
         });
     }
 
@@ -249,13 +251,19 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _ = RefreshNetworkInterfacesAsync();
     }
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanSelectProtocol))]
     private Task SelectTrustTunnelProtocolAsync()
         => SelectProtocolAsync(VpnProtocol.TrustTunnel);
 
-    [RelayCommand]
+    [RelayCommand(CanExecute = nameof(CanSelectProtocol))]
     private Task SelectAmneziaWgProtocolAsync()
         => SelectProtocolAsync(VpnProtocol.AmneziaWG);
+
+    /// <summary>
+    /// Disconnect and Force stop are routed by the saved protocol, so it cannot switch under a live
+    /// tunnel, the same rule as profile selection.
+    /// </summary>
+    private bool CanSelectProtocol() => _dashboardVm.CanChangeProfile;
 
     private async Task SelectProtocolAsync(VpnProtocol protocol)
     {

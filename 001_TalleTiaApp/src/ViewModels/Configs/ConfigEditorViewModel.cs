@@ -606,7 +606,8 @@ public sealed partial class ConfigEditorViewModel : ViewModelBase, IDisposable
 
     /// <summary>
     /// The file is read off the UI thread. A blank path only clears the list; a missing or
-    /// unreadable file clears it and reports the error in StatusMessage.
+    /// unreadable file clears it and reports the error in StatusMessage, which a later successful
+    /// load clears.
     /// </summary>
     private async Task LoadCategoriesAsync(
         ObservableCollection<GeoCategoryPickItem> target,
@@ -622,6 +623,8 @@ public sealed partial class ConfigEditorViewModel : ViewModelBase, IDisposable
             var categories = await Task.Run(() => listCategories(path)).ConfigureAwait(true);
             foreach (var category in categories)
                 target.Add(new GeoCategoryPickItem { Category = category });
+            StatusMessage = null;
+            HasError = false;
         }
         catch (Exception ex)
         {

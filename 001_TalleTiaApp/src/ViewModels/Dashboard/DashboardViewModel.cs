@@ -1040,6 +1040,7 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
             existingNames);
 
         vm.Saved += OnEditorSaved;
+        vm.TestConnectionRequested += OnEditorTestConnectionRequested;
 
         // Close dashboard popup
         IsImportPopupOpen = false;
@@ -1133,6 +1134,7 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
             existingNames);
 
         vm.Saved += OnEditorSaved;
+        vm.TestConnectionRequested += OnEditorTestConnectionRequested;
         IsImportPopupOpen = false;
         EditProfileRequested?.Invoke(this, vm);
     }
@@ -1186,6 +1188,20 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
         await LoadProfilesAsync().ConfigureAwait(true);
     }
 
+    /// <summary>
+    /// "Save and test": the saved profile becomes the active one and connects the way the Connect
+    /// button does, so the result shows here. Under a live tunnel neither step runs.
+    /// </summary>
+    private async void OnEditorTestConnectionRequested(object? sender, TalleTia.Core.Models.VpnConfig config)
+    {
+        if (sender is ConfigEditorViewModel vm)
+            vm.TestConnectionRequested -= OnEditorTestConnectionRequested;
+
+        await SelectProfileAsync(new ProfileItem(config.Name, config.Endpoint, false, VpnProtocol.TrustTunnel)).ConfigureAwait(true);
+        if (ConnectCommand.CanExecute(null))
+            await ConnectCommand.ExecuteAsync(null).ConfigureAwait(true);
+    }
+
     [RelayCommand(CanExecute = nameof(CanChangeProfileSelection))]
     private async Task ImportProfileAsync()
     {
@@ -1218,6 +1234,8 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
 
             var current = _settingsService.Current;
             current.ActiveConfigPath = result.Preview.Name;
+            // As with an AmneziaWG link, the protocol follows the profile, so it shows and connects.
+            current.ActiveProtocol = VpnProtocol.TrustTunnel;
             await _settingsService.SaveAsync(current).ConfigureAwait(true);
             ActiveConfigName = result.Preview.Name;
             await LoadProfilesAsync().ConfigureAwait(true);
