@@ -41,6 +41,11 @@ public class App : Avalonia.Application
             var mainWindow  = new MainWindow { DataContext = viewModel };
             desktop.MainWindow = mainWindow;
 
+            // The Dashboard subscribed to links when the view model was built, so the start link
+            // reaches it; it handles the link on the UI thread once the window shows.
+            if (Program.StartDeeplinkUri is { } startLink)
+                ((DeeplinkService)services.GetRequiredService<IDeeplinkService>()).RaiseDeeplinkReceived(startLink);
+
             try
             {
                 // A tray failure is logged and not fatal, so the window still works without a tray
@@ -71,8 +76,15 @@ public class App : Avalonia.Application
             }
 
             // Startup tasks wait for the window to open so the warning dialogs have a visible
-            // owner. The returned task is discarded, so anything it throws is not observed here.
-            mainWindow.Opened += (_, _) => _ = RunStartupTasksAsync(mainWindow, services);
+            // owner. Opened is raised on every Show (a restore from the tray too), so they run at
+            // the first open only. The returned task is discarded, so anything it throws is not
+            // observed here.
+            void OnFirstOpened(object? sender, EventArgs e)
+            {
+                mainWindow.Opened -= OnFirstOpened;
+                _ = RunStartupTasksAsync(mainWindow, services);
+            }
+            mainWindow.Opened += OnFirstOpened;
         }
 
         base.OnFrameworkInitializationCompleted();

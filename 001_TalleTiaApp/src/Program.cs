@@ -37,6 +37,9 @@ internal static class Program
 {
     public static IServiceProvider Services { get; internal set; } = null!;
 
+    /// <summary>The link given at start when no running copy took it; App raises it.</summary>
+    internal static string? StartDeeplinkUri { get; private set; }
+
     [STAThread]
     public static int Main(string[] args)
     {
@@ -127,16 +130,9 @@ internal static class Program
             // this instance.
             deeplink.StartPipeServer();
 
-            if (deeplinkUri != null)
-            {
-                // The link is raised once, about 500 ms after start, on a thread-pool thread
-                // rather than the UI thread. The window may still be opening at that point.
-                _ = Task.Run(async () =>
-                {
-                    await Task.Delay(500).ConfigureAwait(false);
-                    deeplink.RaiseDeeplinkReceived(deeplinkUri);
-                });
-            }
+            // The link is raised once by App, after the main window's view model (and so the
+            // Dashboard that listens for links) exists.
+            StartDeeplinkUri = deeplinkUri;
             return BuildAvaloniaApp()
                 .StartWithClassicDesktopLifetime(args);
         }
