@@ -6,9 +6,11 @@ using TalleTia.App.ViewModels;
 using TalleTia.App.ViewModels.About;
 using TalleTia.App.ViewModels.History;
 using TalleTia.App.ViewModels.Logs;
+using TalleTia.App.ViewModels.Onboarding;
 using TalleTia.App.ViewModels.Settings;
 using TalleTia.Core.Enums;
 using TalleTia.Core.Interfaces;
+using TalleTia.Core.Models;
 
 namespace TalleTia.Tests;
 
@@ -94,6 +96,59 @@ public class ScreensTests
             settings.AutoStart = false;
             await settings.SaveCommand.ExecuteAsync(null);
             Assert.False(File.Exists(autostart));
+        });
+    }
+    [Fact]
+    public async Task SettingsSavedAfterOnboarding_KeepsTheOnboardingsLanguageThemeAndClientPath()
+    {
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(TestEnvironment.Stub("trusttunnel_client")) + ":" + path);
+        await HeadlessApp.RunAsync(async () =>
+        {
+            var settings = Get<ISettingsService>();
+            var wizard = Get<OnboardingWizardViewModel>();
+            await wizard.PickLanguageCommand.ExecuteAsync("ru");
+            settings.Current.OnboardingCompleted = false;
+            settings.Current.BinaryPath = null;
+            // As at start, the Settings page is built before the wizard runs.
+            var main = Get<MainWindowViewModel>();
+
+            await wizard.PickLanguageCommand.ExecuteAsync("en");
+            await wizard.NextCommand.ExecuteAsync(null);
+            await wizard.PickThemeCommand.ExecuteAsync(nameof(AppTheme.SleepyPrincess));
+            await wizard.NextCommand.ExecuteAsync(null);
+            await wizard.NextCommand.ExecuteAsync(null);
+            await wizard.NextCommand.ExecuteAsync(null);
+            Assert.False(main.IsOnboarding);
+            var clientPath = Assert.IsType<string>(settings.Current.BinaryPath);
+
+            main.NavigateTo(NavigationItem.Settings);
+            await Assert.IsType<SettingsViewModel>(main.CurrentView).SaveCommand.ExecuteAsync(null);
+            var json = await File.ReadAllTextAsync(Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "TalleTia", "settings.json"));
+            Assert.Contains("\"Language\": \"en\"", json);
+            Assert.Contains("\"Theme\": \"SleepyPrincess\"", json);
+            Assert.Contains($"\"BinaryPath\": \"{clientPath}\"", json);
+
+            // The other tests expect a first run with no client found.
+            settings.Current.OnboardingCompleted = false;
+            settings.Current.BinaryPath = settings.Current.AmneziaWgBinaryPath = null;
+            await settings.SaveAsync(settings.Current);
+        });
+        Environment.SetEnvironmentVariable("PATH", path);
+    }
+
+    [Fact]
+    public async Task LogsToDate_IncludesTheWholePickedDay()
+    {
+        await HeadlessApp.RunAsync(async () =>
+        {
+            var message = "today-" + Guid.NewGuid().ToString("N")[..6];
+            await Get<ILogRepository>().InsertAsync(new LogEntry { Message = message, Source = "TrustTunnel" });
+            var logs = Open<LogsViewModel>(NavigationItem.Logs);
+            logs.TunnelProtocolFilter = VpnProtocol.TrustTunnel;
+            logs.TunnelDateFrom = logs.TunnelDateTo = new DateTimeOffset(DateTime.Today);
+            await logs.RefreshCommand.ExecuteAsync(null);
+            Assert.Contains(logs.TrustTunnelLogs, e => e.Message == message);
         });
     }
 }

@@ -162,6 +162,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _onboardingVm.Completed += () =>
         {
             IsOnboarding = false;
+            _settingsVm.LoadFromSettings();
             // Reads settings at completion time, so a tutorial already finished is not shown
             // again.
             if (!_settingsService.Current.TutorialCompleted)

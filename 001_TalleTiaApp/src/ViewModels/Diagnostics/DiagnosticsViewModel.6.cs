@@ -148,8 +148,12 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
         return string.IsNullOrWhiteSpace(name) ? null : name;
     }
 
-    private async Task RefreshActiveConfigAsync()
+    /// <summary>
+    /// Also run by the view each time the page is shown, so the header names the active profile.
+    /// </summary>
+    internal async Task RefreshActiveConfigAsync()
     {
+        SelectedProfileName = ResolveSelectedProfileName();
         try
         {
             // ConfigureAwait(true) so ActiveConfig is set on the UI context.

@@ -220,7 +220,7 @@ public sealed partial class LogsViewModel : ViewModelBase, IDisposable
                 var entries = await _logRepository.GetBySourceAsync(
                     source: source,
                     from: TunnelDateFrom?.UtcDateTime,
-                    to: TunnelDateTo?.UtcDateTime,
+                    to: TunnelDateTo?.Date.AddDays(1).AddTicks(-1),
                     minimumLevel: null,
                     searchText: null,
                     limit: MaxVisibleEntries).ConfigureAwait(true);

@@ -173,6 +173,19 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
         // Ключ локализации для динамического заголовка TabItem.
         HeaderKey = "nav_settings";
 
+        LoadFromSettings();
+
+        // Subscribes to a static event. Only Dispose removes the handler, so an undisposed
+        // instance stays reachable from Loc.
+        Loc.LanguageChanged += OnLocaleChanged;
+    }
+
+    /// <summary>
+    /// Copies the stored settings in. MainWindow runs it again when onboarding completes, because
+    /// this view model is built before the wizard saves its choices.
+    /// </summary>
+    internal void LoadFromSettings()
+    {
         // Blocks the live-apply hooks while stored values are copied in, so the theme and language
         // services are not called again at load. ClearStatus is a no-op here, because
         // StatusMessage is still null.
@@ -201,10 +214,6 @@ public sealed partial class SettingsViewModel : ViewModelBase, IDisposable
         // Must be reset after the last assignment. From here on, every Theme or Language change is
         // applied at once.
         _suppressLiveApply = false;
-
-        // Subscribes to a static event. Only Dispose removes the handler, so an undisposed
-        // instance stays reachable from Loc.
-        Loc.LanguageChanged += OnLocaleChanged;
     }
 
     // -------------------------------------------------------------------
