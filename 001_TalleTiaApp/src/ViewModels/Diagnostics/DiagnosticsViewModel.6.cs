@@ -153,6 +153,8 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
     /// </summary>
     internal async Task RefreshActiveConfigAsync()
     {
+        // Set before the config loads, so HasSelectedProfile can already be true from the name
+        // alone.
         SelectedProfileName = ResolveSelectedProfileName();
         try
         {

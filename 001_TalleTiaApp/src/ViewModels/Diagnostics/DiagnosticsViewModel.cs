@@ -74,9 +74,6 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
 
         BuildTests();
         Loc.LanguageChanged += OnLanguageChanged;
-        // Set before the config loads, so HasSelectedProfile can already be true from the name
-        // alone.
-        SelectedProfileName = ResolveSelectedProfileName();
         // The refresh is not awaited. ActiveConfig is filled in later when it completes.
         _ = RefreshActiveConfigAsync();
     }

@@ -31,8 +31,8 @@ public sealed partial class HistoryViewModel : ViewModelBase
         _eventRepository = eventRepository;
         _logger = logger;
         HeaderKey = "nav_history";
+        // Sessions and events are read by HistoryView each time the page is shown.
         Loc.LanguageChanged += OnLanguageChanged;
-        _ = RefreshAsync();
     }
 
     public bool HasNoSessions => Sessions.Count == 0;
