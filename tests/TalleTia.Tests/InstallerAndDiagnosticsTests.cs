@@ -138,6 +138,29 @@ public class InstallerAndDiagnosticsTests
     }
 
     [Fact]
+    public async Task Diagnostics_ResultsStayForTheSameProfile_AndAreClearedWhenTheActiveProfileChanges()
+    {
+        await HeadlessApp.RunAsync(async () =>
+        {
+            var settings = Get<ISettingsService>();
+            settings.Current.ActiveConfigPath = "alpha";
+            var diagnostics = Get<DiagnosticsViewModel>();
+            await diagnostics.ValidateServerApiCommand.ExecuteAsync(null);
+
+            await diagnostics.RefreshActiveConfigAsync();
+            Assert.Equal(DiagnosticTestStatus.Warning, Assert.Single(diagnostics.Tests).Status);
+            Assert.True(diagnostics.ExportReportCommand.CanExecute(null));
+
+            settings.Current.ActiveConfigPath = "beta";
+            await diagnostics.RefreshActiveConfigAsync();
+            Assert.Equal("beta", diagnostics.SelectedProfileName);
+            Assert.All(diagnostics.Tests, t => Assert.Equal(DiagnosticTestStatus.Pending, t.Status));
+            Assert.Equal(DiagnosticTestStatus.Pending, diagnostics.OverallVerdict);
+            Assert.False(diagnostics.ExportReportCommand.CanExecute(null));
+        });
+    }
+
+    [Fact]
     public void PingSummary_IsParsed_AndAMissingSummaryCountsAsTotalLoss()
     {
         var stats = DiagnosticsViewModel.ParsePingOutput(

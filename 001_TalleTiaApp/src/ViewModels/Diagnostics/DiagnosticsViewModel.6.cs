@@ -150,12 +150,29 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
 
     /// <summary>
     /// Also run by the view each time the page is shown, so the header names the active profile.
+    /// A running diagnostics keeps the profile it started with, since its stages read ActiveConfig.
     /// </summary>
     internal async Task RefreshActiveConfigAsync()
     {
+        if (IsRunning)
+            return;
+
+        var name = ResolveSelectedProfileName();
+        if (name != SelectedProfileName)
+        {
+            // The shown results belong to another profile: back to a fresh page, so Export cannot
+            // head them with this one.
+            BuildTests();
+            Recommendations = new ObservableCollection<string>();
+            OverallVerdict = DiagnosticTestStatus.Pending;
+            CompletedCount = 0;
+            _diagnosticContext = null;
+            ExportReportCommand.NotifyCanExecuteChanged();
+        }
+
         // Set before the config loads, so HasSelectedProfile can already be true from the name
         // alone.
-        SelectedProfileName = ResolveSelectedProfileName();
+        SelectedProfileName = name;
         try
         {
             // ConfigureAwait(true) so ActiveConfig is set on the UI context.
