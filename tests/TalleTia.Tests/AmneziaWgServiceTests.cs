@@ -34,7 +34,8 @@ public class AmneziaWgServiceTests
         var (service, configs, sessions) = await CreateAsync();
         // An imported name longer than a Linux interface name may be.
         var name = "amnezia-20250101-120000-" + Guid.NewGuid().ToString("N")[..6];
-        await configs.SaveAsync(Profile with { Name = name });
+        // The bound interface's route needs the server's IP, also when the endpoint is a host name.
+        await configs.SaveAsync(Profile with { Name = name, Endpoint = "localhost:51820", BoundInterface = "lo" });
         var states = new List<VpnStatus>();
         var logs = new List<string>();
         using var s1 = service.StateStream.Subscribe(s => states.Add(s.Status));
@@ -44,7 +45,9 @@ public class AmneziaWgServiceTests
         Assert.Equal(VpnStatus.Connected, service.CurrentState.Status);
         Assert.True(service.InterfaceName!.Length <= 15);
         Assert.True(Directory.Exists("/sys/class/net/" + service.InterfaceName));
-        Assert.Contains("resolvectl dns %i", await File.ReadAllTextAsync(service.ActiveInterfaceConfigPath!));
+        var staged = await File.ReadAllTextAsync(service.ActiveInterfaceConfigPath!);
+        Assert.Contains("resolvectl dns %i", staged);
+        Assert.Matches(@"PostUp = ip route replace (127\.0\.0\.1|::1) dev lo\n", staged);
         Assert.Contains(logs, l => l.Contains("ip tuntap add dev " + service.InterfaceName));
         var iface = service.InterfaceName;
 

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using Microsoft.Extensions.Logging.Abstractions;
 using TalleTia.Infrastructure.Platform;
 
@@ -43,5 +44,42 @@ public class LinuxPrivilegedHelperHostTests
             server.Stop();
         }
         Assert.Equal(0, await host.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task Client_SendsAgainOnANewConnectionAfterTheServiceDropsIt_AndKeepsReadingAfterABadReply()
+    {
+        var path = Path.Combine(TestEnvironment.Root, $"service-{Guid.NewGuid():N}.sock");
+        using var listener = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
+        listener.Bind(new UnixDomainSocketEndPoint(path));
+        listener.Listen();
+        // A service that answers each request; it drops the first connection after one reply and
+        // answers "bad" with a non-boolean ok.
+        var service = Task.Run(async () =>
+        {
+            for (var n = 0; n < 2; n++)
+            {
+                using var connection = await listener.AcceptAsync();
+                await using var stream = new NetworkStream(connection);
+                using var reader = new StreamReader(stream);
+                await using var writer = new StreamWriter(stream) { AutoFlush = true };
+                while (await reader.ReadLineAsync() is { } line)
+                {
+                    using var request = JsonDocument.Parse(line);
+                    var ok = request.RootElement.GetProperty("cmd").GetString() == "bad" ? "\"yes\"" : "true";
+                    await writer.WriteLineAsync($"{{\"id\":\"{request.RootElement.GetProperty("id").GetString()}\",\"ok\":{ok}}}");
+                    if (n == 0) break;
+                }
+            }
+        });
+
+        var client = new WindowsVpnServiceClient(NullLogger.Instance, path);
+        await client.SendAsync("vpn-stop");
+        await Task.Delay(300);
+        await client.SendAsync("vpn-stop").WaitAsync(TimeSpan.FromSeconds(10));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => client.SendAsync("bad").WaitAsync(TimeSpan.FromSeconds(10)));
+        await client.SendAsync("vpn-stop").WaitAsync(TimeSpan.FromSeconds(10));
+        await client.DisposeAsync();
+        await service.WaitAsync(TimeSpan.FromSeconds(10));
     }
 }

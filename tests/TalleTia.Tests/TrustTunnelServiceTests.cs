@@ -91,6 +91,13 @@ public class TrustTunnelServiceTests
             await service.ConnectAsync(profile);
             await TestEnvironment.WaitUntilAsync(() => error is not null);
             Assert.Contains("Connection refused", error!.ErrorMessage);
+
+            // A client that cannot be started ends in Error as well, not in Connecting.
+            var notExecutable = Path.Combine(TestEnvironment.Root, $"client-{Guid.NewGuid():N}");
+            await File.WriteAllTextAsync(notExecutable, "");
+            service.BinaryPath = notExecutable;
+            await Assert.ThrowsAnyAsync<Exception>(() => service.ConnectAsync(profile));
+            Assert.Equal(VpnStatus.Error, service.CurrentState.Status);
         }
         finally
         {

@@ -33,6 +33,14 @@ public class UpdateServiceTests
 
             settings.Current.SkippedUpdateVersion = "999.0.0";
             Assert.Null(await service.CheckForUpdateAsync());
+
+            // Release notes that outlast the request timeout give empty notes, not an exception.
+            var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            silent.Start();
+            using var http = new HttpClient { Timeout = TimeSpan.FromMilliseconds(300) };
+            Assert.Equal("", await UpdateService.TryDownloadVersionedReleaseNotesAsync(http, $"http://{silent.LocalEndpoint}",
+                new Version(1, 0), new Version(2, 0), NullLogger.Instance, CancellationToken.None));
+            silent.Stop();
         }
         finally
         {

@@ -164,11 +164,12 @@ public sealed class WindowsPlatformService : IPlatformService
     private static void StartServiceCore()
     {
         using var sc = new ServiceController(ServiceName);
-        // Calling Start on a running service throws, so that case returns early. A service in
-        // StartPending still goes on to Start.
+        // Calling Start on a running or already starting service throws, so a running one returns
+        // early and a starting one is only waited for.
         if (sc.Status == ServiceControllerStatus.Running) return;
 
-        sc.Start();
+        if (sc.Status != ServiceControllerStatus.StartPending)
+            sc.Start();
         // This throws System.ServiceProcess.TimeoutException if Running is not reached within 15
         // s.
         sc.WaitForStatus(ServiceControllerStatus.Running, ServiceWaitTimeout);

@@ -187,7 +187,8 @@ public static class WindowsVpnHelper
         }
         finally
         {
-            // Останавливаем чтение вывода и даём pump-таскам завершиться
+            // Даём pump-таскам дочитать остаток вывода, затем останавливаем чтение
+            try { await Task.WhenAll(stdout, stderr).WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false); } catch { }
             cts.Cancel();
             try
             {

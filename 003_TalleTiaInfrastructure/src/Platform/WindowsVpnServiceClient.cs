@@ -49,7 +49,7 @@ public sealed class WindowsVpnServiceClient : IAsyncDisposable
                 await SendOnceAsync(cmd, args, ct).ConfigureAwait(false);
                 return;
             }
-            catch (InvalidOperationException ex) when (attempt < maxAttempts && IsPipeBrokenException(ex) && !ct.IsCancellationRequested)
+            catch (Exception ex) when (attempt < maxAttempts && IsPipeBrokenException(ex) && !ct.IsCancellationRequested)
             {
                 await DisposeCurrentAsync().ConfigureAwait(false);
                 await Task.Delay(500, ct).ConfigureAwait(false);
@@ -198,18 +198,19 @@ public sealed class WindowsVpnServiceClient : IAsyncDisposable
             var id = idProp.GetString();
             if (id == null) return;
 
-            // A missing or false ok field counts as failure, and the error text is read only then.
-            // A non-boolean ok throws InvalidOperationException, which the JsonException catch
-            // does not handle.
-            var ok = root.TryGetProperty("ok", out var okProp) && okProp.GetBoolean();
+            // A missing, false or non-boolean ok field counts as failure, and the error text is read
+            // only then.
+            var ok = root.TryGetProperty("ok", out var okProp) && okProp.ValueKind == JsonValueKind.True;
             string? error = !ok && root.TryGetProperty("error", out var errProp) ? errProp.GetString() : null;
             // A reply whose id is unknown or already timed out is dropped.
             if (_pending.TryRemove(id, out var tcs))
                 tcs.TrySetResult(new ResponseResult(ok, error));
         }
-        catch (JsonException)
+        catch (Exception ex)
         {
-            _logger.LogWarning("Invalid JSON from Windows VPN helper service: {Line}", line);
+            // A malformed line or a throwing event subscriber must not end the reader loop while
+            // the pipe stays connected.
+            _logger.LogWarning(ex, "Invalid message from Windows VPN helper service: {Line}", line);
         }
     }
 

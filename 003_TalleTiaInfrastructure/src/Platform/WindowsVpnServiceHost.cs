@@ -201,37 +201,45 @@ public sealed class WindowsVpnServiceHost : ServiceBase
         ValidateLogLevel(logLevel);
         string configPath = WriteServiceTempConfig(configContent);
 
-        lock (_vpnLock)
+        try
         {
-            Process? existing = _vpnProcess;
-            if (existing is not null && !existing.HasExited)
-                throw new InvalidOperationException("VPN уже запущен helper-сервисом.");
-
-            var psi = new ProcessStartInfo
+            lock (_vpnLock)
             {
-                FileName = binaryPath,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                StandardOutputEncoding = Encoding.UTF8,
-                StandardErrorEncoding = Encoding.UTF8,
-                UseShellExecute = false,
-                CreateNoWindow = true,
-                WorkingDirectory = Path.GetDirectoryName(binaryPath) ?? Environment.CurrentDirectory,
-            };
-            psi.ArgumentList.Add("--config");
-            psi.ArgumentList.Add(configPath);
-            psi.ArgumentList.Add("-l");
-            psi.ArgumentList.Add(logLevel);
+                Process? existing = _vpnProcess;
+                if (existing is not null && !existing.HasExited)
+                    throw new InvalidOperationException("VPN уже запущен helper-сервисом.");
 
-            var process = new Process { StartInfo = psi };
-            if (!process.Start()) throw new InvalidOperationException("Не удалось запустить trusttunnel_client.");
+                var psi = new ProcessStartInfo
+                {
+                    FileName = binaryPath,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    StandardOutputEncoding = Encoding.UTF8,
+                    StandardErrorEncoding = Encoding.UTF8,
+                    UseShellExecute = false,
+                    CreateNoWindow = true,
+                    WorkingDirectory = Path.GetDirectoryName(binaryPath) ?? Environment.CurrentDirectory,
+                };
+                psi.ArgumentList.Add("--config");
+                psi.ArgumentList.Add(configPath);
+                psi.ArgumentList.Add("-l");
+                psi.ArgumentList.Add(logLevel);
 
-            var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            _vpnProcess = process;
-            _vpnCts = linkedCts;
-            _vpnStdoutTask = Task.Run(() => PumpVpnStreamAsync(process.StandardOutput, "stdout", linkedCts.Token));
-            _vpnStderrTask = Task.Run(() => PumpVpnStreamAsync(process.StandardError, "stderr", linkedCts.Token));
-            _vpnExitTask = Task.Run(() => WatchVpnExitAsync(process));
+                var process = new Process { StartInfo = psi };
+                if (!process.Start()) throw new InvalidOperationException("Не удалось запустить trusttunnel_client.");
+
+                var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                _vpnProcess = process;
+                _vpnCts = linkedCts;
+                _vpnStdoutTask = Task.Run(() => PumpVpnStreamAsync(process.StandardOutput, "stdout", linkedCts.Token));
+                _vpnStderrTask = Task.Run(() => PumpVpnStreamAsync(process.StandardError, "stderr", linkedCts.Token));
+                _vpnExitTask = Task.Run(() => WatchVpnExitAsync(process, configPath));
+            }
+        }
+        catch
+        {
+            DeleteServiceTempConfig(configPath);
+            throw;
         }
     }
 
@@ -259,7 +267,7 @@ public sealed class WindowsVpnServiceHost : ServiceBase
         }
     }
 
-    private async Task WatchVpnExitAsync(Process process)
+    private async Task WatchVpnExitAsync(Process process, string configPath)
     {
         int exitCode = -1;
         try
@@ -302,6 +310,7 @@ public sealed class WindowsVpnServiceHost : ServiceBase
         }
 
         try { process.Dispose(); } catch { }
+        DeleteServiceTempConfig(configPath);
     }
 
     private async Task StopVpnIfRunningAsync()
@@ -383,10 +392,16 @@ public sealed class WindowsVpnServiceHost : ServiceBase
 
     private static string WriteServiceTempConfig(string configContent)
     {
-        string dir = Path.Combine(Path.GetTempPath(), "TalleTia", "service-run");
-        Directory.CreateDirectory(dir);
+        // A fresh folder with a random name, made by the service itself, so no other user can
+        // create it beforehand.
+        string dir = Directory.CreateTempSubdirectory("TalleTia-service-run-").FullName;
         string path = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".toml");
         File.WriteAllText(path, configContent, new UTF8Encoding(false));
         return path;
+    }
+
+    private static void DeleteServiceTempConfig(string configPath)
+    {
+        try { Directory.Delete(Path.GetDirectoryName(configPath)!, recursive: true); } catch { }
     }
 }

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using TalleTia.Core.Interfaces;
@@ -51,7 +52,7 @@ public sealed partial class AmneziaWgConfigRepository : IAmneziaWgConfigReposito
                     if (cfg is not null)
                         result.Add(cfg);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     _logger.LogWarning(ex, "Не удалось разобрать конфиг AmneziaWG {Path}", path);
                 }
@@ -72,8 +73,17 @@ public sealed partial class AmneziaWgConfigRepository : IAmneziaWgConfigReposito
         if (!File.Exists(path))
             return null;
 
-        var content = await File.ReadAllTextAsync(path, ct).ConfigureAwait(false);
-        return Parse(content, name);
+        // Под тем же локом, что и SaveAsync, чтобы не прочитать файл на середине записи.
+        await _fileLock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            var content = await File.ReadAllTextAsync(path, ct).ConfigureAwait(false);
+            return Parse(content, name);
+        }
+        finally
+        {
+            _fileLock.Release();
+        }
     }
 
     public async Task<string?> LoadRawAsync(string name, CancellationToken ct = default)
@@ -231,17 +241,19 @@ public sealed partial class AmneziaWgConfigRepository : IAmneziaWgConfigReposito
         {
             // Формат:
             //   PostUp = ip route replace <host-ip> dev <iface>
-            // Без суффикса `%` — host route до адреса сервера.
-            var host = ExtractHostFromEndpoint(config.Endpoint);
-            if (!string.IsNullOrWhiteSpace(host))
+            // Без суффикса `%` — host route до адреса сервера. Имя хоста резолвится в IP, а имя
+            // интерфейса пишется в команду, только если в нём нет символов оболочки.
+            var host = ResolveHostAddress(ExtractHostFromEndpoint(config.Endpoint));
+            if (!string.IsNullOrWhiteSpace(host) && InterfaceNameRegex().IsMatch(config.BoundInterface))
             {
                 sb.AppendLine($"PostUp = ip route replace {host} dev {config.BoundInterface}");
                 sb.AppendLine($"PreDown = ip route del {host} dev {config.BoundInterface} 2>/dev/null || true");
             }
         }
 
-        if (!string.IsNullOrWhiteSpace(config.Dns))
+        if (!string.IsNullOrWhiteSpace(config.Dns) && DnsListRegex().IsMatch(config.Dns))
         {
+            // Список DNS попадает в команду оболочки, поэтому пишется, только если в нём нет её символов.
             // %i — имя интерфейса, которое подставляет awg-quick (оно короче имени профиля).
             sb.AppendLine($"PostUp = resolvectl dns %i {config.Dns} 2>/dev/null || true");
             sb.AppendLine($"PostUp = resolvectl domain %i ~. 2>/dev/null || true");
@@ -333,6 +345,23 @@ public sealed partial class AmneziaWgConfigRepository : IAmneziaWgConfigReposito
         var lastColon = endpoint.LastIndexOf(':');
         return lastColon > 0 ? endpoint[..lastColon] : endpoint;
     }
+
+    /// <summary>IP-адрес хоста; имя хоста резолвится через DNS, при ошибке — пустая строка.</summary>
+    private static string ResolveHostAddress(string host)
+    {
+        if (string.IsNullOrWhiteSpace(host))
+            return "";
+        if (IPAddress.TryParse(host, out var address))
+            return address.ToString();
+        try { return Dns.GetHostAddresses(host).FirstOrDefault()?.ToString() ?? ""; }
+        catch (Exception) { return ""; }
+    }
+
+    [GeneratedRegex(@"^[\w.-]+\z")]
+    private static partial Regex InterfaceNameRegex();
+
+    [GeneratedRegex(@"^[\w.:, -]+\z")]
+    private static partial Regex DnsListRegex();
 
     [GeneratedRegex(@"dev\s+(\S+)", RegexOptions.IgnoreCase)]
     private static partial Regex InterfaceDevRegex();

@@ -81,10 +81,10 @@ public sealed class ConfigRepository : IConfigRepository
                     var cfg = ParseToml(toml, name);
                     if (cfg != null) result.Add(cfg);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     // One unreadable or malformed file is skipped so the rest of the list still
-                    // loads.
+                    // loads; cancellation propagates.
                     _logger.LogWarning(ex, "Не удалось разобрать конфиг {Path}", path);
                 }
             }

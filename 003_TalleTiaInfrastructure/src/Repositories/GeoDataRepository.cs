@@ -51,7 +51,7 @@ public sealed class GeoDataRepository : IGeoDataRepository
             await using var stream = File.OpenRead(path);
             return await JsonSerializer.DeserializeAsync<GeoDataSelection>(stream, JsonOptions, ct).ConfigureAwait(false);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning(ex, "Не удалось прочитать sidecar {Path} для профиля {Name}, игнорируем", path, profileName);
             return null;

@@ -65,7 +65,7 @@ public sealed class DeeplinkService(ILogger<DeeplinkService> logger) : IDeeplink
             byte tag = data[offset++];
             var (len, consumed) = ReadVarint(data, offset);
             offset += consumed;
-            if (offset + len > data.Length) break;
+            if (len < 0 || len > data.Length - offset) break;
             var value = Encoding.UTF8.GetString(data, offset, len);
             offset += len;
 

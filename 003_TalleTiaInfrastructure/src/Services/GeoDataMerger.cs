@@ -72,6 +72,7 @@ public sealed class GeoDataMerger : IGeoDataMerger
             return rawToml;
         }
 
+        var added = false;
         if (excludedIpAdditions.Count > 0 || includedIpAdditions.Count > 0)
         {
             // Without a [listener.tun] table the IP additions are dropped, while geosite domains
@@ -79,17 +80,20 @@ public sealed class GeoDataMerger : IGeoDataMerger
             if (TryGetTunTable(model, out var tun))
             {
                 if (excludedIpAdditions.Count > 0)
-                    MergeIntoArray(tun, "excluded_routes", excludedIpAdditions);
+                    added |= MergeIntoArray(tun, "excluded_routes", excludedIpAdditions);
                 if (includedIpAdditions.Count > 0)
-                    MergeIntoArray(tun, "included_routes", includedIpAdditions);
+                    added |= MergeIntoArray(tun, "included_routes", includedIpAdditions);
             }
         }
 
         if (domainAdditions.Count > 0)
         {
             // Домены geosite дополняют корневой массив exclusions.
-            MergeIntoArray(model, "exclusions", domainAdditions);
+            added |= MergeIntoArray(model, "exclusions", domainAdditions);
         }
+
+        if (!added)
+            return rawToml;
 
         // Once anything is added, the text is rebuilt from the model, so its layout can differ
         // from the input.
@@ -208,7 +212,7 @@ public sealed class GeoDataMerger : IGeoDataMerger
     /// новые элементы нормализуются через <see cref="string.Trim()"/>. Если ключа нет —
     /// создаётся новый массив.
     /// </summary>
-    private static void MergeIntoArray(TomlTable parent, string key, IReadOnlyList<string> additions)
+    private static bool MergeIntoArray(TomlTable parent, string key, IReadOnlyList<string> additions)
     {
         TomlArray existing;
         if (parent.TryGetValue(key, out var current) && current is TomlArray arr)
@@ -220,6 +224,7 @@ public sealed class GeoDataMerger : IGeoDataMerger
         // including duplicates. Example: existing ["Example.com"] with additions [" example.com ",
         // "a.org"] adds only "a.org".
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var count = existing.Count;
         foreach (var item in existing)
         {
             if (item is string s && !string.IsNullOrWhiteSpace(s))
@@ -241,5 +246,6 @@ public sealed class GeoDataMerger : IGeoDataMerger
         // Needed when the array was newly created; a non-array value under this key is replaced by
         // an array that holds only the additions.
         parent[key] = existing;
+        return existing.Count > count;
     }
 }

@@ -476,13 +476,15 @@ public sealed class InstallerService : IInstallerService
         var exe = EnumerateExtractedFiles(stagingDir)
             .FirstOrDefault(f => Path.GetFileName(f).Equals("trusttunnel_client.exe", StringComparison.OrdinalIgnoreCase))
             ?? throw new InvalidOperationException("В архиве не найден trusttunnel_client.exe.");
+        // Копируется каталог с exe, как и на Unix: архив может держать его во вложенной папке.
+        var sourceDir = Path.GetDirectoryName(exe)!;
 
         // Если процесс уже запущен elevated, копируем напрямую без runas — UAC prompt не требуется.
         if (Common.WindowsElevation.IsCurrentProcessElevated())
         {
             await Task.Run(() =>
             {
-                CopyDirectoryContents(stagingDir, @"C:\Program Files\TrustTunnel");
+                CopyDirectoryContents(sourceDir, @"C:\Program Files\TrustTunnel");
             }, ct).ConfigureAwait(false);
 
             _logger.LogInformation("TrustTunnelClient установлен в {Dir} (без runas, процесс уже admin)", @"C:\Program Files\TrustTunnel");
@@ -493,7 +495,7 @@ public sealed class InstallerService : IInstallerService
         _logger.LogWarning("Процесс не elevated, fallback на runas — если UAC не появится, задача зависнет");
 
         var copyCommand = $"if not exist \"{@"C:\Program Files\TrustTunnel"}\" mkdir \"{@"C:\Program Files\TrustTunnel"}\" && " +
-                          $"xcopy /Y /E /I \"{stagingDir}\\*\" \"{@"C:\Program Files\TrustTunnel"}\\\"";
+                          $"xcopy /Y /E /I \"{sourceDir}\\*\" \"{@"C:\Program Files\TrustTunnel"}\\\"";
 
         await RunElevatedWindowsAsync("cmd.exe", "/c " + copyCommand, ct).ConfigureAwait(false);
 

@@ -139,13 +139,13 @@ public sealed class StartupService(ILogger<StartupService> logger) : IStartupSer
     private static string BuildDesktopEntry()
     {
         return
-            "[Desktop Entry]\r\n" +
-            "Type=Application\r\n" +
-            "Name=AlvaVik VPN\r\n" +
-            $"Exec={EscapeDesktopExec(BuildLaunchCommandParts())}\r\n" +
-            "Terminal=false\r\n" +
-            "NoDisplay=true\r\n" +
-            "X-GNOME-Autostart-enabled=true\r\n" +
+            "[Desktop Entry]\n" +
+            "Type=Application\n" +
+            "Name=AlvaVik VPN\n" +
+            $"Exec={EscapeDesktopExec(BuildLaunchCommandParts())}\n" +
+            "Terminal=false\n" +
+            "NoDisplay=true\n" +
+            "X-GNOME-Autostart-enabled=true\n" +
             $"StartupWMClass={AppName}";
     }
 

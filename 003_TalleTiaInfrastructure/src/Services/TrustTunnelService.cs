@@ -382,27 +382,30 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
     private void StartViaLocalProcess(string binary, string configPath, CancellationToken ct)
     {
         _processCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        var psi = BuildStartInfo(binary, configPath);
-
-        _process = new Process
-        {
-            StartInfo = psi,
-            EnableRaisingEvents = true,
-        };
-        _process.Exited += OnProcessExited;
-
-        _logger.LogInformation("Starting trusttunnel_client (local): {Binary} --config {Config}", binary, configPath);
         try
         {
+            // BuildStartInfo throws when root is needed and pkexec is missing; that failure ends
+            // the attempt the same way as a failed start.
+            var psi = BuildStartInfo(binary, configPath);
+
+            _process = new Process
+            {
+                StartInfo = psi,
+                EnableRaisingEvents = true,
+            };
+            _process.Exited += OnProcessExited;
+
+            _logger.LogInformation("Starting trusttunnel_client (local): {Binary} --config {Config}", binary, configPath);
             if (!_process.Start())
                 throw new InvalidOperationException("Не удалось запустить trusttunnel_client.");
         }
-        catch
+        catch (Exception ex)
         {
             // Finalize runs before cleanup and while the state is still Connecting, so the session
-            // is recorded as Error with its message.
+            // is recorded as Error with its message. Then Error is published, as on the helper paths.
             FinalizeCurrentSession(SessionStatus.Error, "Failed to start trusttunnel_client");
             CleanupProcessInternal();
+            PublishState(new VpnState(VpnStatus.Error, _activeConfig?.Name, ex.Message));
             throw;
         }
 

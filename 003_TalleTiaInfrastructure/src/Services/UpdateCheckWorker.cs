@@ -85,10 +85,11 @@ public sealed class UpdateCheckWorker : IDisposable
             await _updateService.CheckForUpdateAsync(ct).ConfigureAwait(false);
             // Результат публикуется через событие UpdateAvailable.
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Cancellation is rethrown so shutdown stops the loop; every other failure is logged
-            // and the next check still runs in 24 hours.
+            // Only the worker's own cancellation is rethrown, so shutdown stops the loop; every
+            // other failure, a request timeout included, is logged and the next check still runs
+            // in 24 hours.
             throw;
         }
         catch (Exception ex)

@@ -83,7 +83,7 @@ public sealed class UpdateService : IUpdateService
                     _logger.LogInformation("Velopack feed active: {Url}", feedUrl);
                     break;
                 }
-                catch (Exception ex) when (ex is not OperationCanceledException)
+                catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
                 {
                     _logger.LogDebug(ex, "Feed {Url} unavailable, trying fallback", feedUrl);
                 }
@@ -234,10 +234,9 @@ public sealed class UpdateService : IUpdateService
             var elapsed = (DateTime.UtcNow - started).TotalSeconds;
             var speed = elapsed > 0 ? bytes / elapsed : 0;
             progress.Report(new DownloadProgress(bytes, totalBytes, speed));
-        }).ConfigureAwait(false);
+        }, ct).ConfigureAwait(false);
 
-        // Cancellation is only honoured after the download completes; the download call itself
-        // receives no token.
+        // The download call takes the token; this check covers a cancel right as it completes.
         ct.ThrowIfCancellationRequested();
         await RecordEventAsync(AppEventType.UpdateInstalling, $"Применение обновления {info.Version}", ct)
             .ConfigureAwait(false);
@@ -250,7 +249,9 @@ public sealed class UpdateService : IUpdateService
             var current = _settingsService.Current;
             // Written before applying, because ApplyUpdatesAndRestart ends the process and nothing
             // after it would run.
-            current.LastAppliedUpdateVersion = info.Version.ToString();
+            // The version of the release being applied, which after a refetch may differ from
+            // info.Version.
+            current.LastAppliedUpdateVersion = ToVersion(velopack.TargetFullRelease.Version.ToString()).ToString();
             await _settingsService.SaveAsync(current, ct).ConfigureAwait(false);
         }
         catch (Exception ex)
@@ -336,7 +337,7 @@ public sealed class UpdateService : IUpdateService
 
             return ReleaseNotesHelper.CombineMarkdown(notes);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             logger.LogDebug(ex, "Не удалось загрузить versioned release notes");
             return string.Empty;
