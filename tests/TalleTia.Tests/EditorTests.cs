@@ -82,6 +82,12 @@ public class EditorTests
             Assert.Single(reopened.GeoIpRules);
             Assert.Single(reopened.GeoSites);
 
+            // A rename whose save fails keeps the profile under its old name.
+            reopened.Name = new string('r', 300);
+            await reopened.SaveCommand.ExecuteAsync(null);
+            Assert.True(reopened.HasError);
+            Assert.NotNull(await Get<IConfigRepository>().LoadRawAsync(name));
+
             // A name another profile already has is refused.
             var other = await OpenAsync(dashboard);
             other.Name = name;
@@ -133,6 +139,13 @@ public class EditorTests
             Assert.Contains("PrivateKey = bmV3a2V5", conf);
             Assert.Contains("Jc = 7", conf);
             Assert.Contains("MTU = 1300", conf);
+
+            // A rename whose save fails keeps the profile under its old name.
+            editor.SelectedTabIndex = 0;
+            editor.Name = new string('r', 300);
+            await editor.SaveCommand.ExecuteAsync(null);
+            Assert.True(editor.HasError);
+            Assert.True(File.Exists(Get<IAmneziaWgConfigRepository>().GetConfigFilePath(name)));
         });
     }
 }

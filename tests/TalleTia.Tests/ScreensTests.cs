@@ -11,6 +11,7 @@ using TalleTia.App.ViewModels.Settings;
 using TalleTia.Core.Enums;
 using TalleTia.Core.Interfaces;
 using TalleTia.Core.Models;
+using TalleTia.Infrastructure.Common;
 
 namespace TalleTia.Tests;
 
@@ -138,7 +139,7 @@ public class ScreensTests
     }
 
     [Fact]
-    public async Task LogsToDate_IncludesTheWholePickedDay()
+    public async Task LogsToDate_IncludesTheWholePickedDay_AndLiveEntriesKeepToTheRangeAndTheCap()
     {
         await HeadlessApp.RunAsync(async () =>
         {
@@ -149,6 +150,27 @@ public class ScreensTests
             logs.TunnelDateFrom = logs.TunnelDateTo = new DateTimeOffset(DateTime.Today);
             await logs.RefreshCommand.ExecuteAsync(null);
             Assert.Contains(logs.TrustTunnelLogs, e => e.Message == message);
+
+            // A live line from the tunnel stays out of a range that ended yesterday.
+            logs.TunnelProtocolFilter = null;
+            logs.TunnelDateFrom = logs.TunnelDateTo = new DateTimeOffset(DateTime.Today.AddDays(-1));
+            await logs.RefreshCommand.ExecuteAsync(null);
+            var awg = Get<IAmneziaWgService>();
+            awg.BinaryPath = TestEnvironment.Stub("awg-quick");
+            var name = "keyless-" + Guid.NewGuid().ToString("N")[..6];
+            await Get<IAmneziaWgConfigRepository>().SaveAsync(new AmneziaWgConfig { Name = name, Address = "10.66.0.2/32" });
+            var live = new List<LogEntry>();
+            using (awg.LogStream.Subscribe(e => { lock (live) live.Add(e); }))
+                await awg.ConnectAsync(new VpnConfig { Name = name, Protocol = VpnProtocol.AmneziaWG });
+            await Task.Delay(300);
+            lock (live) Assert.NotEmpty(live);
+            Assert.DoesNotContain(logs.TrustTunnelLogs, live.Contains);
+
+            // After a long session the shown app log keeps to the cap.
+            var logger = Get<Microsoft.Extensions.Logging.ILogger<LogsViewModel>>();
+            for (var i = 0; i <= 5_000; i++) Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(logger, "line {Number}", i);
+            await TestEnvironment.WaitUntilAsync(() => logs.AppLogs.Any(e => e.Message.Contains("line 5000")));
+            Assert.True(logs.AppLogs.Count <= 5_000);
         });
     }
 }

@@ -27,6 +27,17 @@ public sealed class ThemeBackgroundField : Canvas
         }
 
         SizeChanged += (_, _) => Populate();
+        AttachedToVisualTree += (_, _) =>
+        {
+            if (_themeService is not null)
+            {
+                // Subscribed again when shown again after a detach, once only, and redrawn with
+                // the theme applied meanwhile.
+                _themeService.Applied -= Populate;
+                _themeService.Applied += Populate;
+                Populate();
+            }
+        };
         DetachedFromVisualTree += (_, _) =>
         {
             if (_themeService is not null)

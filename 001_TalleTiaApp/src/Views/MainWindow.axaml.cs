@@ -122,7 +122,9 @@ public partial class MainWindow : Window
                 return;
             }
         }
-        if (ShouldMinimizeToTray())
+        // A shutdown of the app or the system is never turned into hiding.
+        if (e.CloseReason is not (WindowCloseReason.ApplicationShutdown or WindowCloseReason.OSShutdown)
+            && ShouldMinimizeToTray())
         {
             e.Cancel = true;
             Hide();
@@ -146,7 +148,11 @@ public partial class MainWindow : Window
     private void TitleBar_OnPointerPressed(object? sender, PointerPressedEventArgs e)
     {
         if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+        {
             BeginMoveDrag(e);
+            // Handled, so the window-level handler does not start a second drag for this press.
+            e.Handled = true;
+        }
     }
     private void TitleBar_OnDoubleTapped(object? sender, Avalonia.Input.TappedEventArgs e)
     {

@@ -814,6 +814,8 @@ public partial class MainWindow : Window
             && (e.Source as ILogical)?.FindLogicalAncestorOfType<ComboBox>(includeSelf: true) is null)
         {
             BeginMoveDrag(e);
+            // On Linux the header bar runs this first; handled, the window does not run it again.
+            e.Handled = true;
         }
     }
 

@@ -62,6 +62,7 @@ public sealed partial class AmneziaWgConfigEditorViewModel : ViewModelBase, IDis
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsEditable))]
     [NotifyCanExecuteChangedFor(nameof(SaveCommand))]
+    [NotifyCanExecuteChangedFor(nameof(ValidateCommand))]
     private bool _isLockedByActiveConnection;
 
     /// <summary>
@@ -267,12 +268,18 @@ public sealed partial class AmneziaWgConfigEditorViewModel : ViewModelBase, IDis
                 return;
             }
 
-            // A rename removes the file under the original name before saving under the new one. A
-            // profile whose name is unchanged is simply overwritten by SaveAsync.
-            if (!IsNew && !string.Equals(Name, _originalName, StringComparison.Ordinal))
+            // A rename removes the file under the original name after saving under the new one, so
+            // a failed save keeps the original. A case-only rename removes it first, since on a
+            // case-insensitive disk both names are one file. A profile whose name is unchanged is
+            // simply overwritten by SaveAsync.
+            var renamed = !IsNew && !string.Equals(Name, _originalName, StringComparison.Ordinal);
+            var caseOnlyRename = string.Equals(Name, _originalName, StringComparison.OrdinalIgnoreCase);
+            if (renamed && caseOnlyRename)
                 await _configRepository.DeleteAsync(_originalName).ConfigureAwait(true);
 
             await _configRepository.SaveAsync(config).ConfigureAwait(true);
+            if (renamed && !caseOnlyRename)
+                await _configRepository.DeleteAsync(_originalName).ConfigureAwait(true);
             // Raised only after the repository save completes and carries the same snapshot that
             // was saved.
             Saved?.Invoke(this, config);
@@ -310,9 +317,17 @@ public sealed partial class AmneziaWgConfigEditorViewModel : ViewModelBase, IDis
             // ValidateConfigAsync takes a file path, so the snapshot is serialized to a temp file.
             // What gets checked is the serialized fields, not the raw text verbatim.
             var tmpPath = Path.GetTempFileName();
-            await File.WriteAllTextAsync(tmpPath, raw);
-            var result = await _vpnService.ValidateConfigAsync(tmpPath);
-            File.Delete(tmpPath);
+            ValidationResult result;
+            try
+            {
+                await File.WriteAllTextAsync(tmpPath, raw);
+                result = await _vpnService.ValidateConfigAsync(tmpPath);
+            }
+            finally
+            {
+                // The temp file holds the private key, so it goes even when validation throws.
+                File.Delete(tmpPath);
+            }
 
             if (result.IsValid)
             {

@@ -425,9 +425,11 @@ public sealed partial class ConfigEditorViewModel : ViewModelBase, IDisposable
             var raw = ConfigRepository.ApplyVisualToRaw(_raw, visual, BuildExtrasSnapshot());
             var selection = BuildGeoSelection();
 
-            // A rename removes the profile and its geo selection under the original name before
-            // saving under the new one.
-            if (!IsNew && renamed)
+            // A rename removes the profile and its geo selection under the original name after
+            // saving under the new one, so a failed save keeps the original. A case-only rename
+            // removes them first, since on a case-insensitive disk both names are one file.
+            var caseOnlyRename = string.Equals(Name, _originalName, StringComparison.OrdinalIgnoreCase);
+            if (!IsNew && renamed && caseOnlyRename)
             {
                 await _configRepository.DeleteAsync(_originalName).ConfigureAwait(true);
                 await _geoDataRepository.DeleteAsync(_originalName).ConfigureAwait(true);
@@ -436,6 +438,11 @@ public sealed partial class ConfigEditorViewModel : ViewModelBase, IDisposable
             await _configRepository.SaveRawAsync(Name, raw).ConfigureAwait(true);
             // An empty selection removes the stored one.
             await _geoDataRepository.SaveAsync(Name, selection).ConfigureAwait(true);
+            if (!IsNew && renamed && !caseOnlyRename)
+            {
+                await _configRepository.DeleteAsync(_originalName).ConfigureAwait(true);
+                await _geoDataRepository.DeleteAsync(_originalName).ConfigureAwait(true);
+            }
 
             Saved?.Invoke(this, visual);
             return visual;

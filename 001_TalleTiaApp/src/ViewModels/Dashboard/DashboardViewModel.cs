@@ -485,7 +485,8 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
         }
         finally
         {
-            IsRefreshingAll = false;
+            // The awaits above resume off the UI thread, and the flag is bound.
+            await Dispatcher.UIThread.InvokeAsync(() => IsRefreshingAll = false);
         }
     }
 

@@ -47,6 +47,12 @@ internal static class DiagnosticProcessRunner
                 TryKill(process);
                 return $"{fileName}: таймаут через {timeout.TotalSeconds:F0} с.";
             }
+            catch (OperationCanceledException)
+            {
+                // A cancelled run stops the child too; disposing Process does not.
+                TryKill(process);
+                throw;
+            }
 
             var stdout = await stdoutTask.ConfigureAwait(false);
             var stderr = await stderrTask.ConfigureAwait(false);

@@ -148,6 +148,8 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
 
             Task stabilityDelay = Task.Delay(TrustTunnelPostConnectStabilityWindow, ct);
             Task stabilityCompleted = await Task.WhenAny(postConnectFailureState.Task, stabilityDelay).ConfigureAwait(false);
+            // A cancelled delay also completes WhenAny; it is a cancellation, not an elapsed window.
+            ct.ThrowIfCancellationRequested();
             if (stabilityCompleted == postConnectFailureState.Task)
             {
                 VpnState dropped = await postConnectFailureState.Task.ConfigureAwait(false);

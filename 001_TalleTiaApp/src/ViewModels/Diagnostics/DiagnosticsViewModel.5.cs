@@ -131,10 +131,10 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
 
             return new TestOutcome(status, sb.ToString(), actionableRecommendation);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Cancellation is rethrown so the caller can stop the run instead of recording a
-            // warning.
+            // The run's own cancellation is rethrown so the caller can stop the run; the HTTP
+            // client's timeout falls through to the warning below.
             throw;
         }
         catch (Exception ex)

@@ -340,9 +340,14 @@ public sealed partial class InstallerViewModel : ViewModelBase
     private async Task RunDetectionAsync(CancellationToken ct)
     {
         IsBusy = true;
+        var protocol = SelectedProtocol;
         try
         {
-            DetectionResult = await ActiveInstaller.DetectAsync(ct).ConfigureAwait(true);
+            DetectionResult result = await ActiveInstaller.DetectAsync(ct).ConfigureAwait(true);
+            // A detection started for the previous protocol is dropped, so its path never lands in
+            // the other protocol's setting.
+            if (protocol != SelectedProtocol) return;
+            DetectionResult = result;
             // A blank path is not stored, so a detection without a path never overwrites a stored
             // one.
             if (DetectionResult.Found && !string.IsNullOrWhiteSpace(DetectionResult.Path))

@@ -246,6 +246,8 @@ public sealed partial class LogsViewModel : ViewModelBase, IDisposable
             _appLogsSource.Add(entry);
             TrimSource(_appLogsSource);
             if (PassesAppFilters(entry)) AppLogs.Add(entry);
+            // The bound list keeps to the same cap as its source.
+            while (AppLogs.Count > MaxVisibleEntries) AppLogs.RemoveAt(0);
         });
     }
 
@@ -258,6 +260,7 @@ public sealed partial class LogsViewModel : ViewModelBase, IDisposable
         _tunnelLogsSource.Add(entry);
         TrimSource(_tunnelLogsSource);
         if (PassesTunnelFilters(entry)) TrustTunnelLogs.Add(entry);
+        while (TrustTunnelLogs.Count > MaxVisibleEntries) TrustTunnelLogs.RemoveAt(0);
     }
 
     /// <summary>
@@ -288,6 +291,10 @@ public sealed partial class LogsViewModel : ViewModelBase, IDisposable
         // whatever the filter.
         if (TunnelProtocolFilter is { } protocol && entry.Protocol != protocol) return false;
         if (TunnelLevelFilter is { } lvl && entry.Level != lvl) return false;
+        // Dates are checked here too, as the query checks them, because live entries arrive
+        // whatever the range.
+        if (TunnelDateFrom is { } from && entry.Timestamp < from.UtcDateTime) return false;
+        if (TunnelDateTo is { } to && entry.Timestamp > to.Date.AddDays(1).AddTicks(-1)) return false;
         if (!string.IsNullOrWhiteSpace(TunnelSearchText)
             && !entry.Message.Contains(TunnelSearchText, StringComparison.OrdinalIgnoreCase))
             return false;

@@ -154,7 +154,8 @@ public sealed partial class UpdaterViewModel : ObservableObject, IDisposable
     /// <summary>
     /// Headings are demoted two levels ("# Fixes" becomes "### Fixes", "## Notes" becomes "####
     /// Notes"), and a line fully wrapped in _ or * loses one wrapping character per side ("_Beta_"
-    /// becomes "Beta", "**Bold**" becomes "*Bold*").
+    /// becomes "Beta", "**Bold**" becomes "*Bold*"). A rule made only of those characters ("***",
+    /// "___") is kept as it is.
     /// </summary>
     private static string NormalizeChangelogForDialog(string markdown)
     {
@@ -176,7 +177,8 @@ public sealed partial class UpdaterViewModel : ObservableObject, IDisposable
             {
                 output.Add("#### " + line[3..].Trim());
             }
-            else if (line.Length > 2 && ((line[0] == '_' && line[^1] == '_') || (line[0] == '*' && line[^1] == '*')))
+            else if (line.Length > 2 && ((line[0] == '_' && line[^1] == '_') || (line[0] == '*' && line[^1] == '*'))
+                     && line.Trim(line[0], ' ').Length > 0)
             {
                 output.Add(line[1..^1]);
             }
