@@ -72,7 +72,7 @@ public class App : Avalonia.Application
                 // On macOS, reopening from the dock is routed to the tray service, which brings
                 // the window back.
                 Platform.MacOSDockReopen.Install(() =>
-                    services.GetRequiredService<TrayIconService>().ShowWindowFromDock());
+                    services.GetRequiredService<TrayIconService>().ShowMainWindow());
             }
 
             // Startup tasks wait for the window to open so the warning dialogs have a visible

@@ -113,14 +113,12 @@ public sealed class ThemeService
     {
         factor = Math.Clamp(factor, -1.0, 1.0);
 
-        double fr = factor < 0 ? 0 : 255;
-        double fg = fr;
-        double fb = fr;
+        double target = factor < 0 ? 0 : 255;
 
         var blend = Math.Abs(factor);
-        var r = (byte)(c.R + (fr - c.R) * blend);
-        var g = (byte)(c.G + (fg - c.G) * blend);
-        var b = (byte)(c.B + (fb - c.B) * blend);
+        var r = (byte)(c.R + (target - c.R) * blend);
+        var g = (byte)(c.G + (target - c.G) * blend);
+        var b = (byte)(c.B + (target - c.B) * blend);
 
         return Color.FromArgb(c.A, r, g, b);
     }

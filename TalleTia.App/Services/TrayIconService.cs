@@ -37,7 +37,7 @@ public sealed class TrayIconService
         }
 
         var open = new NativeMenuItem(Loc.Get("tray_open"));
-        open.Click += (_, _) => ShowWindowFromDock();
+        open.Click += (_, _) => ShowMainWindow();
         var exit = new NativeMenuItem(Loc.Get("tray_exit"));
         exit.Click += async (_, _) => await ExitApplicationAsync();
         Loc.LanguageChanged += () =>
@@ -53,7 +53,7 @@ public sealed class TrayIconService
             Menu = new NativeMenu { Items = { open, new NativeMenuItemSeparator(), exit } },
             IsVisible = true,
         };
-        _trayIcon.Clicked += (_, _) => ShowWindowFromDock();
+        _trayIcon.Clicked += (_, _) => ShowMainWindow();
         TrayIcon.SetIcons(app, new TrayIcons { _trayIcon });
         App.IsTrayInitialized = true;
     }
@@ -85,7 +85,7 @@ public sealed class TrayIconService
         }
     }
 
-    public void ShowWindowFromDock()
+    public void ShowMainWindow()
     {
         if (Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime { MainWindow: { } window })
             return;

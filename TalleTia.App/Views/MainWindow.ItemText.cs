@@ -6,12 +6,12 @@ using TalleTia.App.ViewModels;
 namespace TalleTia.App.Views;
 
 /// <summary>
-/// Ventana principal de AlvaVik VPN.
+/// Main window of AlvaVik VPN.
 /// </summary>
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Crea el texto de un elemento enlazado a su nombre, recortado con puntos suspensivos.
+    /// Builds an item's text, bound to its DisplayName and trimmed with an ellipsis.
     /// </summary>
     private static TextBlock BuildTrimmedItemText()
     {

@@ -222,14 +222,12 @@ public sealed partial class AmneziaWgConfigEditorViewModel : ViewModelBase, IDis
         // The lock compares against the name the profile was opened with, not the edited Name, so
         // typing a new name does not lift it. It holds only while the service reports Connected or
         // Connecting.
-        var isActive =
+        IsLockedByActiveConnection =
             _vpnService.CurrentState.Status is VpnStatus.Connected or VpnStatus.Connecting &&
-            SettingsServiceCurrentActiveConfig() == _originalName;
-
-        IsLockedByActiveConnection = isActive;
+            GetActiveConfigName() == _originalName;
     }
 
-    private string SettingsServiceCurrentActiveConfig()
+    private string GetActiveConfigName()
     {
         return _vpnService.CurrentState.ActiveConfigName;
     }

@@ -1351,13 +1351,13 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
 
     private async Task SaveKeepConnectionAliveAsync(bool value)
     {
-        var snapshot = _settingsService.Current;
+        var settings = _settingsService.Current;
         // The write is skipped when settings already hold the value.
-        if (snapshot.KeepConnectionAlive == value) return;
-        snapshot.KeepConnectionAlive = value;
+        if (settings.KeepConnectionAlive == value) return;
+        settings.KeepConnectionAlive = value;
         try
         {
-            await _settingsService.SaveAsync(snapshot).ConfigureAwait(false);
+            await _settingsService.SaveAsync(settings).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -1370,12 +1370,12 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
         // Widths outside 200–800 are not saved. Changes under one pixel are skipped to avoid a
         // write on every drag step. Example: with 340 stored, 340.6 is skipped and 341.2 is saved.
         if (value < 200 || value > 800) return;
-        var snapshot = _settingsService.Current;
-        if (Math.Abs(snapshot.ProfilesPanelWidth - value) < 1) return;
-        snapshot.ProfilesPanelWidth = value;
+        var settings = _settingsService.Current;
+        if (Math.Abs(settings.ProfilesPanelWidth - value) < 1) return;
+        settings.ProfilesPanelWidth = value;
         try
         {
-            await _settingsService.SaveAsync(snapshot).ConfigureAwait(false);
+            await _settingsService.SaveAsync(settings).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -1456,7 +1456,7 @@ public sealed partial class DashboardViewModel : ViewModelBase, IDisposable
         {
             // A NotImplementedException from the repository is logged as a warning and treated as
             // no active config.
-            _logger.LogWarning("ConfigRepository not implemented yet (Stage 4)");
+            _logger.LogWarning("ConfigRepository not implemented");
             return null;
         }
         catch (Exception ex)

@@ -22,29 +22,29 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
         if (_settingsService.Current.ActiveProtocol == VpnProtocol.AmneziaWG)
         {
             var awgService = _serviceProvider.GetRequiredService<IAmneziaWgService>();
-            var exists = await ((IVpnProtocolService)awgService).IsBinaryInstalledAsync().ConfigureAwait(false);
+            var exists = await awgService.IsBinaryInstalledAsync().ConfigureAwait(false);
             if (!exists)
             {
                 return new TestOutcome(DiagnosticTestStatus.Failure,
                     "Бинарник awg-quick не найден в стандартных путях и в PATH.",
                     "Установите AmneziaWG через вкладку «Установщик» либо укажите путь к awg-quick в настройках.");
             }
-            var version = await ((IVpnProtocolService)awgService).GetBinaryVersionAsync().ConfigureAwait(false);
+            var version = await awgService.GetBinaryVersionAsync().ConfigureAwait(false);
             // A binary with unknown version still passes; only its absence is an Error.
             var versionStr = version is null ? "awg-quick найден, версия недоступна." : $"awg-quick найден. Версия: {version}";
             return new TestOutcome(DiagnosticTestStatus.Success, versionStr);
         }
 
-        var exists2 = await ((IVpnProtocolService)_vpnService).IsBinaryInstalledAsync().ConfigureAwait(false);
-        if (!exists2)
+        var ttExists = await _vpnService.IsBinaryInstalledAsync().ConfigureAwait(false);
+        if (!ttExists)
         {
             return new TestOutcome(DiagnosticTestStatus.Failure,
                 "Бинарник trusttunnel_client не найден в стандартных путях и в PATH.",
                 "Установите клиент через вкладку «Установщик» либо укажите путь к бинарнику в настройках.");
         }
-        var version2 = await ((IVpnProtocolService)_vpnService).GetBinaryVersionAsync().ConfigureAwait(false);
-        var versionStr2 = version2 is null ? "Бинарник найден, версия недоступна." : $"Бинарник найден. Версия: {version2}";
-        return new TestOutcome(DiagnosticTestStatus.Success, versionStr2);
+        var ttVersion = await _vpnService.GetBinaryVersionAsync().ConfigureAwait(false);
+        var ttVersionText = ttVersion is null ? "Бинарник найден, версия недоступна." : $"Бинарник найден. Версия: {ttVersion}";
+        return new TestOutcome(DiagnosticTestStatus.Success, ttVersionText);
     }
 
     private async Task<TestOutcome> TestConfigValidationAsync(CancellationToken ct)
@@ -75,21 +75,21 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
             }
 
             var awgService = _serviceProvider.GetRequiredService<IAmneziaWgService>();
-            var awgResult = await ((IVpnProtocolService)awgService).ValidateConfigAsync(path, ct).ConfigureAwait(false);
+            var awgResult = await awgService.ValidateConfigAsync(path, ct).ConfigureAwait(false);
             if (awgResult.IsValid)
             {
                 return new TestOutcome(DiagnosticTestStatus.Success, $"Конфиг AmneziaWG валиден: {path}");
             }
 
             // TrimEnd drops the newline left by the last AppendLine.
-            var sbA = new StringBuilder();
-            sbA.AppendLine("Ошибки валидации .conf:");
+            var awgErrors = new StringBuilder();
+            awgErrors.AppendLine("Ошибки валидации .conf:");
             foreach (var error in awgResult.Errors)
             {
-                sbA.AppendLine($"  • {error}");
+                awgErrors.AppendLine($"  • {error}");
             }
             return new TestOutcome(DiagnosticTestStatus.Failure,
-                sbA.ToString().TrimEnd(),
+                awgErrors.ToString().TrimEnd(),
                 "Откройте профиль в редакторе и заполните все обязательные поля (PrivateKey, Address, PublicKey, Endpoint).");
         }
 
@@ -101,7 +101,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
                 "Сохраните профиль повторно или пересоздайте его.");
         }
 
-        var result = await ((IVpnProtocolService)_vpnService).ValidateConfigAsync(ttPath, ct).ConfigureAwait(false);
+        var result = await _vpnService.ValidateConfigAsync(ttPath, ct).ConfigureAwait(false);
         if (result.IsValid)
         {
             return new TestOutcome(DiagnosticTestStatus.Success, $"Конфиг валиден: {ttPath}");
@@ -148,12 +148,12 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
         // and Error when HTTP failed.
         TryParseEndpoint(_connectivityOptions.TcpProbePrimary, out var primaryHost, out var primaryPort);
         TryParseEndpoint(_connectivityOptions.TcpProbeSecondary, out var secondaryHost, out var secondaryPort);
-        var tcpCloudflare = await ProbeTcpAsync(primaryHost, primaryPort, TimeSpan.FromSeconds(4), ct).ConfigureAwait(false);
-        var tcpGoogle = await ProbeTcpAsync(secondaryHost, secondaryPort, TimeSpan.FromSeconds(4), ct).ConfigureAwait(false);
+        var tcpPrimary = await ProbeTcpAsync(primaryHost, primaryPort, TimeSpan.FromSeconds(4), ct).ConfigureAwait(false);
+        var tcpSecondary = await ProbeTcpAsync(secondaryHost, secondaryPort, TimeSpan.FromSeconds(4), ct).ConfigureAwait(false);
         sb.AppendLine();
         sb.AppendLine("TCP fallback:");
-        sb.AppendLine("  " + tcpCloudflare.RawOutput);
-        sb.AppendLine("  " + tcpGoogle.RawOutput);
+        sb.AppendLine("  " + tcpPrimary.RawOutput);
+        sb.AppendLine("  " + tcpSecondary.RawOutput);
 
         // The HTTP probe alone decides a pass. The TCP fallback can at best give a Warning.
         if (http.Success)
@@ -168,7 +168,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
                     : null);
         }
 
-        if (tcpCloudflare.Success || tcpGoogle.Success)
+        if (tcpPrimary.Success || tcpSecondary.Success)
         {
             return new TestOutcome(DiagnosticTestStatus.Warning,
                 sb.ToString().TrimEnd(),

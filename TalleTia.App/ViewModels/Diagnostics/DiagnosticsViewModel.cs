@@ -243,8 +243,7 @@ public sealed partial class DiagnosticsViewModel : ViewModelBase, IDisposable
 
             // ConfigureAwait(true) keeps the continuation on the UI context, because observable
             // properties are set right after.
-            var active = await LoadActiveConfigAsync(cts.Token).ConfigureAwait(true);
-            ActiveConfig = active;
+            ActiveConfig = await LoadActiveConfigAsync(cts.Token).ConfigureAwait(true);
             // The pre-run status comes from the AmneziaWG service when that protocol is active and
             // from the TrustTunnel service otherwise. It is captured before any stage creates a
             // diagnostic connection.

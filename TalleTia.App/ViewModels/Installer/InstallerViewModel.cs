@@ -487,7 +487,7 @@ public sealed partial class InstallerViewModel : ViewModelBase
                 settings.AmneziaWgBinaryPath = path;
                 await _settingsService.SaveAsync(settings, ct).ConfigureAwait(true);
             }
-            ((IVpnProtocolService)_amneziaWgService).BinaryPath = path;
+            _amneziaWgService.BinaryPath = path;
             return;
         }
 
@@ -498,7 +498,7 @@ public sealed partial class InstallerViewModel : ViewModelBase
             settings.BinaryPath = path;
             await _settingsService.SaveAsync(settings, ct).ConfigureAwait(true);
         }
-        ((IVpnProtocolService)_vpnService).BinaryPath = path;
+        _vpnService.BinaryPath = path;
     }
 
     private void AppendInstallLog(string line)

@@ -169,7 +169,6 @@ public sealed partial class LogsViewModel : ViewModelBase, IDisposable
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Failed to clear protocol logs in DB");
-            // всё равно очищаем иммидж
         }
 
         // In-memory entries are cleared even when the database delete fails.

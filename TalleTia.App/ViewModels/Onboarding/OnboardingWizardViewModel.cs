@@ -136,10 +136,10 @@ public sealed partial class OnboardingWizardViewModel : ViewModelBase
     public bool IsCliReady => CliDetected;
     public bool BackVisible => CurrentStep != OnboardingStep.Welcome && CurrentStep != OnboardingStep.Finish;
 
-    public bool ProgressStep1Active => (int)CurrentStep >= (int)OnboardingStep.Welcome;
-    public bool ProgressStep2Active => (int)CurrentStep >= (int)OnboardingStep.ThemeSelect;
-    public bool ProgressStep3Active => (int)CurrentStep >= (int)OnboardingStep.CliInstall;
-    public bool ProgressStep4Active => (int)CurrentStep >= (int)OnboardingStep.Finish;
+    public bool ProgressStep1Active => CurrentStep >= OnboardingStep.Welcome;
+    public bool ProgressStep2Active => CurrentStep >= OnboardingStep.ThemeSelect;
+    public bool ProgressStep3Active => CurrentStep >= OnboardingStep.CliInstall;
+    public bool ProgressStep4Active => CurrentStep >= OnboardingStep.Finish;
 
     // ==================== Localized strings ====================
     public string WelcomeTitle => Loc.Get("onboarding_welcome_title");
@@ -333,8 +333,8 @@ public sealed partial class OnboardingWizardViewModel : ViewModelBase
             // synchronization context. A report with no percentage leaves the bar where it was.
             var progress = new Progress<DownloadProgress>(p =>
             {
-                if (p.ProgressPercent is { } b)
-                    CliProgress = b;
+                if (p.ProgressPercent is { } percent)
+                    CliProgress = percent;
             });
 
             var filePath = await _installerService.DownloadAsync(release, progress, ct).ConfigureAwait(true);

@@ -97,7 +97,7 @@ public partial class ConfigEditorView : UserControl
         {
             FontSize = 11,
             FontWeight = FontWeight.SemiBold,
-            FontFamily = new FontFamily(MonospaceFonts)
+            FontFamily = MonospaceFont
         };
         tagText.Bind(TextBlock.TextProperty, new Binding("TargetLabel"));
         tagText.Bind(TextBlock.ForegroundProperty, new Binding("TargetColor"));
@@ -108,7 +108,7 @@ public partial class ConfigEditorView : UserControl
         {
             Text = "geoip:",
             Opacity = 0.55,
-            FontFamily = new FontFamily(MonospaceFonts),
+            FontFamily = MonospaceFont,
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(prefix, 1);
@@ -117,7 +117,7 @@ public partial class ConfigEditorView : UserControl
         var value = new TextBlock
         {
             FontWeight = FontWeight.SemiBold,
-            FontFamily = new FontFamily(MonospaceFonts),
+            FontFamily = MonospaceFont,
             VerticalAlignment = VerticalAlignment.Center
         };
         value.Bind(TextBlock.TextProperty, new Binding("Category"));
@@ -181,7 +181,7 @@ public partial class ConfigEditorView : UserControl
         {
             Text = "geosite:",
             Opacity = 0.55,
-            FontFamily = new FontFamily(MonospaceFonts),
+            FontFamily = MonospaceFont,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 4, 0)
         };
@@ -191,7 +191,7 @@ public partial class ConfigEditorView : UserControl
         var value = new TextBlock
         {
             FontWeight = FontWeight.SemiBold,
-            FontFamily = new FontFamily(MonospaceFonts),
+            FontFamily = MonospaceFont,
             VerticalAlignment = VerticalAlignment.Center
         };
         value.Bind(TextBlock.TextProperty, new Binding("Category"));
