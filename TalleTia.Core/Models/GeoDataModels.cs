@@ -38,11 +38,11 @@ public sealed record GeoIpSelection
     public string? DatPath { get; init; }
 
     /// <summary>Selected categories, in author-chosen order.</summary>
-    public IReadOnlyList<GeoCategoryEntry> Categories { get; init; } = Array.Empty<GeoCategoryEntry>();
+    public IReadOnlyList<GeoIpCategoryEntry> Categories { get; init; } = Array.Empty<GeoIpCategoryEntry>();
 }
 
 /// <summary>One GeoIP category selection: which category and which routing target it gets.</summary>
-public sealed record GeoCategoryEntry
+public sealed record GeoIpCategoryEntry
 {
     /// <summary>
     /// Uppercase V2Fly-style category name from <c>geoip.dat</c>, e.g. <c>RU</c>.
@@ -55,7 +55,7 @@ public sealed record GeoCategoryEntry
 
 /// <summary>
 /// Selection of GeoSite categories from <c>geosite.dat</c>. The
-/// <see cref="GeoSiteCategoryEntry"/> shape mirrors <see cref="GeoCategoryEntry"/> minus the Target.
+/// <see cref="GeoSiteCategoryEntry"/> shape mirrors <see cref="GeoIpCategoryEntry"/> minus the Target.
 /// </summary>
 public sealed record GeoSiteSelection
 {

@@ -527,7 +527,7 @@ public sealed partial class ConfigEditorViewModel : ViewModelBase, IDisposable
             {
                 DatPath = NullIfBlank(GeoIpDatPath),
                 Categories = GeoIpRules
-                    .Select(g => new GeoCategoryEntry { Category = g.Category, Target = g.Target })
+                    .Select(g => new GeoIpCategoryEntry { Category = g.Category, Target = g.Target })
                     .ToList()
             },
             GeoSite = new GeoSiteSelection
