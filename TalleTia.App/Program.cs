@@ -45,7 +45,7 @@ internal static class Program
     {
         // The service host is checked first, so it returns before Velopack runs. Each Windows-only
         // mode exits with code 2 on any other OS.
-        if (Array.Exists(args, a => a == "--windows-vpn-service"))
+        if (Array.Exists(args, a => a == WindowsVpnServiceHost.Argument))
         {
             if (!OperatingSystem.IsWindows())
                 return 2;
@@ -60,7 +60,7 @@ internal static class Program
             Velopack.VelopackApp.Build().Run();
         }
 
-        if (Array.Exists(args, a => a == "--windows-vpn-helper"))
+        if (Array.Exists(args, a => a == WindowsVpnHelper.Argument))
         {
             if (!OperatingSystem.IsWindows())
                 return 2;
@@ -68,7 +68,7 @@ internal static class Program
             return WindowsVpnHelper.RunAsync(args).GetAwaiter().GetResult();
         }
 
-        if (Array.Exists(args, a => a == "--windows-kill-vpn"))
+        if (Array.Exists(args, a => a == WindowsVpnHelper.KillArgument))
         {
             if (!OperatingSystem.IsWindows())
                 return 2;

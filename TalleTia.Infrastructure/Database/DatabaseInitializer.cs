@@ -186,12 +186,12 @@ public sealed class DatabaseInitializer
 
             // Logs are kept 30 days and history 90; with a run at midnight on day 100, logs before
             // day 70 and history before day 10 are deleted.
-            var logLogCutoff = DateTime.UtcNow.AddDays(-30);
+            var logCutoff = DateTime.UtcNow.AddDays(-30);
             var historyCutoff = DateTime.UtcNow.AddDays(-90);
 
             // Cutoffs use round-trip "O" format so that string comparison sorts like time order;
             // this only holds if stored timestamps are written in the same UTC "O" form.
-            await conn.ExecuteAsync("DELETE FROM LogEntries WHERE Timestamp < @Cutoff", new { Cutoff = logLogCutoff.ToString("O") }).ConfigureAwait(false);
+            await conn.ExecuteAsync("DELETE FROM LogEntries WHERE Timestamp < @Cutoff", new { Cutoff = logCutoff.ToString("O") }).ConfigureAwait(false);
             // Sessions age by StartedAt, so a session is pruned 90 days after it started, even if
             // it ended later.
             await conn.ExecuteAsync("DELETE FROM Sessions WHERE StartedAt < @Cutoff", new { Cutoff = historyCutoff.ToString("O") }).ConfigureAwait(false);

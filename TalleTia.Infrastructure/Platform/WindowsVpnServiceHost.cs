@@ -27,7 +27,7 @@ public sealed class WindowsVpnServiceHost : ServiceBase
 
     public WindowsVpnServiceHost()
     {
-        ServiceName = "TalleTiaHelper";
+        ServiceName = WindowsVpnServiceInstaller.ServiceName;
         CanStop = true;
         CanShutdown = true;
     }

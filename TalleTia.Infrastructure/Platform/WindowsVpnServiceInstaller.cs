@@ -248,7 +248,7 @@ public static class WindowsVpnServiceInstaller
             [
                 processPath,
                 entryAssemblyPath,
-                "--windows-vpn-service"
+                WindowsVpnServiceHost.Argument
             ];
         }
 
@@ -263,7 +263,7 @@ public static class WindowsVpnServiceInstaller
         return
         [
             appPath,
-            "--windows-vpn-service"
+            WindowsVpnServiceHost.Argument
         ];
     }
 

@@ -383,7 +383,7 @@ public sealed class ConfigRepository : IConfigRepository
 
         // The second element is the full host:port string, not a bare port: "vpn.example" gives
         // ("vpn.example", "vpn.example:443").
-        var (host, port) = SplitEndpoint(visual.Endpoint);
+        var (host, address) = SplitEndpoint(visual.Endpoint);
         var existingHostname = endpoint.TryGetValue("hostname", out var hostObj) ? hostObj as string : null;
         var hostname = !string.IsNullOrWhiteSpace(extras?.Hostname)
             ? extras!.Hostname!
@@ -406,9 +406,9 @@ public sealed class ConfigRepository : IConfigRepository
                     addresses.Add(line.Trim());
             }
         }
-        else if (!string.IsNullOrEmpty(port))
+        else if (!string.IsNullOrEmpty(address))
         {
-            addresses.Add(port);
+            addresses.Add(address);
         }
         // Stored addresses are always replaced; with no extras and an empty form endpoint this
         // writes an empty array.
@@ -651,12 +651,12 @@ public sealed class ConfigRepository : IConfigRepository
         sw.WriteLine("loglevel = \"info\"");
         sw.WriteLine();
 
-        var (host, port) = SplitEndpoint(config.Endpoint);
+        var (host, address) = SplitEndpoint(config.Endpoint);
         sw.WriteLine("[endpoint]");
         sw.WriteLine($"hostname = \"{Escape(host)}\"");
         sw.Write("addresses = [");
-        if (!string.IsNullOrEmpty(port))
-            sw.Write($"\"{Escape(port)}\"");
+        if (!string.IsNullOrEmpty(address))
+            sw.Write($"\"{Escape(address)}\"");
         sw.WriteLine("]");
         sw.WriteLine($"upstream_protocol = \"{TransportToUpstream(config.Transport)}\"");
         if (!string.IsNullOrEmpty(config.CredentialsFile))

@@ -4,7 +4,7 @@ using TalleTia.Core.Models;
 using TalleTia.Infrastructure.Platform;
 using Microsoft.Extensions.Logging;
 using Octokit;
-using CaviCoreReleaseInfo = TalleTia.Core.Interfaces.ReleaseInfo;
+using CoreReleaseInfo = TalleTia.Core.Interfaces.ReleaseInfo;
 using DownloadProgress = TalleTia.Core.Models.DownloadProgress;
 
 namespace TalleTia.Infrastructure.Services;
@@ -48,15 +48,15 @@ public sealed class AmneziaWgInstallerService : IAmneziaWgInstallerService
         return new DetectionResult(true, path, version);
     }
 
-    public async Task<IReadOnlyList<CaviCoreReleaseInfo>> GetReleasesAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<CoreReleaseInfo>> GetReleasesAsync(CancellationToken ct = default)
     {
         var parts = (_repository ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (parts.Length != 2)
-            return Array.Empty<CaviCoreReleaseInfo>();
+            return Array.Empty<CoreReleaseInfo>();
         return await _installer.GetReleasesAsync(parts[0], parts[1], ct).ConfigureAwait(false);
     }
 
-    public Task<string> DownloadAsync(CaviCoreReleaseInfo release, IProgress<DownloadProgress> progress, CancellationToken ct = default)
+    public Task<string> DownloadAsync(CoreReleaseInfo release, IProgress<DownloadProgress> progress, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(release);
         ArgumentNullException.ThrowIfNull(progress);

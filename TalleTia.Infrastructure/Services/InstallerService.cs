@@ -13,8 +13,8 @@ using ICSharpCode.SharpZipLib.GZip;
 using ICSharpCode.SharpZipLib.Tar;
 using Microsoft.Extensions.Logging;
 using Octokit;
-using CaviCoreReleaseInfo = TalleTia.Core.Interfaces.ReleaseInfo;
-using CaviCoreReleaseAsset = TalleTia.Core.Interfaces.ReleaseAsset;
+using CoreReleaseInfo = TalleTia.Core.Interfaces.ReleaseInfo;
+using CoreReleaseAsset = TalleTia.Core.Interfaces.ReleaseAsset;
 using TalleTia.Core.Interfaces;
 using DownloadProgress = TalleTia.Core.Models.DownloadProgress;
 
@@ -79,11 +79,11 @@ public sealed class InstallerService : IInstallerService
         }, ct);
     }
 
-    public Task<IReadOnlyList<CaviCoreReleaseInfo>> GetReleasesAsync(CancellationToken ct = default)
+    public Task<IReadOnlyList<CoreReleaseInfo>> GetReleasesAsync(CancellationToken ct = default)
         => GetReleasesAsync(GitHubOwner, GitHubRepo, ct);
 
     /// <summary>Релизы любого репозитория; через это же AmneziaWgInstallerService.</summary>
-    internal async Task<IReadOnlyList<CaviCoreReleaseInfo>> GetReleasesAsync(string owner, string repo, CancellationToken ct)
+    internal async Task<IReadOnlyList<CoreReleaseInfo>> GetReleasesAsync(string owner, string repo, CancellationToken ct)
     {
         var releases = await _gitHub.Repository.Release.GetAll(owner, repo).ConfigureAwait(false);
         var filtered = releases.Where(r => !r.Prerelease && !r.Draft);
@@ -92,17 +92,17 @@ public sealed class InstallerService : IInstallerService
         return releases
             .Where(r => !r.Draft)
             .OrderByDescending(r => r.PublishedAt ?? r.CreatedAt)
-            .Select(r => new CaviCoreReleaseInfo(
+            .Select(r => new CoreReleaseInfo(
                 r.TagName,
                 string.IsNullOrWhiteSpace(r.Name) ? r.TagName : r.Name,
                 r.Body ?? string.Empty,
                 r.PublishedAt ?? r.CreatedAt,
                 r.Id == latestId,
-                r.Assets.Select(a => new CaviCoreReleaseAsset(a.Name, a.BrowserDownloadUrl, a.Size)).ToArray()))
+                r.Assets.Select(a => new CoreReleaseAsset(a.Name, a.BrowserDownloadUrl, a.Size)).ToArray()))
             .ToArray();
     }
 
-    public async Task<string> DownloadAsync(CaviCoreReleaseInfo release, IProgress<DownloadProgress> progress, CancellationToken ct = default)
+    public async Task<string> DownloadAsync(CoreReleaseInfo release, IProgress<DownloadProgress> progress, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(release);
         ArgumentNullException.ThrowIfNull(progress);
@@ -112,7 +112,7 @@ public sealed class InstallerService : IInstallerService
     }
 
     /// <summary>Скачивание выбранного asset с прогрессом и проверкой SHA256.</summary>
-    internal async Task<string> DownloadAssetAsync(CaviCoreReleaseInfo release, CaviCoreReleaseAsset asset, IProgress<DownloadProgress> progress, CancellationToken ct)
+    internal async Task<string> DownloadAssetAsync(CoreReleaseInfo release, CoreReleaseAsset asset, IProgress<DownloadProgress> progress, CancellationToken ct)
     {
         var downloadDir = Path.Combine(Path.GetTempPath(), "TalleTia", "installer");
         Directory.CreateDirectory(downloadDir);
@@ -297,7 +297,7 @@ public sealed class InstallerService : IInstallerService
     // Download / verify helpers
     // ------------------------------------------------------------------
 
-    private static CaviCoreReleaseAsset? SelectAsset(CaviCoreReleaseInfo release)
+    private static CoreReleaseAsset? SelectAsset(CoreReleaseInfo release)
     {
         if (release.Assets.Count == 0) return null;
         var pattern = GetAssetPattern();
@@ -346,7 +346,7 @@ public sealed class InstallerService : IInstallerService
         return $"{os}/{arch}";
     }
 
-    private async Task<string?> TryFetchExpectedHashAsync(CaviCoreReleaseInfo release, CaviCoreReleaseAsset asset, CancellationToken ct)
+    private async Task<string?> TryFetchExpectedHashAsync(CoreReleaseInfo release, CoreReleaseAsset asset, CancellationToken ct)
     {
         // Сначала ищем .sha256 файл рядом с архивом
         var perAsset = release.Assets.FirstOrDefault(a => string.Equals(a.Name, asset.Name + ".sha256", StringComparison.OrdinalIgnoreCase));
@@ -387,9 +387,9 @@ public sealed class InstallerService : IInstallerService
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
         var trimmed = text.Trim();
-        var firstSpace = trimmed.Split(new[] { ' ', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
-        if (firstSpace is null || firstSpace.Length != 64 || !firstSpace.All(IsHex)) return null;
-        return firstSpace.ToLowerInvariant();
+        var firstToken = trimmed.Split(new[] { ' ', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+        if (firstToken is null || firstToken.Length != 64 || !firstToken.All(IsHex)) return null;
+        return firstToken.ToLowerInvariant();
     }
 
     private static string? ExtractHashForFile(string sums, string fileName)

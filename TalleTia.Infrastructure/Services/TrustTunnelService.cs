@@ -335,7 +335,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
             Verb = "runas",
             WindowStyle = ProcessWindowStyle.Minimized,
         };
-        psi.ArgumentList.Add("--windows-vpn-helper");
+        psi.ArgumentList.Add(WindowsVpnHelper.Argument);
         psi.ArgumentList.Add("--binary");
         psi.ArgumentList.Add(binary);
         psi.ArgumentList.Add("--config");
@@ -2461,7 +2461,7 @@ public sealed partial class TrustTunnelService : ITrustTunnelService
             Verb = "runas",
             WindowStyle = ProcessWindowStyle.Minimized,
         };
-        psi.ArgumentList.Add("--windows-kill-vpn");
+        psi.ArgumentList.Add(WindowsVpnHelper.KillArgument);
 
         using var proc = Process.Start(psi)
             ?? throw new InvalidOperationException("Не удалось запустить аварийную остановку TrustTunnel.");

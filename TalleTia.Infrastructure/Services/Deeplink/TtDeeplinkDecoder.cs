@@ -107,10 +107,8 @@ internal static class TtDeeplinkDecoder
         int offset = 0;
         while (offset < payload.Length)
         {
-            (ulong tag, int next) = QuicVarint.Decode(payload, offset);
-            offset = next;
-            (ulong length, int next2) = QuicVarint.Decode(payload, offset);
-            offset = next2;
+            (ulong tag, offset) = QuicVarint.Decode(payload, offset);
+            (ulong length, offset) = QuicVarint.Decode(payload, offset);
             // A length above int.MaxValue makes the checked cast throw OverflowException, not
             // FormatException, so callers catching only FormatException will miss it.
             int len = checked((int)length);
@@ -141,7 +139,7 @@ internal static class TtDeeplinkDecoder
                     // accepted, and equal or older versions pass. Because the tag may appear
                     // anywhere, earlier fields are already parsed when a newer version aborts the
                     // decode.
-                    ulong version = QuicVarint.Decode(data, 0).Item1;
+                    ulong version = QuicVarint.Decode(data, 0).value;
                     if (version > CurrentVersion)
                     {
                         throw new FormatException($"Версия deeplink'а {version} новее поддерживаемой {CurrentVersion}. Обновите приложение.");
@@ -260,8 +258,7 @@ internal static class TtDeeplinkDecoder
         int offset = 0;
         while (offset < data.Length)
         {
-            (ulong length, int next) = QuicVarint.Decode(data, offset);
-            offset = next;
+            (ulong length, offset) = QuicVarint.Decode(data, offset);
             int len = checked((int)length);
             if (offset + len > data.Length)
             {
